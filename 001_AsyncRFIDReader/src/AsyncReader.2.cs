@@ -1,8 +1,7 @@
 using System;
 using RFID.Notifications;
-using RFIDEngineeringReader;
+using RFID.RFIDEngineeringReader;
 using RFID.Reader;
-using Tags;
 
 namespace AsyncRFIDReader
 {
