@@ -10,6 +10,8 @@ namespace AsyncRFIDReader {
 	public class Helper : Attribute {
 		public Helper() : base() { }
 	}
+	// marks a method that only changes the user interface
+	public class UI_Only : Attribute { }
 
 	public class FunctionGroup : Attribute {
 		public string GroupName = "";

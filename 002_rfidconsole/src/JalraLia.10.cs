@@ -332,9 +332,9 @@ namespace rfid_console
 		{
 			// The bootloader updater is checked first, and only one bar moves per tick. Min keeps
 			// Value within Maximum, since a larger Value throws ArgumentOutOfRangeException.
-			if (blUpdater.state == AsyncRFIDReader.CodeUpdater.UpdaterStates.Programming)
+			if (blUpdater.state == AsyncRFIDReader.CodeUpdater.UpdaterStates.ERASED)
 				progbarBLProgramming.Value = Math.Min(blUpdater.currentProgramLine, progbarBLProgramming.Maximum);
-			else if (appUpdater.state == AsyncRFIDReader.CodeUpdater.UpdaterStates.Programming)
+			else if (appUpdater.state == AsyncRFIDReader.CodeUpdater.UpdaterStates.ERASED)
 				progbarProgramming.Value = Math.Min(appUpdater.currentProgramLine, progbarProgramming.Maximum);
 		}
 

@@ -12,7 +12,7 @@ using System.Runtime.CompilerServices;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Media;
-using RFIDEngineeringReader;
+using RFID.RFIDEngineeringReader;
 using System.Runtime.InteropServices;
 
 namespace rfid_console

@@ -6,7 +6,7 @@ using System.Windows.Forms;
 using RFID;
 using RFID.Reader;
 using AsyncRFIDReader;
-using RFIDEngineeringReader;
+using RFID.RFIDEngineeringReader;
 using rfid_console.Properties;
 using System.Threading;
 
@@ -713,7 +713,7 @@ namespace rfid_console
         }
 
         /* Event handlers and controls for implementing continuous read */
-        public enum ContinuousReadReportingState { Started, Ended }
+        public enum ContinuousReadReportingState { Started, Stopping, Stopped, ClearingTagQueue, TagQueueCleared, ReadComplete }
         public event EventHandler<ContinuousReadReportingState> ContinuousReadStateChanged;
         protected virtual void OnContinuousReadStateChanged(ContinuousReadReportingState e)
         {

@@ -19,11 +19,9 @@ using AsyncRFIDReader;
 using RFID.Notifications;
 using System.Security.Cryptography;
 
-using RFID.Util;       
 using static rfid_console.LogFile;
 using System.Collections;           // reader metrics
 
-using RFID.Settings;    // config file reading
 
 
 namespace rfid_console
@@ -297,7 +295,7 @@ namespace rfid_console
 		private StreamWriter tagReadLogFile = null;
 		private Int64 startTickCount = 0;
 
-		public CodeUpdater appUpdater = new CodeUpdater(CodeUpdater.UpdaterType.APP);
+		public CodeUpdater appUpdater = new CodeUpdater(CodeUpdater.UpdaterType.APPLICATION);
 		public CodeUpdater blUpdater = new CodeUpdater(CodeUpdater.UpdaterType.BOOTSTRAP);
 
 		private bool clearedToUpdate = false;
@@ -492,11 +490,6 @@ namespace rfid_console
 				readerCollection[readerIndex].Shutdown();
 				readerCollection[readerIndex] = null;
 			}
-		}
-
-		private AsyncReader ActiveReader
-		{
-			get { return readerCollection[activeReaderIndex]; }
 		}
 
 		private static bool HasDirectExpressoModeSupport(AsyncReader reader)

@@ -995,7 +995,7 @@ namespace rfid_console
 			byte[] ant_seq = new byte[ numberOfActiveAntennas ];
 
 			for ( int i = 0; i < numberOfActiveAntennas; ++i ) {
-				ant_seq[ i ] = this.CbxAntennaValueToByte( cbxSeq[ i ].SelectedIndex );
+				ant_seq[ i ] = CbxAntennaValueToByte( cbxSeq[ i ].SelectedIndex );
 			}
 
 			return ant_seq;

@@ -10,7 +10,6 @@ using System.Xml.XPath;
 using AsyncRFIDReader;
 using Newtonsoft.Json;
 using RFID.Reader;
-using static RFID.Reader.Constants;
 using AR = AsyncRFIDReader.AsyncReader;
 using RR = RFID.Reader.RFIDReader;
 
@@ -124,13 +123,13 @@ namespace rfid_console
             {
                 lblBootloaderFilePrompt.Text = "Bootstrap Firmware Filename:";
                 btnBLNext.Text = "Update Bootstrap";
-                blUpdater.Type = CodeUpdater.UpdaterType.Bootstrap;
+                blUpdater.Type = CodeUpdater.UpdaterType.BOOTSTRAP;
             }
             else
             {
                 lblBootloaderFilePrompt.Text = "Bootloader Firmware Filename:";
                 btnBLNext.Text = "Update Bootloader";
-                blUpdater.Type = CodeUpdater.UpdaterType.Bootloader;
+                blUpdater.Type = CodeUpdater.UpdaterType.BOOTLOADER;
             }
 
             lblBLStatus.Text = blUpdater.StateString();
@@ -201,7 +200,7 @@ namespace rfid_console
 	        }
             // A previous run that did not return to NotStarted blocks a new one. The exception
             // handlers reset the state so that a failed entry can be retried.
-            if(blUpdater.state != CodeUpdater.UpdaterStates.NotStarted)
+            if(blUpdater.state != CodeUpdater.UpdaterStates.IDLE)
             {
                 messageResult.AppendText("Bootloader Updater in invalid state." + 
                     Environment.NewLine);
@@ -259,10 +258,10 @@ namespace rfid_console
                     }
 
                 }
-                blUpdater.Type = CodeUpdater.UpdaterType.Bootstrap;
+                blUpdater.Type = CodeUpdater.UpdaterType.BOOTSTRAP;
             }
             else
-                blUpdater.Type = CodeUpdater.UpdaterType.Bootloader;
+                blUpdater.Type = CodeUpdater.UpdaterType.BOOTLOADER;
 
             // Readers whose type starts with SE or SO are flagged as enterprise. That flag is set
             // before OpenFile, so the file is opened with it in effect. A readerType shorter than
@@ -465,7 +464,7 @@ namespace rfid_console
                 Application.UseWaitCursor = false;
                 // The state is reset to NotStarted so the next button press passes the state check
                 // in btnBLNext_Click.
-                blUpdater.state = CodeUpdater.UpdaterStates.NotStarted;
+                blUpdater.state = CodeUpdater.UpdaterStates.IDLE;
                 lblBLStatus.Text = blUpdater.StateString();
                 DisplayUserMessage("Enter Bootloader Programming Mode Problem: " + ex.Message);
             }));
@@ -542,7 +541,7 @@ namespace rfid_console
 		        return;
 	        }
 
-	        if(appUpdater.state != CodeUpdater.UpdaterStates.NotStarted)
+	        if(appUpdater.state != CodeUpdater.UpdaterStates.IDLE)
             {
                 messageResult.AppendText("Firmware Updater in invalid state." + 
                     Environment.NewLine);
@@ -742,7 +741,7 @@ namespace rfid_console
                 switch (state)
                 {
                     // ready to begin
-                    case FirmwareUpdaterStateMachine.UpdaterState.NotStarted:
+                    case FirmwareUpdaterStateMachine.UpdaterState.IDLE:
 
                         // In NotStarted, a null payload signals the start of the whole run. A
                         // string payload marks the start of a step and resets the bar.
@@ -765,22 +764,22 @@ namespace rfid_console
                         break;
 
                     // not used
-                    case FirmwareUpdaterStateMachine.UpdaterState.BatteryCheck:
+                    case FirmwareUpdaterStateMachine.UpdaterState.STARTING_UPLOAD:
                         break;
 
-                    case FirmwareUpdaterStateMachine.UpdaterState.JalraLia_Config:
+                    case FirmwareUpdaterStateMachine.UpdaterState.READY_TO_CONNECT:
                         var configInfo = (String) progressInfo;
                         txtUpdateAllProgress.AppendText(configInfo + Environment.NewLine);
                         break;
 
                     // switch op-specific display
-                    case FirmwareUpdaterStateMachine.UpdaterState.JalraLia_App_OpState:
+                    case FirmwareUpdaterStateMachine.UpdaterState.CONNECTED:
                         var infoOutput = (String) progressInfo;
                         txtUpdateAllProgress.AppendText(infoOutput + Environment.NewLine);
                         break;
 
                     // here is where the data is transferred, so update the progress bar
-                    case FirmwareUpdaterStateMachine.UpdaterState.JalraLia_OpsState:
+                    case FirmwareUpdaterStateMachine.UpdaterState.ERASED:
                         // Payloads in this state are either status text or an int percentage. The
                         // bar's Maximum is 100, and ProgressBar.Value throws
                         // ArgumentOutOfRangeException outside 0 to Maximum.
@@ -798,25 +797,25 @@ namespace rfid_console
                         break;
 
                     // indicate that application is going to reboot (app update only)
-                    case FirmwareUpdaterStateMachine.UpdaterState.Cleanup:
+                    case FirmwareUpdaterStateMachine.UpdaterState.PROGRAMMED:
                         var displayString = (String) progressInfo;
                         txtUpdateAllProgress.AppendText(displayString + Environment.NewLine);
                         break;
 
                     // indicate that the op's data has been transferred
-                    case FirmwareUpdaterStateMachine.UpdaterState.StepComplete:
+                    case FirmwareUpdaterStateMachine.UpdaterState.UPDATER_STEP_COMPLETE:
                         var finString = (String)progressInfo;
                         txtUpdateAllProgress.AppendText(finString.ToUpper() + " update step complete" + Environment.NewLine + Environment.NewLine);
                         break;
 
                     // display last feedback (operation-specific) without re-enabling the progress bar & updating cursor
-                    case FirmwareUpdaterStateMachine.UpdaterState.ViewInformation:
+                    case FirmwareUpdaterStateMachine.UpdaterState.FINAL_REBOOT:
                         var viewString = (String)progressInfo;
                         txtUpdateAllProgress.AppendText(viewString + Environment.NewLine);
                         break;
 
                     // mission accomplished; let 'em know!
-                    case FirmwareUpdaterStateMachine.UpdaterState.CompletedSuccess:
+                    case FirmwareUpdaterStateMachine.UpdaterState.ALL_STEPS_COMPLETE:
                         txtUpdateAllProgress.AppendText("Reader firmware update succeeded" + Environment.NewLine);
                         btnUpdateAll.Enabled = true;
                         Application.UseWaitCursor = false;
@@ -827,7 +826,7 @@ namespace rfid_console
                         break;
 
                     // something failed -- inform the user
-                    case FirmwareUpdaterStateMachine.UpdaterState.JalraLia_Error:
+                    case FirmwareUpdaterStateMachine.UpdaterState.UPDATE_ERROR:
                         txtUpdateAllProgress.AppendText(Environment.NewLine);
                         txtUpdateAllProgress.AppendText("*******************************************************" + Environment.NewLine);
                         var errorString = (String) progressInfo + Environment.NewLine
@@ -845,7 +844,7 @@ namespace rfid_console
 
                 
                     // firmware updater strategy error occurred - exit updater
-                    case FirmwareUpdaterStateMachine.UpdaterState.Failed:
+                    case FirmwareUpdaterStateMachine.UpdaterState.INTERNAL_ERROR:
                         txtUpdateAllProgress.AppendText(Environment.NewLine);
                         txtUpdateAllProgress.AppendText("*******************************************************" + Environment.NewLine);
                         var fail_reason = (String) progressInfo;
@@ -871,7 +870,7 @@ namespace rfid_console
                 btnNext.Enabled = true;
                 Application.UseWaitCursor = false;
                 // The state is reset so btnNext_Click's NotStarted check lets the user retry.
-                appUpdater.state = CodeUpdater.UpdaterStates.NotStarted;
+                appUpdater.state = CodeUpdater.UpdaterStates.IDLE;
                 lblStatus.Text = appUpdater.StateString();
                 DisplayUserMessage("Enter Application Programming Mode Problem: " + ex.Message);
             }));

@@ -11,7 +11,7 @@ using System.Windows.Forms;
 using RFID.Reader;
 
 using AsyncRFIDReader;
-using RFIDEngineeringReader;
+using RFID.RFIDEngineeringReader;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 

@@ -8,8 +8,7 @@ using System.Drawing;
 
 using RFID.Reader;
 using AsyncRFIDReader;
-using RFIDTagData;
-using RFIDEngineeringReader;
+using RFID.RFIDEngineeringReader;
 
 namespace rfid_console
 {
@@ -405,7 +404,7 @@ namespace rfid_console
                         case 3:
                             // At most eight words are shown, matching txtUM1 to txtUM8 and the
                             // eight-word user write.
-                            int iLen = (int)Math.Min(8, tagData.dataWordLength);
+                            int iLen = (int)Math.Min(8, (int)tagData.dataWordLength);
                             for (int i = 0; i < iLen; i++) {
                                 string userWord = tagData.data[i].ToString("X4");
                                 TextBox txt = (TextBox)Controls.Find("txtUM" + (i + 1).ToString(), true)[0];
