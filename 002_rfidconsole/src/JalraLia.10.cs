@@ -1184,5 +1184,13 @@ namespace rfid_console
             // The wait cursor is cleared after every status, Sleep included.
             if (Application.UseWaitCursor) Application.UseWaitCursor = false;
         }
+
+        // TODO(issue 6): the heartbeat handler (reader discovery, the lstSensors rows)
+        private void HeartbeatMessageHandler(object sender, HeartbeatEventArgs e) { }
+        // TODO(issue 6): reply display handlers
+        private void DisplayActiveAntenna(RFIDStatus status, uint value, string caller) { }
+        private void DisplayConnectedAntennas(RFIDStatus status, bool[] value, string caller) { }
+        private void DisplayExtendedErrorCode(RFIDStatus status, ushort value, string caller) { }
+        private void DisplayPoECounts(RFIDStatus status, byte[] value, string caller) { }
     }
 }

@@ -41,22 +41,5 @@ namespace rfid_console
 		private Splash splash;					// set on the splash thread, closed in JalraLia_Load
 		private readonly object lockObject = new object();	// keeps TagListUpdateTimer_Tick ticks from overlapping
 		private DateTime timing0, timing1;		// read start and read complete times
-
-		// TODO(issue N): the heartbeat handler (reader discovery, the lstSensors rows)
-		private void HeartbeatMessageHandler(object sender, HeartbeatEventArgs e) { }
-		// TODO(issue N): show or hide the controls while a read runs
-		private void showHideControlsRunContinuous() { }
-		// TODO(issue N): the inventory application view
-		private void mniViewStandardTabs_Click(object sender, EventArgs e) { }
-		// TODO(issue N): commissioning inventory read
-		private void StartCommissioningInventoryRead(AsyncReader reader) { }
-		// TODO(issue N): reply display handlers
-		private void DisplayActiveAntenna(RFIDStatus status, uint value, string caller) { }
-		private void DisplayConnectedAntennas(RFIDStatus status, bool[] value, string caller) { }
-		private void DisplayExtendedErrorCode(RFIDStatus status, ushort value, string caller) { }
-		private void DisplayPoECounts(RFIDStatus status, byte[] value, string caller) { }
-		// TODO(issue N): firmware updater progress and errors
-		private void DisplayApplicationUpdateProgress(CodeUpdater updater) { }
-		private void DisplayFirmwareUpdaterError(string message) { }
 	}
 }

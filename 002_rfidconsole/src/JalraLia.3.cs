@@ -949,5 +949,10 @@ namespace rfid_console
             return true;
         }
 
+
+        // TODO(issue 7): show or hide the controls while a read runs
+        private void showHideControlsRunContinuous() { }
+        // TODO(issue 7): the inventory application view
+        private void mniViewStandardTabs_Click(object sender, EventArgs e) { }
     }
 }

@@ -652,5 +652,8 @@ namespace rfid_console
       splash = new Splash();
         Application.Run(splash);
     }
+
+    // TODO(issue 7): commissioning inventory read
+    private void StartCommissioningInventoryRead(AsyncReader reader) { }
   }
 }

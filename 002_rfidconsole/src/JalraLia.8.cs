@@ -971,5 +971,9 @@ namespace rfid_console
 
             }
         }
+
+        // TODO(issue 10): firmware updater progress and errors
+        private void DisplayApplicationUpdateProgress(CodeUpdater updater) { }
+        private void DisplayFirmwareUpdaterError(string message) { }
     }
 }
