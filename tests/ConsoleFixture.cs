@@ -1,0 +1,116 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using rfid_console;
+using Xunit;
+
+namespace Tests
+{
+	// The reader stand-in (two readers, the sample tags) and the console on its own UI thread, as the program runs them.
+	public sealed class ConsoleFixture : IDisposable
+	{
+		public static readonly string Root = FindRoot();
+		public readonly JalraLia Form;
+		public readonly string TagFile = Path.Combine(Path.GetTempPath(), "rfid-test-tags.txt");
+		public string LastDialog;                      // text of the last message box answered
+		public DialogResult Answer = DialogResult.OK;  // how message boxes are answered
+		readonly Process standIn;
+		readonly System.Threading.Timer dialogs;
+
+		public ConsoleFixture()
+		{
+			File.Copy(Path.Combine(Root, "stubs/ReaderStandIn/tags.txt"), TagFile, true);
+			standIn = Process.Start(new ProcessStartInfo("mono", $"\"{Root}/bin/ReaderStandIn.exe\" \"{TagFile}\" 127.0.0.1 127.0.0.2")
+				{ UseShellExecute = false, RedirectStandardOutput = true });
+			Settings.Reset();
+			JalraLia form = null;
+			var loaded = new ManualResetEventSlim();
+			var ui = new Thread(() => { form = new JalraLia(); form.Load += (s, e) => loaded.Set(); Application.Run(form); });
+			ui.SetApartmentState(ApartmentState.STA);
+			ui.IsBackground = true;
+			ui.Start();
+			Assert.True(loaded.Wait(60000), "the console did not start");
+			Form = form;
+			dialogs = new System.Threading.Timer(_ => AnswerDialogs(), null, 200, 200);
+		}
+
+		// The console's saved settings (internal to it), reset so a run starts from the defaults.
+		public static System.Configuration.ApplicationSettingsBase Settings => (System.Configuration.ApplicationSettingsBase)
+			typeof(JalraLia).Assembly.GetType("rfid_console.Properties.Settings").GetProperty("Default").GetValue(null);
+
+		static string FindRoot()
+		{
+			string d = Path.GetDirectoryName(typeof(ConsoleFixture).Assembly.Location);
+			while (!File.Exists(Path.Combine(d, "RfidConsole.slnx"))) d = Path.GetDirectoryName(d);
+			return d;
+		}
+
+		// Closes any modal dialog (message box, prompt) with Answer, keeping its text.
+		void AnswerDialogs()
+		{
+			try
+			{
+				Form.BeginInvoke((MethodInvoker)(() =>
+				{
+					foreach (Form f in Application.OpenForms.Cast<Form>().ToArray())
+						if (f != Form && f.Modal)
+						{
+							LastDialog = string.Join(" ", new[] { f.Text }.Concat(f.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic)
+								.Where(x => x.FieldType == typeof(string)).Select(x => (string)x.GetValue(f))));
+							f.DialogResult = Answer;
+						}
+				}));
+			}
+			catch (Exception) { }
+		}
+
+		// A control or field of the form, by its name.
+		public T Get<T>(string name) => (T)typeof(JalraLia).GetField(name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).GetValue(Form);
+
+		// Runs a method of the form (a handler as its control would, or a reply handler) on the UI thread.
+		public object Call(string method, params object[] args) => OnUi(() =>
+			typeof(JalraLia).GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Invoke(Form, args));
+
+		public object Click(string handler) => Call(handler, null, EventArgs.Empty);
+
+		// Selects a row of the reader list with a left click on it, as a user connects to a reader.
+		public void SelectReader(int row)
+		{
+			var list = Get<ListView>("lstSensors");
+			Assert.True(WaitFor(() => OnUi(() => list.Items.Count) > row, 20000), "no reader listed");
+			var at = OnUi(() =>
+			{
+				list.SelectedItems.Clear();
+				list.Items[row].Selected = true;
+				var r = list.GetItemRect(row);
+				return new System.Drawing.Point(r.X + 2, r.Y + r.Height / 2);
+			});
+			Call("listSensors_MouseClick", list, new MouseEventArgs(MouseButtons.Left, 1, at.X, at.Y, 0));
+		}
+
+		public T OnUi<T>(Func<T> f) => (T)Form.Invoke(f);
+		public void OnUi(Action a) => Form.Invoke(a);
+		public string Text(string control) => OnUi(() => Get<Control>(control).Text);
+
+		public static bool WaitFor(Func<bool> condition, int ms = 15000)
+		{
+			for (var sw = Stopwatch.StartNew(); sw.ElapsedMilliseconds < ms; Thread.Sleep(100))
+				if (condition()) return true;
+			return condition();
+		}
+
+		public void Dispose()
+		{
+			dialogs.Dispose();
+			try { OnUi(() => Form.Close()); } catch (Exception) { }
+			try { standIn.Kill(); } catch (Exception) { }
+		}
+	}
+
+	[CollectionDefinition("console")]
+	public class ConsoleCollection : ICollectionFixture<ConsoleFixture> { }
+}
