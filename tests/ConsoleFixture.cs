@@ -13,19 +13,14 @@ namespace Tests
 	// The reader stand-in (two readers, the sample tags) and the console on its own UI thread, as the program runs them.
 	public sealed class ConsoleFixture : IDisposable
 	{
-		public static readonly string Root = FindRoot();
 		public readonly JalraLia Form;
-		public readonly string TagFile = Path.Combine(Path.GetTempPath(), "rfid-test-tags.txt");
+		public readonly StandIn Readers = new StandIn("127.0.0.1", "127.0.0.2");
 		public string LastDialog;                      // text of the last message box answered
 		public DialogResult Answer = DialogResult.OK;  // how message boxes are answered
-		readonly Process standIn;
 		readonly System.Threading.Timer dialogs;
 
 		public ConsoleFixture()
 		{
-			File.Copy(Path.Combine(Root, "stubs/ReaderStandIn/tags.txt"), TagFile, true);
-			standIn = Process.Start(new ProcessStartInfo("mono", $"\"{Root}/bin/ReaderStandIn.exe\" \"{TagFile}\" 127.0.0.1 127.0.0.2")
-				{ UseShellExecute = false, RedirectStandardOutput = true });
 			Settings.Reset();
 			JalraLia form = null;
 			var loaded = new ManualResetEventSlim();
@@ -41,13 +36,6 @@ namespace Tests
 		// The console's saved settings (internal to it), reset so a run starts from the defaults.
 		public static System.Configuration.ApplicationSettingsBase Settings => (System.Configuration.ApplicationSettingsBase)
 			typeof(JalraLia).Assembly.GetType("rfid_console.Properties.Settings").GetProperty("Default").GetValue(null);
-
-		static string FindRoot()
-		{
-			string d = Path.GetDirectoryName(typeof(ConsoleFixture).Assembly.Location);
-			while (!File.Exists(Path.Combine(d, "RfidConsole.slnx"))) d = Path.GetDirectoryName(d);
-			return d;
-		}
 
 		// Closes any modal dialog (message box, prompt) with Answer, keeping its text.
 		void AnswerDialogs()
@@ -96,18 +84,13 @@ namespace Tests
 		public void OnUi(Action a) => Form.Invoke(a);
 		public string Text(string control) => OnUi(() => Get<Control>(control).Text);
 
-		public static bool WaitFor(Func<bool> condition, int ms = 15000)
-		{
-			for (var sw = Stopwatch.StartNew(); sw.ElapsedMilliseconds < ms; Thread.Sleep(100))
-				if (condition()) return true;
-			return condition();
-		}
+		public static bool WaitFor(Func<bool> condition, int ms = 15000) => StandIn.WaitFor(condition, ms);
 
 		public void Dispose()
 		{
 			dialogs.Dispose();
 			try { OnUi(() => Form.Close()); } catch (Exception) { }
-			try { standIn.Kill(); } catch (Exception) { }
+			Readers.Dispose();
 		}
 	}
 

@@ -53,7 +53,8 @@ namespace RFID.RFIDEngineeringReader
             public bool Connected => client.Connected;
             public string LocalAddress => ((IPEndPoint)client.Client.LocalEndPoint).Address.ToString();
             public void Send(string cmd, object[] args) => writer.WriteLine(JsonConvert.SerializeObject(new { cmd, args }));
-            public JObject Next() => JObject.Parse(reader.ReadLine() ?? throw new IOException("The reader closed the connection"));
+            public JObject Next() => JsonConvert.DeserializeObject<JObject>(reader.ReadLine() ?? throw new IOException("The reader closed the connection"),
+                new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
             public void Dispose() => client.Close();
         }
 
