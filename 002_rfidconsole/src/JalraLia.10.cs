@@ -271,6 +271,8 @@ namespace rfid_console
 					// DoModuleTemperatureDisplay shows.
 					readerCollection[activeReaderIndex].MACAddress = mac;
 					readerCollection[activeReaderIndex].oldFirmware = FirmwareIsOld(firmware);
+					readerCollection[activeReaderIndex].buildNumber = firmware;
+					readerCollection[activeReaderIndex].readerType = rdrProps.GetModelName();
 					readerCollection[activeReaderIndex].LastReceivedSequenceNumber = -1;
 					readerCollection[activeReaderIndex].CurrentTemperature = -100;
 
@@ -963,6 +965,7 @@ namespace rfid_console
 					ipBytes[0], ipBytes[1], ipBytes[2], ipBytes[3]));
 				e_hb.HeartbeatProperties.Add("ReaderVersion", "B.20.09.00.00");
 				e_hb.HeartbeatProperties.Add("OpMode", "MAN");
+				e_hb.HeartbeatProperties.Add("Manual", "Yes");
 				e_hb.HeartbeatProperties.Add("Connected", "?");
 				e_hb.HeartbeatProperties.Add("HBCount", "0");
 				e_hb.HeartbeatProperties.Add("Uptime", "0");
@@ -970,6 +973,7 @@ namespace rfid_console
 				// The entry goes through the same handler as a received heartbeat, so it is listed
 				// and matched like a discovered reader.
 				HeartbeatMessageHandler(null, e_hb);
+				SaveReaderListManualEntries();
 			}
 		}
 
@@ -1185,12 +1189,79 @@ namespace rfid_console
             if (Application.UseWaitCursor) Application.UseWaitCursor = false;
         }
 
-        // TODO(issue 6): the heartbeat handler (reader discovery, the lstSensors rows)
-        private void HeartbeatMessageHandler(object sender, HeartbeatEventArgs e) { }
-        // TODO(issue 6): reply display handlers
-        private void DisplayActiveAntenna(RFIDStatus status, uint value, string caller) { }
-        private void DisplayConnectedAntennas(RFIDStatus status, bool[] value, string caller) { }
-        private void DisplayExtendedErrorCode(RFIDStatus status, ushort value, string caller) { }
-        private void DisplayPoECounts(RFIDStatus status, byte[] value, string caller) { }
+		#region Heartbeat Handling
+
+		/// <summary>
+		/// HeartbeatMessageHandler
+		///		List the reader a heartbeat comes from (or a manual entry): a new MAC address
+		///		adds a row to lstSensors, a known one updates its row.
+		/// </summary>
+		private void HeartbeatMessageHandler(object sender, HeartbeatEventArgs e)
+		{
+			// Heartbeats arrive on the listener's thread; those before the form has a window are dropped.
+			if (!IsHandleCreated) return;
+			if (InvokeRequired)
+			{
+				BeginInvoke(new MethodInvoker(() => HeartbeatMessageHandler(sender, e)));
+				return;
+			}
+			string mac = e.HeartbeatProperties.FindItem("MACAddress");
+			ListViewItem rdrItem = null;
+			foreach (ListViewItem item in lstSensors.Items)
+				if (((JalraLiaProperties)item.Tag).FindItem("MACAddress") == mac)
+					rdrItem = item;
+			if (rdrItem == null)
+			{
+				rdrItem = lstSensors.Items.Add("");
+				rdrItem.SubItems.AddRange(new string[] { "", "", "" });
+				rdrItem.Tag = new JalraLiaProperties();
+			}
+			// The row keeps its JalraLiaProperties (antenna sequence, timeout sample); the keys are updated.
+			JalraLiaProperties rdrProps = (JalraLiaProperties)rdrItem.Tag;
+			foreach (KeyValuePair<string, string> kvp in e.HeartbeatProperties)
+				rdrProps[kvp.Key] = kvp.Value;
+			rdrItem.Text = rdrProps.FindItem("ReaderName");
+			rdrItem.SubItems[1].Text = rdrProps.FindItem("IPAddress");
+			rdrItem.SubItems[2].Text = rdrProps.GetModelName();
+			rdrItem.SubItems[3].Text = rdrProps.FindItem("HBCount");
+
+			// The reader being updated is busy running the updater, which follows its OpMode.
+			if (firmwareUpdaterStateMachine != null)
+				foreach (AsyncReader rdr in readerCollection)
+					if (rdr.ipAddress == rdrProps.FindItem("IPAddress") && rdr.IsBusy())
+					{
+						firmwareUpdaterStateMachine.ProcessHeartbeatMessage(e.HeartbeatProperties);
+						break;
+					}
+		}
+
+		#endregion
+
+		#region Reply Display Handlers
+
+		private void DisplayConnectedAntennas(RFIDStatus status, bool[] value, string caller)
+		{
+			// Only the four ports with status labels are kept.
+			DoInvokedUpdate<bool[]>((connected) =>
+			{
+				if (status == RFIDStatus.OK)
+					Array.Copy(connected, connectedAntennasG, Math.Min(connected.Length, connectedAntennasG.Length));
+				badAntennaSelection = currentView.UpdateConnectedAntennas(connectedAntennasG, antennaSequenceG);
+			}, value);
+		}
+
+		private void DisplayExtendedErrorCode(RFIDStatus status, ushort value, string caller) =>
+			DisplayUserMessage("Extended Error Code: 0x" + value.ToString("X4"));
+
+		private void DisplayActiveAntenna(RFIDStatus status, uint value, string caller)
+		{
+			antennaNumber = value;
+			DisplayEngineeringMessage("Active Antenna: " + value);
+		}
+
+		private void DisplayPoECounts(RFIDStatus status, byte[] value, string caller) =>
+			DisplayEngineeringMessage("PoE Counts: " + string.Join(" ", value));
+
+		#endregion
     }
 }

@@ -42,9 +42,9 @@ namespace RFID.RFIDEngineeringReader
 
             public Link(string ip, ushort port, int receiveTimeout)
             {
-                IAsyncResult connecting = client.BeginConnect(ip, port, null, null);
-                if (!connecting.AsyncWaitHandle.WaitOne(TimeoutMs)) { client.Close(); throw new TimeoutException($"No connection to reader {ip}:{port}"); }
-                client.EndConnect(connecting);
+                // a plain connect: an asynchronous one waits for a thread-pool thread, and under Mono the console's
+                // workers hold the pool for seconds after its start
+                client.Connect(ip, port);
                 client.ReceiveTimeout = receiveTimeout;
                 reader = new StreamReader(client.GetStream());
                 writer = new StreamWriter(client.GetStream()) { NewLine = "\n", AutoFlush = true };
