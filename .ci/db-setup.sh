@@ -30,6 +30,7 @@ odbcinst -i -s -l -r >/dev/null <<EOF
 Description=RFID console tag reads
 Driver=$DRIVER
 Server=localhost
+Socket=/run/mysqld/mysqld.sock
 Database=rfid
 User=rfid
 Password=rfid
