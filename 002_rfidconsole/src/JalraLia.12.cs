@@ -21,7 +21,7 @@ namespace rfid_console
 		}
 
 		public enum ConcurrentReadState { Started, Stopping, Stopped, ClearingTagQueue, TagQueueCleared, ReadComplete }
-		public enum ContinuousReadState { IDLE, RUNNING, USER_ISSUED_STOP, DWELL_TIME_STOP, NOT_RUNNING }
+		public enum ContinuousReadState { IDLE, RUNNING, USER_ISSUED_STOP, DWELL_TIME_STOP }
 		// passed as the state object of the startup clock timer (StartupClockTimer_Tick)
 		private enum WhichInventoryActive { SEQUENTIAL_READING, CONCURRENT_READING, OFF_LINE_SELECTS }
 

@@ -489,8 +489,8 @@ namespace rfid_console
                 if (!readClocksStarted)
                 {
                     // A period of -1 makes this a one-shot timer. The callback rearms it after
-                    // each restart.
-                    readerDwellTimer = new System.Threading.Timer(ConcurrentReadDwellTimer_Tick, null, readerDwellTime, -1);
+                    // each restart. A dwell of 0 never fires, so the readers read on.
+                    readerDwellTimer = new System.Threading.Timer(ConcurrentReadDwellTimer_Tick, null, readerDwellTime == 0 ? Timeout.Infinite : readerDwellTime, -1);
                     readTimeTimer.Change(1000, 1000);       //Start up seconds timer - the one that updates the label
                     readClocksStarted = true;
                 }

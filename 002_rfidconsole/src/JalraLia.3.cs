@@ -761,7 +761,7 @@ namespace rfid_console
                 }
 
                 // should we clear the contents of the tag list?
-                if (chkAutoClearTagList.Checked && continuousReadState == JalraLia.ContinuousReadState.NOT_RUNNING && tabctlEpicMultiSelect.Enabled)
+                if (chkAutoClearTagList.Checked && continuousReadState == JalraLia.ContinuousReadState.IDLE && tabctlEpicMultiSelect.Enabled)
                     btnClearTagList_Click(null, null);
 
 
@@ -950,9 +950,22 @@ namespace rfid_console
         }
 
 
-        // TODO(issue 7): show or hide the controls while a read runs
-        private void showHideControlsRunContinuous() { }
-        // TODO(issue 7): the inventory application view
-        private void mniViewStandardTabs_Click(object sender, EventArgs e) { }
+        // Called when a read button changes caption: while either reads, the setup controls are disabled and the
+        // Read Mode page is taken away, so a click on "Stop" stops without setting up (or starting) another read.
+        private void showHideControlsRunContinuous()
+        {
+            bool idle = !btnReadContinuous.Text.Contains("Stop") && !btnReadConcurrently.Text.Contains("Stop");
+            currentView.SetTagInventoryView(idle);
+            if (!idle) tabctlEpicMultiSelect.TabPages.Remove(tbMultiSelect);
+            else if (!tabctlEpicMultiSelect.TabPages.Contains(tbMultiSelect)) tabctlEpicMultiSelect.TabPages.Add(tbMultiSelect);
+        }
+
+        // The View menu (Standard, Certification, Production, Standard Tabs): closes the current view and opens the chosen one.
+        private void mniViewStandardTabs_Click(object sender, EventArgs e)
+        {
+            currentView.Close();
+            currentView = sender == mniProductionView ? new ProductionView(this) : sender == mniCertificationView ? new CertificationView(this) : new StandardView(this);
+            currentView.Open();
+        }
     }
 }

@@ -590,8 +590,8 @@ namespace rfid_console
         lock (clockLock)
         {
             if (!readClocksStarted)
-            {   // Create a Threading.Timer for Dwell Time
-                readerDwellTimer = new System.Threading.Timer(ReaderDwellTimer_Tick, null, readerDwellTime, -1);
+            {   // Create a Threading.Timer for Dwell Time (a dwell of 0 never fires: the first reader reads on)
+                readerDwellTimer = new System.Threading.Timer(ReaderDwellTimer_Tick, null, readerDwellTime == 0 ? Timeout.Infinite : readerDwellTime, -1);
           readTimeTimer.Change(1000, 1000);   // Start the read time clock
                 readClocksStarted = true;
             }
@@ -612,8 +612,8 @@ namespace rfid_console
             txtTagReadTime.Text = readTime.ToString();
             txtTagReadTime.Refresh();
             OnReadTagTimerTick(readTime);
-            // Remaining inventory time. With 30 and a readTime of 12, it shows 18.
-            txtInventoryTime.Text = ((int)commissioningInventoryTime - readTime).ToString();
+            // Remaining commissioning inventory time. With 30 and a readTime of 12, it shows 18.
+            if (performingCommissioningInventory) txtInventoryTime.Text = ((int)commissioningInventoryTime - readTime).ToString();
             txtInventoryTime.Refresh();
         }));
         // A stop time of 0 leaves the run untimed.
@@ -653,7 +653,19 @@ namespace rfid_console
         Application.Run(splash);
     }
 
-    // TODO(issue 7): commissioning inventory read
-    private void StartCommissioningInventoryRead(AsyncReader reader) { }
+    /// <summary>
+    /// Keeps the display values RestoreContinuousReadSetup puts back, then asks the reader for its settings:
+    /// GetReaderSettingsHandler keeps them and sets the commissioning ones, and SetReaderSettingsHandler starts
+    /// the read, whose reads and end come to SensorDataReadCallback as in a sequential read.
+    /// </summary>
+    private void StartCommissioningInventoryRead(AsyncReader reader)
+    {
+        savedReadInterval = txtStopAfter.Text;
+        savedReaderDwellTime = txtReaderDwellTime.Text;
+        UInt32.TryParse(savedCommInventoryTime, out commissioningInventoryTime);
+        reader.Tag = (object)(ushort)readerSequence[readerSequenceIndex];
+        reader.ChangeSensorReadCallback(this.SensorDataReadCallback);
+        reader.GetReaderSettings();
+    }
   }
 }

@@ -4654,10 +4654,13 @@ namespace rfid_console
             this.mniView.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] {this.mniStandardView, this.mniCertificationView, this.mniProductionView, this.mniViewStandardTabs});
             this.mniStandardView.Name = "mniStandardView";
             this.mniStandardView.Text = "Standard";
+            this.mniStandardView.Click += new System.EventHandler(this.mniViewStandardTabs_Click);
             this.mniCertificationView.Name = "mniCertificationView";
             this.mniCertificationView.Text = "Certification";
+            this.mniCertificationView.Click += new System.EventHandler(this.mniViewStandardTabs_Click);
             this.mniProductionView.Name = "mniProductionView";
             this.mniProductionView.Text = "Production";
+            this.mniProductionView.Click += new System.EventHandler(this.mniViewStandardTabs_Click);
             this.mniViewStandardTabs.Name = "mniViewStandardTabs";
             this.mniViewStandardTabs.Text = "Standard Tabs";
             this.mniViewStandardTabs.Click += new System.EventHandler(this.mniViewStandardTabs_Click);

@@ -100,7 +100,7 @@ namespace SimpleTagReadPlugin
         {
             switch ((JalraLia.ConcurrentReadState)e)
             {
-                case JalraLia.ConcurrentReadState.Reading:
+                case JalraLia.ConcurrentReadState.Started:
                     // Elapsed time restarts at 0 for every new read.
                     txtSimpleReadTime.Text = "0";
                     btnSimpleCRead.Text = "Stop";
@@ -111,27 +111,27 @@ namespace SimpleTagReadPlugin
 
                 // Called when user requests stop
                 case JalraLia.ConcurrentReadState.Stopping:
-                    // The button stays disabled until a Complete state arrives, so a second click
+                    // The button stays disabled until ReadComplete arrives, so a second click
                     // cannot repeat the stop request while the buffer drains.
                     btnSimpleCRead.Enabled = false;
                     btnSimpleCRead.Text = "Stopping ...";    
                     break;
 
-                case JalraLia.ConcurrentReadState.Idle:
+                case JalraLia.ConcurrentReadState.Stopped:
                     break;
                 // called when stop is initiated
-                case JalraLia.ConcurrentReadState.FlushingTagBuffer:
+                case JalraLia.ConcurrentReadState.ClearingTagQueue:
                     lblClearingBuffer.Text = "Emptying Buffer ...";
                     break;
 
                 // called when all tags are flushed
-                case JalraLia.ConcurrentReadState.ReadStoppedBufferFlushed:
+                case JalraLia.ConcurrentReadState.TagQueueCleared:
                     lblClearingBuffer.Text = "";
                     break;
                 //
                 //  called by form after stop request and all done
                 //
-                case JalraLia.ConcurrentReadState.Complete:
+                case JalraLia.ConcurrentReadState.ReadComplete:
                     btnSimpleCRead.Enabled = true;
                     btnSimpleCRead.Text = "Start";
                     txtSimpleStopAfter.Enabled = true;
@@ -144,13 +144,13 @@ namespace SimpleTagReadPlugin
         {
             switch ((JalraLia.ContinuousReadReportingState)e)
             {
-                case JalraLia.ContinuousReadReportingState.Idle:
+                case JalraLia.ContinuousReadReportingState.Started:
                     // Both state handlers set btnSimpleCRead.Enabled, so whichever event comes
                     // last decides whether the button can be used.
                     btnSimpleCRead.Enabled = false;
                     break;
 
-                case JalraLia.ContinuousReadReportingState.Complete:
+                case JalraLia.ContinuousReadReportingState.ReadComplete:
                     btnSimpleCRead.Enabled = true;
                     break;
 
