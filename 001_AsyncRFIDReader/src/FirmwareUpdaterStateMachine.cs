@@ -146,12 +146,6 @@ namespace AsyncRFIDReader
                     CurrentUpdaterState = UpdaterState.UPDATER_STEP_COMPLETE;
                 }
             }
-            else if (CurrentUpdaterState == UpdaterState.UPDATE_ERROR)
-            {
-                // The first heartbeat after an error moves to ALL_STEPS_COMPLETE so that Run
-                // stops. Run reports that as success.
-                CurrentUpdaterState = UpdaterState.ALL_STEPS_COMPLETE;
-            }
             else if (CurrentUpdaterState == UpdaterState.FINAL_REBOOT)
             {
                 if (sOpMode == "APP" || sOpMode == "AUT")
@@ -197,9 +191,7 @@ namespace AsyncRFIDReader
                         this.OnProgressInfoSent?.Invoke(CurrentUpdaterState, "Fatal Error (1). Unable to connect. Aborting firmware" + 
                             Environment.NewLine + "update. Check network connections and verify that " + Environment.NewLine +
                             "UDP Port 3986 is not being blocked by firewalls," + Environment.NewLine + "then restart the firmware update process.");
-                        // A failed connect ends in ALL_STEPS_COMPLETE rather than an error state,
-                        // so Run prints its success text after this fatal message.
-                        CurrentUpdaterState = UpdaterState.ALL_STEPS_COMPLETE;
+                        CurrentUpdaterState = UpdaterState.UPDATE_ERROR;
                         break;
                     }
 
@@ -212,7 +204,7 @@ namespace AsyncRFIDReader
                                  "version number." + Environment.NewLine + "Aborting firmware update. If reader doesn't restart" +
                                  Environment.NewLine + "properly, manually reboot (or power cycle) and retry" + Environment.NewLine +
                                  "the update process.");
-                        CurrentUpdaterState = UpdaterState.ALL_STEPS_COMPLETE;
+                        CurrentUpdaterState = UpdaterState.UPDATE_ERROR;
                         break; 
                     }
                     // The bootloader version is recorded from application and bootloader steps
@@ -235,10 +227,9 @@ namespace AsyncRFIDReader
                     }
                     else
                     {
-                        // An erase failure also ends in ALL_STEPS_COMPLETE, not UPDATE_ERROR.
                         _CodeUpdater.RestartApplication();
                         this.OnProgressInfoSent?.Invoke(CurrentUpdaterState, "Erase command failed");
-                        CurrentUpdaterState = UpdaterState.ALL_STEPS_COMPLETE;
+                        CurrentUpdaterState = UpdaterState.UPDATE_ERROR;
                     }
                     break;
 

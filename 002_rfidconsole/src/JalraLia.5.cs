@@ -296,7 +296,7 @@ namespace rfid_console
 		private Int64 startTickCount = 0;
 
 		public CodeUpdater appUpdater = new CodeUpdater(CodeUpdater.UpdaterType.APPLICATION);
-		public CodeUpdater blUpdater = new CodeUpdater(CodeUpdater.UpdaterType.BOOTSTRAP);
+		public CodeUpdater blUpdater = new CodeUpdater(CodeUpdater.UpdaterType.BOOTLOADER);
 
 		private bool clearedToUpdate = false;
 		public FirmwareUpdaterStateMachine.UpdaterConfigInfo jConfigInfo = null;

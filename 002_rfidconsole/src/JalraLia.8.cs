@@ -198,7 +198,7 @@ namespace rfid_console
 			        MessageBoxButtons.OK, MessageBoxIcon.Error);
 			        return;
 	        }
-            // A previous run that did not return to NotStarted blocks a new one. The exception
+            // A previous run that did not return to IDLE blocks a new one. The exception
             // handlers reset the state so that a failed entry can be retried.
             if(blUpdater.state != CodeUpdater.UpdaterStates.IDLE)
             {
@@ -296,7 +296,7 @@ namespace rfid_console
                 String opMode = readerProps.FindItem("OpMode");
 
                 // The enter-programming-mode command is sent only when the reader reports APP or
-                // MER. For any other mode, nothing is issued after confirmation.
+                // MER. In any other mode the reader is already in its updater, which is then driven.
                 if (opMode == "APP" || opMode == "MER")
                 {
                     // Issue the appropriate command to the selected reader
@@ -323,6 +323,8 @@ namespace rfid_console
                     else
                         readerCollection[activeReaderIndex].EnterBootloaderProgrammingMode();
                 }
+                blUpdater.state = CodeUpdater.UpdaterStates.READY_TO_CONNECT;
+                readerCollection[activeReaderIndex].UpdateFirmware(blUpdater);
             }
             else
             {
@@ -462,7 +464,7 @@ namespace rfid_console
             {
                 btnBLNext.Enabled = true;
                 Application.UseWaitCursor = false;
-                // The state is reset to NotStarted so the next button press passes the state check
+                // The state is reset to IDLE so the next button press passes the state check
                 // in btnBLNext_Click.
                 blUpdater.state = CodeUpdater.UpdaterStates.IDLE;
                 lblBLStatus.Text = blUpdater.StateString();
@@ -635,6 +637,8 @@ namespace rfid_console
 
                     reader.EnterApplicationProgrammingMode();
                 }
+                appUpdater.state = CodeUpdater.UpdaterStates.READY_TO_CONNECT;
+                readerCollection[activeReaderIndex].UpdateFirmware(appUpdater);
             }
             else
             {
@@ -723,7 +727,7 @@ namespace rfid_console
                 firmwareUpdaterStateMachine =
                     new FirmwareUpdaterStateMachine(ActiveReader, gIPAddress, jConfigInfo, isInUpdateMode);
                 // The progress handler is attached before UpdateAllFirmware starts, so the first
-                // NotStarted event is not missed.
+                // IDLE event is not missed.
                 firmwareUpdaterStateMachine.OnProgressInfoSent += UpdaterProgressHandler;
                 // The state machine takes the jConfigInfo filled by UpdaterFilesAreValid above,
                 // with step paths already made absolute.
@@ -743,7 +747,7 @@ namespace rfid_console
                     // ready to begin
                     case FirmwareUpdaterStateMachine.UpdaterState.IDLE:
 
-                        // In NotStarted, a null payload signals the start of the whole run. A
+                        // In IDLE, a null payload signals the start of the whole run. A
                         // string payload marks the start of a step and resets the bar.
                         if (progressInfo == null)
                         {
@@ -816,7 +820,7 @@ namespace rfid_console
 
                     // mission accomplished; let 'em know!
                     case FirmwareUpdaterStateMachine.UpdaterState.ALL_STEPS_COMPLETE:
-                        txtUpdateAllProgress.AppendText("Reader firmware update succeeded" + Environment.NewLine);
+                        txtUpdateAllProgress.AppendText(progressInfo + Environment.NewLine);
                         btnUpdateAll.Enabled = true;
                         Application.UseWaitCursor = false;
                         // Value is reset before Maximum, so it is already within range whatever
@@ -832,7 +836,7 @@ namespace rfid_console
                         var errorString = (String) progressInfo + Environment.NewLine
                                                   + "Check reader connections and power, then restart the update.";
                         txtUpdateAllProgress.AppendText("ERROR: " + errorString + Environment.NewLine);
-                        // Only JalraLia_Error shows a dialog. Failed is reported in the progress
+                        // Only UPDATE_ERROR shows a dialog. INTERNAL_ERROR is reported in the progress
                         // text alone.
                         MessageBox.Show(this, errorString, "Firmware Update Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
 
@@ -869,7 +873,7 @@ namespace rfid_console
             {
                 btnNext.Enabled = true;
                 Application.UseWaitCursor = false;
-                // The state is reset so btnNext_Click's NotStarted check lets the user retry.
+                // The state is reset so btnNext_Click's IDLE check lets the user retry.
                 appUpdater.state = CodeUpdater.UpdaterStates.IDLE;
                 lblStatus.Text = appUpdater.StateString();
                 DisplayUserMessage("Enter Application Programming Mode Problem: " + ex.Message);
@@ -972,8 +976,40 @@ namespace rfid_console
             }
         }
 
-        // TODO(issue 10): firmware updater progress and errors
-        private void DisplayApplicationUpdateProgress(CodeUpdater updater) { }
-        private void DisplayFirmwareUpdaterError(string message) { }
+        /// <summary>
+        /// UpdateFirmware reports after each step: the label shows the next step, the bar spans the file's lines
+        /// (tmrProgressBar_Tick moves it while programming). Once the restart is sent the update is over.
+        /// </summary>
+        [Helper]
+        private void DisplayApplicationUpdateProgress(CodeUpdater updater)
+        {
+            Invoke(new MethodInvoker(() =>
+            {
+                ProgressBar bar = updater == appUpdater ? progbarProgramming : progbarBLProgramming;
+                bar.Maximum = updater.hexFileLineCount;
+                bar.Value = updater.state > CodeUpdater.UpdaterStates.ERASED ? bar.Maximum : 0;
+                (updater == appUpdater ? lblStatus : lblBLStatus).Text = updater.StateString();
+                if (updater.state == CodeUpdater.UpdaterStates.WAIT_FOR_RESTART)
+                    EndFirmwareUpdate(updater, "Firmware update complete. The application restarts.");
+            }));
+        }
+
+        [Helper]
+        private void DisplayFirmwareUpdaterError(string message)
+        {
+            // The updater that failed is the one not in IDLE; its file stays open for the verify and restart menus.
+            Invoke(new MethodInvoker(() => EndFirmwareUpdate(appUpdater.state != CodeUpdater.UpdaterStates.IDLE ? appUpdater : blUpdater,
+                "Firmware update failed: " + message)));
+        }
+
+        // Back in IDLE (which also ends UpdateFirmware's loop) the button can start the next update.
+        private void EndFirmwareUpdate(CodeUpdater updater, string message)
+        {
+            updater.state = CodeUpdater.UpdaterStates.IDLE;
+            (updater == appUpdater ? lblStatus : lblBLStatus).Text = updater.StateString();
+            (updater == appUpdater ? btnNext : btnBLNext).Enabled = true;
+            Application.UseWaitCursor = false;
+            DisplayUserMessage(message);
+        }
     }
 }

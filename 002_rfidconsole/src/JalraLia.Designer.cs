@@ -2856,7 +2856,7 @@ namespace rfid_console
             this.btnNext.Location = new System.Drawing.Point(6, 35);
             this.btnNext.Name = "btnNext";
             this.btnNext.Size = new System.Drawing.Size(130, 23);
-            this.btnNext.Text = "Update Application";
+            this.btnNext.Text = "Update Firmware";
             this.btnNext.Click += new System.EventHandler(this.btnNext_Click);
             this.progbarProgramming.Location = new System.Drawing.Point(144, 36);
             this.progbarProgramming.Name = "progbarProgramming";
