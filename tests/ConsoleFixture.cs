@@ -86,6 +86,15 @@ namespace Tests
 
 		public static bool WaitFor(Func<bool> condition, int ms = 15000) => StandIn.WaitFor(condition, ms);
 
+		// A test that changed the tags for good (a kill) starts the readers again from the tag file; the console's
+		// links to them are dropped so its next command connects to the new readers.
+		public void FreshTags()
+		{
+			Readers.Stop();
+			Readers.Start();
+			foreach (AsyncRFIDReader.AsyncReader r in Get<AsyncRFIDReader.AsyncReader[]>("readerCollection")) r.reader.Shutdown();
+		}
+
 		public void Dispose()
 		{
 			dialogs.Dispose();

@@ -14,14 +14,27 @@ namespace Tests
 	{
 		public static readonly string Root = FindRoot();
 		public readonly string TagFile = Path.Combine(Path.GetTempPath(), "rfid-test-tags-" + Guid.NewGuid().ToString("N") + ".txt");
-		readonly Process process;
+		readonly string[] addresses;
+		Process process;
 
 		public StandIn(params string[] addresses)
+		{
+			this.addresses = addresses;
+			Start();
+		}
+
+		// The readers start (again) with the sample tags as the file has them.
+		public void Start()
 		{
 			File.Copy(Path.Combine(Root, "stubs/ReaderStandIn/tags.txt"), TagFile, true);
 			process = Process.Start(new ProcessStartInfo("mono", $"\"{Root}/bin/ReaderStandIn.exe\" \"{TagFile}\" {string.Join(" ", addresses)}")
 				{ UseShellExecute = false, RedirectStandardOutput = true });
 			process.StandardOutput.ReadLine();     // its start line: listening
+		}
+
+		public void Stop()
+		{
+			try { process.Kill(); process.WaitForExit(5000); } catch (Exception) { }
 		}
 
 		static string FindRoot()
@@ -40,7 +53,7 @@ namespace Tests
 
 		public void Dispose()
 		{
-			try { process.Kill(); process.WaitForExit(5000); } catch (Exception) { }
+			Stop();
 			File.Delete(TagFile);
 		}
 	}

@@ -487,19 +487,19 @@ namespace rfid_console
 		}
 
 		/// <summary>
-		/// Writes only entry 4, so the array needs at least five entries. A shorter array also
-		/// lands in the catch and is reported as a bad offset. An empty box gives offset 0, and the
-		/// hex style accepts up to FFFF with no prefix.
+		/// Writes only entry 3, the user bank's start word. A shorter array also lands in the catch
+		/// and is reported as a bad offset. An empty box gives offset 0, and the hex style accepts
+		/// up to FFFF with no prefix.
 		/// </summary>
 		private bool ValidateUserDataOffset( ushort[] dataBankAddress )
 		{
 			try {
 				string offset = txtUserDataOffset.Text.Trim();
 				ushort userOffset = 0;
-				if( offset == "" ) dataBankAddress[ 4 ] = 0;
+				if( offset == "" ) dataBankAddress[ 3 ] = 0;
 				else {
 					if ( ushort.TryParse( offset, System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out userOffset ) ) {
-						dataBankAddress[ 4 ] = userOffset;
+						dataBankAddress[ 3 ] = userOffset;
 					}
 					else {
 						DisplayTagAccessMessage( "User Data offset was invalid." );

@@ -259,14 +259,14 @@ namespace rfid_console
             // check can change the password used for every read in the sequence.
             if (!ValidateUserDataOffset(_uiaDataBankAddress) || !ValidateAccessPassword(ref _uiAccessPassword)) return;
 
-            Console.WriteLine("User Data Offset: " + _uiaDataBankAddress[4]);
+            Console.WriteLine("User Data Offset: " + _uiaDataBankAddress[3]);
 
             // Each selection restarts the read chain at index 0 with no retries used;
             // DisplayTagData advances it reply by reply.
             _uiActiveDataBank = 0;
             _uiBankRetryCount = 0;
             string hexString = tagTIDs[lstTagInventory.SelectedItem.ToString()];
-            // _bIsMagnusTag stays true only if the first element is "E282" and the second begins
+            // _bIsMagnusTag stays true only if the first TID word is "E282" and the second begins
             // with "40". It decides whether bank indices past 3 are read.
             _bIsMagnusTag = true;
             string[] endHexArray = hexString.Split(new char[] { '-' });
@@ -282,12 +282,12 @@ namespace rfid_console
                 a = a + 2;
 
                 if (i == 0) {
-                    if (endHexArray[0] != "E282") {
+                    if (txt.Text != "E282") {
                         _bIsMagnusTag = false;
                     }
                 }
                 else if (i == 1) {
-                    if (endHexArray[1].Substring(0, 2) != "40") {
+                    if (txt.Text.Substring(0, 2) != "40") {
                         _bIsMagnusTag = false;
                     }
                 }
@@ -519,9 +519,9 @@ namespace rfid_console
 
                 // User Data Offset may be modified
                 if (readDataBank.bank == 3 && txtUserDataOffset.Text.Trim() != "") {
-                    // A non-blank offset overrides the user bank's start word. Text that is not a
-                    // number throws and is reported by the catch below, which ends the sequence.
-                    readDataBank.startWord = UInt16.Parse(txtUserDataOffset.Text);
+                    // A non-blank offset overrides the user bank's start word, read as hex as
+                    // ValidateUserDataOffset checked it.
+                    readDataBank.startWord = UInt16.Parse(txtUserDataOffset.Text, NumberStyles.HexNumber);
                 }
 
                 // Indices 0 to 3 use a plain read; later ones use a sensor read whose first
@@ -842,8 +842,8 @@ namespace rfid_console
 
                         lstTagInventory.Items.RemoveAt(lstTagInventory.SelectedIndex);
                         int n = lstTagInventory.Items.Add(newTIDkey);
-                        // Setting SelectedIndex raises SelectedIndexChanged, so
-                        // lstTagInventory_SelectedIndexChanged runs for the new entry.
+                        // Setting SelectedIndex raises SelectedIndexChanged, but its handler is refused
+                        // while this write's task keeps the reader busy, so the tag is re-read below.
                         lstTagInventory.SelectedIndex = n;
 
                         // Re-keyed so later lookups by list text still find the tag's TID.
@@ -852,7 +852,7 @@ namespace rfid_console
                         tagTIDs.Add(newTIDkey, pcWord);
 
                         //Update display fields
-
+                        _uiActiveDataBank = 0;
                         ReadTargettedTagData(ActiveReader);
                     }
                 }
