@@ -1,5 +1,4 @@
 using System;
-using System.Data.Odbc;
 using Microsoft.Win32;
 using rfid_console;
 using Xunit;
@@ -20,32 +19,6 @@ namespace Tests
 			Assert.Equal(new[] { "reader", "antenna", "epc", "timestamp" }, db.fieldDictionary.Keys);
 			db.SetInsertFields("reader", "antenna", "epc", "timestamp");
 			return db;
-		}
-
-		[Fact]
-		public void WriteDbRecordInsertsTheRead()
-		{
-			var db = SetUp();
-			string epc = "E2:00:" + Guid.NewGuid().ToString("N");
-			db.OpenConnection();
-			db.WriteDbRecord(3, 2, epc, "2024-05-06 07:08:09.123");
-			db.CloseConnection();
-
-			using (var conn = new OdbcConnection("DSN=RfidConsole"))
-			using (var cmd = new OdbcCommand("SELECT reader, antenna, `timestamp` FROM tag_reads WHERE epc = ?", conn))
-			{
-				cmd.Parameters.AddWithValue("?", epc);
-				conn.Open();
-				using (var r = cmd.ExecuteReader())
-				{
-					Assert.True(r.Read());
-					Assert.Equal(3, r.GetInt32(0));
-					Assert.Equal(2, r.GetInt32(1));
-					Assert.Equal(new DateTime(2024, 5, 6, 7, 8, 9, 123), r.GetDateTime(2));
-				}
-				cmd.CommandText = "DELETE FROM tag_reads WHERE epc = ?";
-				cmd.ExecuteNonQuery();
-			}
 		}
 
 		[Fact]

@@ -1,3 +1,4 @@
+using System.Reflection;
 using System;
 using System.IO;
 using System.Linq;
@@ -109,6 +110,32 @@ namespace Tests
 			Assert.Equal(total, lines.Length - 2);
 			Assert.Matches(@"^\d\d:\d\d:\d\d\.\d{3}, " + slot + @", \d+, [0-9A-F]+, -\d+\.\d$", lines[2]);
 			Directory.Delete(dir, true);
+		}
+
+		[Fact]
+		public void ContinuousReadWritesEachReadToTheSavedDatabase()
+		{
+			// What a saved database set-up leaves in the settings (DSN and table of .ci/db-setup.sh), read when the console starts.
+			ConsoleFixture.Settings["OdbcDsn"] = "RfidConsole";
+			ConsoleFixture.Settings["DbTableName"] = "rfid;tag_reads";
+			ConsoleFixture.Settings["DbFields"] = "reader;antenna;epc;timestamp";
+			ConsoleFixture.Settings["DbWritingEnabled"] = true;
+			var db = new DBConnection();
+			fx.OnUi(() => typeof(JalraLia).GetField("dbConnection", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(fx.Form, db));
+			int slot = Readers("127.0.0.1")[0];
+			Set("txtReaderDwellTime", "0");
+			Radio("radStdMode");
+			fx.Click("btnClearTagList_Click");
+			Func<int> rowsInDb = () => Enumerable.Range(0, 4).Sum(antenna => db.CountTestRecords(slot, antenna, epcs[0]));
+			db.OpenConnection();
+			int before = rowsInDb();
+			try { Read("btnReadContinous_Click", "btnReadContinuous", "Read", stopAfter: "2"); }
+			finally { ConsoleFixture.Settings.Reset(); }
+			int reads = Rows(slot).Where(r => fx.OnUi(() => r.SubItems[2].Text) == epcs[0]).Sum(r => Cell(r, 4));
+			Assert.True(reads > 0);
+			db.OpenConnection();
+			Assert.Equal(reads, rowsInDb() - before);
+			db.CloseConnection();
 		}
 
 		[Fact]
