@@ -754,6 +754,7 @@ namespace rfid_console
             reader.GetAfecModeReply += DisplayAfecMode;
             reader.HandleHttpResponse += DisplayHttpResponse;
             reader.GetMemoryContentsReply += DisplayMemoryContents;
+            reader.GetContWaveSettingReply += (status, cwOn, caller) => DisplayEngineeringMessage("CW Setting is " + (cwOn ? "On" : "Off"));
         }
 
         /// <summary>
@@ -848,6 +849,7 @@ namespace rfid_console
 
         private void btnUpdateFrequencyTable_Click(object sender, EventArgs e)
         {
+            if (!SetupCommunications(false)) return;
             OpenFileDialog ofd = new OpenFileDialog();
             ofd.Filter = "Txt file (*.txt)|*.txt|All files (*.*)|*.*";
             ofd.FilterIndex = 1;

@@ -600,6 +600,7 @@ namespace rfid_console
             byte mode = (byte)cbxAfecMode.SelectedIndex;
 
             ActiveReader.SetAfecMode(mode);
+            ActiveReader.GetAfecMode();
         }
 
         [Helper]
@@ -699,6 +700,7 @@ namespace rfid_console
 
         private void btnSendHttpMessage_Click( object sender, EventArgs e)
         {
+            if (!SetupCommunications(false)) return;
             ActiveReader.DoHttpRequest(txtHttpRequest.Text);
         }
 

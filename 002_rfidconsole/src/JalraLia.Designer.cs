@@ -1956,6 +1956,7 @@ namespace rfid_console
             this.cbxFreqHopTime.Location = new System.Drawing.Point(81, 21);
             this.cbxFreqHopTime.Name = "cbxFreqHopTime";
             this.cbxFreqHopTime.Size = new System.Drawing.Size(80, 21);
+            this.cbxFreqHopTime.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
             this.btnSetHopTime.Location = new System.Drawing.Point(169, 20);
             this.btnSetHopTime.Name = "btnSetHopTime";
             this.btnSetHopTime.Size = new System.Drawing.Size(98, 23);
@@ -1989,6 +1990,7 @@ namespace rfid_console
             this.cbxRegionCode.Location = new System.Drawing.Point(65, 6);
             this.cbxRegionCode.Name = "cbxRegionCode";
             this.cbxRegionCode.Size = new System.Drawing.Size(200, 21);
+            this.cbxRegionCode.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
             this.btnSetRegionCode.Location = new System.Drawing.Point(6, 33);
             this.btnSetRegionCode.Name = "btnSetRegionCode";
             this.btnSetRegionCode.Size = new System.Drawing.Size(84, 23);

@@ -743,7 +743,7 @@ namespace rfid_console
                 txtGateway.Text = String.Format("{0}.{1}.{2}.{3}", ipv4Gateway[0], ipv4Gateway[1], ipv4Gateway[2], ipv4Gateway[3]);
                 byte[] ipv4DnsServer = ipv4Settings.ipv4DnsServer.GetAddressBytes();
                 txtDNSServer.Text = String.Format("{0}.{1}.{2}.{3}", ipv4DnsServer[0], ipv4DnsServer[1], ipv4DnsServer[2], ipv4DnsServer[3]);
-                if (ipv4Settings.usingDHCP) radAutomaticIP.Select(); else radStaticIP.Select();
+                if (ipv4Settings.usingDHCP) radAutomaticIP.Checked = true; else radStaticIP.Checked = true;
 
                 txtSensorPort.Text = ipv4Settings.sensorPort.ToString();
 

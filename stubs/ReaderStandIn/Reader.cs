@@ -6,7 +6,7 @@
 // APP (AUT when AutoSens starts at power-up). Readers differ by position on the command line (Models).
 // GetRegisterContents (MTI module register commands): an odd command id whose data is a 2-byte register reads back
 // what command id - 1 last wrote there; any other command writes data[2..] to register data[0..1]. The response is
-// [command id, data length, register lo, register hi, 0, 0, 0 (success), value (at least 4 bytes)].
+// [command id, data length, register lo, register hi, 0, command id, 0 (success), value (at least 4 bytes)].
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -45,7 +45,7 @@ namespace ReaderStandIn
         int Links, StopGen, Reading;
         uint Profile;
         ushort ModuleError;
-        readonly List<uint[]> Errors = new List<uint[]>();  // code, count, module, severity
+        readonly List<uint[]> Errors = new List<uint[]>();  // when (s since power-on), code, data1 (module), data2 (count)
 
         public Reader(string ip, int n, List<Tag> tags)
         {
@@ -168,7 +168,7 @@ namespace ReaderStandIn
                         string k = $"R:{(read ? id - 1 : id):X2}{BitConverter.ToString(d.Take(2).ToArray())}";
                         byte[] v = read ? Bytes(S[k]) ?? new byte[0] : d.Skip(2).ToArray();
                         if (!read) S[k] = Tok(v);
-                        byte[] head = { (byte)id, (byte)d.Length, d.Length > 0 ? d[0] : (byte)0, d.Length > 1 ? d[1] : (byte)0, 0, 0, 0 };
+                        byte[] head = { (byte)id, (byte)d.Length, d.Length > 0 ? d[0] : (byte)0, d.Length > 1 ? d[1] : (byte)0, 0, (byte)id, 0 };
                         return Ok(head.Concat(v).Concat(new byte[Math.Max(0, 4 - v.Length)]).ToArray());
                     }
                 case "GetHardwareId": return Ok($"JL-{Models[N % 4][1]}-R2");
@@ -282,9 +282,9 @@ namespace ReaderStandIn
 
         void Log(uint code, uint module)
         {
-            uint[] e = Errors.FirstOrDefault(x => x[0] == code);
-            if (e != null) e[1]++;
-            else if (Errors.Count < 32) Errors.Add(new uint[] { code, 1, module, 1 });
+            uint[] e = Errors.FirstOrDefault(x => x[1] == code);
+            if (e != null) e[3]++;
+            else if (Errors.Count < 32) Errors.Add(new uint[] { (uint)(DateTime.Now - Booted).TotalSeconds, code, module, 1 });
         }
 
         (string, object[]) Mode(string mode, string target)
