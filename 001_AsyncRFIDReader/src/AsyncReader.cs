@@ -2620,7 +2620,7 @@ namespace AsyncRFIDReader
 
         /// <summary>
         /// Converts population and timing inputs into register writes. Worked example: population
-        /// 100, totalTime 2.0 s, power 30.0, mode1 2. Start Q is floor(log2 100)+1 = 7, and the
+        /// 100, totalTime 2000 ms, power 30.0, mode1 2. Start Q is floor(log2 100)+1 = 7, and the
         /// phase ratio is 5. The read time is 150 ms, the sprint time 1850 ms, the power 300, and
         /// the first flag 0x21.
         /// </summary>
@@ -2662,9 +2662,9 @@ namespace AsyncRFIDReader
                         // convert estimated population to time allowed for Phase 1 only.
                         int expectedReadTime_ms = Math.Max((int)(estimatedPopulation / 1000.0 * 1000.0), 150);
 
-                        // The rest of totalTime after the read time. Example: 2.0 s minus 150 ms
+                        // The rest of totalTime after the read time. Example: 2000 ms minus 150 ms
                         // gives 1850.
-                        int sprintTime_ms = (int)(totalTime * 1000 - expectedReadTime_ms);
+                        int sprintTime_ms = (int)(totalTime - expectedReadTime_ms);
 
                         byte registerId = 0x12;
                         byte[] commandData = new byte[8];

@@ -864,7 +864,7 @@ namespace rfid_console
                 return;
 
             Console.WriteLine("Setting reader type to: " + cbxReaderType.SelectedItem.ToString());
-            ActiveReader.SetReaderType(cbxReaderType.SelectedText);
+            ActiveReader.SetReaderType(cbxReaderType.SelectedItem.ToString());
         }
 
         private void fullUserDataToolStripMenuItem_Click(object sender, EventArgs e)

@@ -76,7 +76,7 @@ namespace rfid_console
 				// index it without null checks.
 				var reader = new AsyncReader(SensorDataReadCallback, null);   // inventoryData is not useful with continuous read
 				readerCollection[ReaderIndex] = reader;
-				reader.Tag = ReaderIndex;           // store the reader index in the Tag field of the reader instance.
+				reader.Tag = (ushort)ReaderIndex;   // store the reader index in the Tag field of the reader instance.
 
 				// Register functions to be called when various device setters and getters complete:
 				reader.SetUserValueReply += DisplayUserCommandStatus;

@@ -84,6 +84,7 @@ namespace rfid_console
 
 
         private void btnSetConnectionInfo_Click(object sender, EventArgs e) {
+            if (!SetupCommunications(false)) return;
             string connInfo;
 
             // A blank port sends the address alone; otherwise "address:port" is sent, the form

@@ -572,11 +572,13 @@ namespace rfid_console
 
         private void btnStartAutoSens_Click(object sender, EventArgs e)
         {
+            if (!SetupCommunications(false)) return;
             ActiveReader.StartAutoSensProgram();
         }
 
         private void btnStopAutomode_Click(object sender, EventArgs e)
         {
+            if (!SetupCommunications(false)) return;
             // The stop command and the USER_ISSUED_STOP state are set together under stopLock.
             // ContinuousReadStopped then runs after the lock is released.
             lock (stopLock)

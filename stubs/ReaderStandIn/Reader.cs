@@ -132,6 +132,9 @@ namespace ReaderStandIn
                 case "SetHeartbeatConfig" when Bytes(a[0])?.Length != 4:
                 case "SetCustomerKey":      // the licence check stays in force: the reader accepts no key
                     return Fail;
+                case "SetReaderType":       // the model is set; the type reads back as the heartbeat carries it
+                    V("ReaderType")[0] = $"{Models.FirstOrDefault(m => m[1] == (string)a[0])?[0] ?? Models[N % 4][0]}, Model {a[0]}";
+                    return Ok();
                 case "SetIpV4Info":
                     S["IpV4Info"] = Arr(new object[] { (bool)a[0], Ip4(a[1]), Ip4(a[2]), Ip4(a[3]), Ip4(a[4]), (ushort)a[5] });
                     return Ok();
@@ -190,7 +193,7 @@ namespace ReaderStandIn
                 case "GetPSEIVReadings":
                     {
                         byte[] p = Bytes(V("PseSwitchStatus")[0]);
-                        return Ok(p.Select(x => x != 0 ? (uint)Rnd.Next(110, 130) : 0u).ToArray(), p.Select(x => x != 0 ? 48000u : 0u).ToArray());
+                        return Ok(p.Select(x => x != 0 ? (uint)Rnd.Next(110, 130) : 0u).ToArray(), p.Select(x => x != 0 ? 48000000u : 0u).ToArray());
                     }
                 case "GetGPSData" when Version[0] == 'C':   // a stationary GPS fix
                     return Ok(new { latitude = Noise(47.3769, 1e-4), longitude = Noise(8.5417, 1e-4), altitude = Noise(408, 2), heading = 0.0, speed = 0.0, gpsTime = DateTime.UtcNow });
