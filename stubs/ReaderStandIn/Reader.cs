@@ -158,7 +158,7 @@ namespace ReaderStandIn
                 case "SetReaderDateAndTime": Clock = DateTime.Parse((string)a[0], CultureInfo.InvariantCulture) - DateTime.Now; return Ok();
                 case "GetReaderDateAndTime": return Ok(Now.ToString("yyyy-MM-ddTHH:mm:ss"));
                 case "SetConnectionInfo": S["Conn:" + a[0]] = a[1]; return Ok();
-                case "GetConnectionInfo": return Ok((string)S["Conn:" + a[0]] ?? "");
+                case "GetConnectionInfo": return Ok((string)S["Conn:" + a[0]] ?? "HOST");   // until set: results go to the host link ("H..." form)
                 case "Write5980Register": S["5980:" + a[0]] = a[1]; return Ok();
                 case "Read5980Register": return Ok(Reg("5980:" + a[0]));
                 case "WriteEthChipRegister": S["Eth:" + a[0]] = Reg("Eth:" + a[0]) & ~(int)a[1] | (int)a[2] & (int)a[1]; return Ok();
