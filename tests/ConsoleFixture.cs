@@ -1,10 +1,13 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
+using AsyncRFIDReader;
 using rfid_console;
 using Xunit;
 
@@ -68,6 +71,10 @@ namespace Tests
 		// Selects a row of the reader list with a left click on it, as a user connects to a reader.
 		public void SelectReader(int row)
 		{
+			// The form's background workers hold pool threads; under Mono the pool takes some seconds after start to grow past them.
+			var poolFree = new ManualResetEventSlim();
+			ThreadPool.QueueUserWorkItem(_ => poolFree.Set());
+			poolFree.Wait(30000);
 			var list = Get<ListView>("lstSensors");
 			Assert.True(WaitFor(() => OnUi(() => list.Items.Count) > row, 20000), "no reader listed");
 			var at = OnUi(() =>
@@ -78,6 +85,35 @@ namespace Tests
 				return new System.Drawing.Point(r.X + 2, r.Y + r.Height / 2);
 			});
 			Call("listSensors_MouseClick", list, new MouseEventArgs(MouseButtons.Left, 1, at.X, at.Y, 0));
+		}
+
+		// Connects to the reader at ip (a click on its row) unless it is the selected one; waits for its settings.
+		public void Connect(string ip)
+		{
+			var list = Get<ListView>("lstSensors");
+			Func<int> row = () => OnUi(() => list.Items.Cast<ListViewItem>().ToList().FindIndex(i => i.SubItems[1].Text == ip && !i.Text.StartsWith("**")));
+			Assert.True(WaitFor(() => row() >= 0, 20000), ip + " not listed");
+			if (OnUi(() => list.SelectedItems.Count == 0 || list.SelectedItems[0].Index != row())) SelectReader(row());
+			Assert.True(WaitFor(() => Text("txtIPv4Address") == ip && Idle(), 30000), Text("messageResult"));
+		}
+
+		// The active reader runs no command and has none queued (looked at twice: IsBusy is false between two queued commands).
+		public bool Idle()
+		{
+			var r = Get<AsyncReader[]>("readerCollection")[Get<int>("activeReaderIndex")];
+			var queue = (ConcurrentQueue<Task>)typeof(AsyncReader).GetField("tasks", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(r);
+			Func<bool> idle = () => !r.IsBusy() && queue.IsEmpty;
+			if (!idle()) return false;
+			Thread.Sleep(50);
+			return idle();
+		}
+
+		// Types into the boxes, clicks the handler, then waits until the reader is idle and cond holds.
+		public void Run(string handler, Func<bool> cond, params (string box, string text)[] boxes)
+		{
+			foreach (var b in boxes) OnUi(() => Get<Control>(b.box).Text = b.text);
+			Click(handler);
+			Assert.True(WaitFor(() => Idle() && cond()), Text("messageResult") + Text("txtEngineeringMessages"));
 		}
 
 		public T OnUi<T>(Func<T> f) => (T)Form.Invoke(f);
@@ -92,7 +128,7 @@ namespace Tests
 		{
 			Readers.Stop();
 			Readers.Start();
-			foreach (AsyncRFIDReader.AsyncReader r in Get<AsyncRFIDReader.AsyncReader[]>("readerCollection")) r.reader.Shutdown();
+			foreach (AsyncReader r in Get<AsyncReader[]>("readerCollection")) r.reader.Shutdown();
 		}
 
 		public void Dispose()

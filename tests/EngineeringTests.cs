@@ -6,7 +6,6 @@ using System.Threading;
 using System.Windows.Forms;
 using rfid_console;
 using Xunit;
-using static Tests.NetworkSettingsTests;
 
 namespace Tests
 {
@@ -15,7 +14,7 @@ namespace Tests
 	public class EngineeringTests
 	{
 		readonly ConsoleFixture fx;
-		public EngineeringTests(ConsoleFixture fx) { this.fx = fx; Connect(fx, "127.0.0.1"); Clear(); }
+		public EngineeringTests(ConsoleFixture fx) { this.fx = fx; fx.Connect("127.0.0.1"); Clear(); }
 
 		string Eng => fx.Text("txtEngineeringMessages");
 		string Label(string name) => fx.OnUi(() => fx.Get<Label>(name).Text);
@@ -32,38 +31,38 @@ namespace Tests
 			Assert.True(ConsoleFixture.WaitFor(() => fx.Get<bool>("advancedTabOkForSession")), "no warning accepted");
 			Assert.Contains("Advanced Features", fx.LastDialog);
 
-			Run(fx, "btnReadMtiRegister_Click", () => Eng.Contains("Improperly formatted command code. Please enter a hex byte"), ("txtMtiCommandCode", "zz"));
-			Run(fx, "btnReadMtiRegister_Click", () => Eng.Contains("Item #1 was not a valid hex byte. Please enter a hex byte"), ("txtMtiCommandCode", "66"), ("txtItemIndex", "10-zz"));
-			Run(fx, "btnReadMtiRegister_Click", () => Label("lblMtiRegisterContents").StartsWith("66-04"), ("txtItemIndex", "10-20-AB-CD"));
-			Run(fx, "btnReadMtiRegister_Click", () => Label("lblMtiRegisterContents") == "67-02-10-20-00-67-00-AB-CD-00-00", ("txtMtiCommandCode", "67"), ("txtItemIndex", "10-20"));
+			fx.Run("btnReadMtiRegister_Click", () => Eng.Contains("Improperly formatted command code. Please enter a hex byte"), ("txtMtiCommandCode", "zz"));
+			fx.Run("btnReadMtiRegister_Click", () => Eng.Contains("Item #1 was not a valid hex byte. Please enter a hex byte"), ("txtMtiCommandCode", "66"), ("txtItemIndex", "10-zz"));
+			fx.Run("btnReadMtiRegister_Click", () => Label("lblMtiRegisterContents").StartsWith("66-04"), ("txtItemIndex", "10-20-AB-CD"));
+			fx.Run("btnReadMtiRegister_Click", () => Label("lblMtiRegisterContents") == "67-02-10-20-00-67-00-AB-CD-00-00", ("txtMtiCommandCode", "67"), ("txtItemIndex", "10-20"));
 
 			Index("cbxSubsystemID", 0);
-			Run(fx, "btnGetFirmwareInfo_Click", () => Eng.Contains("Please select a subsystem for your info request."));
+			fx.Run("btnGetFirmwareInfo_Click", () => Eng.Contains("Please select a subsystem for your info request."));
 			Index("cbxSubsystemID", 2);
-			Run(fx, "btnGetFirmwareInfo_Click", () => Label("lblFirmwareStateInfo") == "02-05-00-41-50-50", ("txtSubcommandID", "05"));
+			fx.Run("btnGetFirmwareInfo_Click", () => Label("lblFirmwareStateInfo") == "02-05-00-41-50-50", ("txtSubcommandID", "05"));
 
 			Index("cbxNewBaudRate", 2);
-			Run(fx, "btnSetBaudRate_Click", () => Eng.Contains("Set Baud Rate succeeded"));
+			fx.Run("btnSetBaudRate_Click", () => Eng.Contains("Set Baud Rate succeeded"));
 			Index("cbxNewBaudRate", 0);
-			Run(fx, "btnGetBaudRate_Click", () => Eng.Contains("Baud Rate: 460800"));
+			fx.Run("btnGetBaudRate_Click", () => Eng.Contains("Baud Rate: 460800"));
 			Assert.Equal(2, fx.OnUi(() => fx.Get<ComboBox>("cbxNewBaudRate").SelectedIndex));
 
-			Run(fx, "btnGetMemoryContents_Click", () => Eng.Contains("Bad Address"), ("txtStartAddress", "0xZZ"));
-			Run(fx, "btnGetMemoryContents_Click", () => fx.Text("txtMemoryContents").Split('-').Length == 16, ("txtStartAddress", "0x1F00"), ("txtMemoryContents", ""));
-			Run(fx, "btnGetProfileTime_Click", () => fx.Text("txtProfileTime") != "", ("txtProfileTime", ""));
+			fx.Run("btnGetMemoryContents_Click", () => Eng.Contains("Bad Address"), ("txtStartAddress", "0xZZ"));
+			fx.Run("btnGetMemoryContents_Click", () => fx.Text("txtMemoryContents").Split('-').Length == 16, ("txtStartAddress", "0x1F00"), ("txtMemoryContents", ""));
+			fx.Run("btnGetProfileTime_Click", () => fx.Text("txtProfileTime") != "", ("txtProfileTime", ""));
 		}
 
 		[Fact]
 		public void RegistersAndHttpTest()
 		{
-			Run(fx, "btnWrite5980Register_Click", () => Eng.Contains("Improperly formatted value. Please enter a hex value"), ("txt5980Register", "1C"), ("txt5980ValueToWrite", "G"));
-			Run(fx, "btnWrite5980Register_Click", () => Eng.Contains("Write5980 Register succeeded"), ("txt5980ValueToWrite", "A5"));
-			Run(fx, "btnRead5980Register_Click", () => Label("lbl5980ValueRead") == "A5");
-			Run(fx, "btnReprogram23880_Click", () => true);
-			Run(fx, "btnWriteEthChipRegister_Click", () => Eng.Contains("Improperly formatted data mask. Please enter a hex value"),
+			fx.Run("btnWrite5980Register_Click", () => Eng.Contains("Improperly formatted value. Please enter a hex value"), ("txt5980Register", "1C"), ("txt5980ValueToWrite", "G"));
+			fx.Run("btnWrite5980Register_Click", () => Eng.Contains("Write5980 Register succeeded"), ("txt5980ValueToWrite", "A5"));
+			fx.Run("btnRead5980Register_Click", () => Label("lbl5980ValueRead") == "A5");
+			fx.Run("btnReprogram23880_Click", () => true);
+			fx.Run("btnWriteEthChipRegister_Click", () => Eng.Contains("Improperly formatted data mask. Please enter a hex value"),
 				("txtEthChipRegister", "12"), ("txtEthChipWriteValue", "FF"), ("txtEthChipWriteMask", "x"));
-			Run(fx, "btnWriteEthChipRegister_Click", () => Eng.Contains("Write Ethernet Register succeeded"), ("txtEthChipWriteMask", "0F"));
-			Run(fx, "btnReadEthChipRegister_Click", () => Label("lblEthRegReadValue") == "F");
+			fx.Run("btnWriteEthChipRegister_Click", () => Eng.Contains("Write Ethernet Register succeeded"), ("txtEthChipWriteMask", "0F"));
+			fx.Run("btnReadEthChipRegister_Click", () => Label("lblEthRegReadValue") == "F");
 
 			Assert.DoesNotContain("failed", Eng);
 
@@ -71,7 +70,7 @@ namespace Tests
 			var list = fx.Get<ListView>("lstSensors");
 			var reader2 = fx.OnUi(() => list.Items.Cast<ListViewItem>().First(i => i.SubItems[1].Text == "127.0.0.2" && !i.Text.StartsWith("**")));
 			fx.OnUi(() => { list.SelectedItems.Clear(); reader2.Selected = true; });
-			Run(fx, "btnSendHttpMessage_Click", () => fx.Text("txtHttpResponse").Contains("HTTP/1.1 200 OK"), ("txtHttpRequest", "GET /status HTTP/1.1"), ("txtHttpResponse", ""));
+			fx.Run("btnSendHttpMessage_Click", () => fx.Text("txtHttpResponse").Contains("HTTP/1.1 200 OK"), ("txtHttpRequest", "GET /status HTTP/1.1"), ("txtHttpResponse", ""));
 			var props = fx.OnUi(() => (JalraLiaProperties)reader2.Tag);
 			Assert.Contains(props.FindItem("ReaderName") + " " + props.FindItem("ReaderVersion") + " APP", fx.Text("txtHttpResponse"));
 		}
@@ -81,32 +80,32 @@ namespace Tests
 		{
 			View("mniCertificationView");
 			Page("tpgCertification");
-			Run(fx, "btnSetRandomDataPulseTime_Click", () => Eng.Contains("Pulse on time is not a valid number. (Value must be between 0 and 65535.)"), ("txtRandPulseOnTime", "70000"));
-			Run(fx, "btnSetRandomDataPulseTime_Click", () => Eng.Contains("Command 0x84 succeeded"), ("txtRandPulseOnTime", "1000"), ("txtRandPulseOffTime", "2000"));
-			Run(fx, "btnGetRandomDataPulseTime_Click", () => Label("lblMtiRegisterContents").StartsWith("85-"));
-			Run(fx, "btnTransmitRandomData_Click", () => Eng.Contains("The duration you specified is not a valid number: 'x'"), ("txtXmitRandomDataDuration", "x"));
-			Run(fx, "btnTransmitRandomData_Click", () => Eng.Contains("Command 0x8B succeeded"), ("txtXmitRandomDataDuration", "5000"));
-			Run(fx, "btnStopModulation_Click", () => Eng.Contains("Modulation stopped."));
+			fx.Run("btnSetRandomDataPulseTime_Click", () => Eng.Contains("Pulse on time is not a valid number. (Value must be between 0 and 65535.)"), ("txtRandPulseOnTime", "70000"));
+			fx.Run("btnSetRandomDataPulseTime_Click", () => Eng.Contains("Command 0x84 succeeded"), ("txtRandPulseOnTime", "1000"), ("txtRandPulseOffTime", "2000"));
+			fx.Run("btnGetRandomDataPulseTime_Click", () => Label("lblMtiRegisterContents").StartsWith("85-"));
+			fx.Run("btnTransmitRandomData_Click", () => Eng.Contains("The duration you specified is not a valid number: 'x'"), ("txtXmitRandomDataDuration", "x"));
+			fx.Run("btnTransmitRandomData_Click", () => Eng.Contains("Command 0x8B succeeded"), ("txtXmitRandomDataDuration", "5000"));
+			fx.Run("btnStopModulation_Click", () => Eng.Contains("Modulation stopped."));
 
-			Run(fx, "btnSetTestFrequency_Click", () => Eng.Contains("The frequency that you specified is not a valid number: '9x'"), ("txtFrequencyToSet", "9x"));
-			Run(fx, "btnSetTestFrequency_Click", () => Eng.Contains("Set Test Frequency succeeded"), ("txtFrequencyToSet", "915250"));
-			Run(fx, "btnSetToRegionOpMode_Click", () => Eng.Split('\n').Count(l => l.StartsWith("Set Test Frequency succeeded")) == 2);
+			fx.Run("btnSetTestFrequency_Click", () => Eng.Contains("The frequency that you specified is not a valid number: '9x'"), ("txtFrequencyToSet", "9x"));
+			fx.Run("btnSetTestFrequency_Click", () => Eng.Contains("Set Test Frequency succeeded"), ("txtFrequencyToSet", "915250"));
+			fx.Run("btnSetToRegionOpMode_Click", () => Eng.Split('\n').Count(l => l.StartsWith("Set Test Frequency succeeded")) == 2);
 
 			fx.OnUi(() => { fx.Get<NumericUpDown>("nudPortNum").Value = 1; fx.Get<NumericUpDown>("nudPowerLevel").Value = 27.5m; });
-			Run(fx, "btnSetPortTestConfiguration_Click", () => Eng.Contains("Command 0x80 succeeded"));
-			Run(fx, "btnTurnCWOn_Click", () => Eng.Contains("CW Setting is On") && !fx.OnUi(() => fx.Get<Button>("btnTurnCWOn").Enabled));
-			Run(fx, "btnTurnCWOff_Click", () => Eng.Contains("CW Setting is Off") && fx.OnUi(() => fx.Get<Button>("btnTurnCWOn").Enabled));
+			fx.Run("btnSetPortTestConfiguration_Click", () => Eng.Contains("Command 0x80 succeeded"));
+			fx.Run("btnTurnCWOn_Click", () => Eng.Contains("CW Setting is On") && !fx.OnUi(() => fx.Get<Button>("btnTurnCWOn").Enabled));
+			fx.Run("btnTurnCWOff_Click", () => Eng.Contains("CW Setting is Off") && fx.OnUi(() => fx.Get<Button>("btnTurnCWOn").Enabled));
 
 			Index("cbxPortLossAntennaNumber", 1);
-			Run(fx, "btnGetReturnLoss_Click", () => fx.Text("txtPortReturnLoss") != "", ("txtPortReturnLoss", ""));
+			fx.Run("btnGetReturnLoss_Click", () => fx.Text("txtPortReturnLoss") != "", ("txtPortReturnLoss", ""));
 			Assert.InRange(double.Parse(fx.Text("txtPortReturnLoss")), 18, 19);
 
 			// the mode read back after the Set replaces what the box shows
 			fx.OnUi(() => { Index("cbxAfecMode", 2); fx.Click("btnSetEpicMode_Click"); Index("cbxAfecMode", 0); });
-			Assert.True(ConsoleFixture.WaitFor(() => Idle(fx) && Eng.Contains("Set Afec Mode succeeded") && fx.OnUi(() => fx.Get<ComboBox>("cbxAfecMode").SelectedIndex) == 2), Eng);
+			Assert.True(ConsoleFixture.WaitFor(() => fx.Idle() && Eng.Contains("Set Afec Mode succeeded") && fx.OnUi(() => fx.Get<ComboBox>("cbxAfecMode").SelectedIndex) == 2), Eng);
 			Clear();
-			Run(fx, "btnCwOnOff_Click", () => Eng.Contains("CW Setting is On"));
-			Run(fx, "btnCwOnOff_Click", () => Eng.Contains("CW Setting is Off"));
+			fx.Run("btnCwOnOff_Click", () => Eng.Contains("CW Setting is On"));
+			fx.Run("btnCwOnOff_Click", () => Eng.Contains("CW Setting is Off"));
 			Assert.DoesNotContain("failed", Eng);
 			Assert.DoesNotContain("exception", Eng);
 			View("mniStandardView");
@@ -123,7 +122,7 @@ namespace Tests
 			try
 			{
 				FileDialog(load, "btnUpdateFrequencyTable_Click");
-				Assert.True(ConsoleFixture.WaitFor(() => Idle(fx) && Eng.Contains("Set Test Frequency succeeded") && fx.Text("txtNumFreqs") == "3"), Eng);
+				Assert.True(ConsoleFixture.WaitFor(() => fx.Idle() && Eng.Contains("Set Test Frequency succeeded") && fx.Text("txtNumFreqs") == "3"), Eng);
 				Assert.Equal(freqs, fx.OnUi(() => fx.Get<ListBox>("lstHoppingFrequencies").Items.Cast<object>().Select(o => o.ToString()).ToArray()));
 				FileDialog(save, "mniSaveToFile_Click");
 				Assert.Equal(freqs, File.ReadAllLines(save));

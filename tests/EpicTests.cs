@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using rfid_console;
 using Xunit;
-using static Tests.NetworkSettingsTests;
 
 namespace Tests
 {
@@ -20,7 +19,7 @@ namespace Tests
 		{
 			this.fx = fx;
 			File.WriteAllText(key, "Customer SU123456\nCodec SC0001\n");
-			Connect(fx, "127.0.0.1");
+			fx.Connect("127.0.0.1");
 			fx.OnUi(() => fx.Get<TextBox>("messageResult").Clear());
 		}
 		public void Dispose() => File.Delete(key);
@@ -54,23 +53,23 @@ namespace Tests
 		[Fact]
 		public void AKeyFileUploadIsRefusedByTheReaderAndEpicIsToggledInTheReader()
 		{
-			Run(fx, "btnUploadCustomerKeyToReader_Click", () => Msg.Contains("A non-blank customer key file name must be provided."), ("txtCustomerKey", ""));
-			Run(fx, "btnUploadCustomerKeyToReader_Click", () => Msg.Contains("The customer key file specified does not exist."), ("txtCustomerKey", key + ".none"));
+			fx.Run("btnUploadCustomerKeyToReader_Click", () => Msg.Contains("A non-blank customer key file name must be provided."), ("txtCustomerKey", ""));
+			fx.Run("btnUploadCustomerKeyToReader_Click", () => Msg.Contains("The customer key file specified does not exist."), ("txtCustomerKey", key + ".none"));
 			File.WriteAllText(key + ".big", new string('K', 513));
-			Run(fx, "btnUploadCustomerKeyToReader_Click", () => Msg.Contains("Invalid customer key file: too large."), ("txtCustomerKey", key + ".big"));
+			fx.Run("btnUploadCustomerKeyToReader_Click", () => Msg.Contains("Invalid customer key file: too large."), ("txtCustomerKey", key + ".big"));
 			File.Delete(key + ".big");
 			fx.OnUi(() => fx.Get<Label>("lblCustomerKeyStatus").Text = "");
-			Run(fx, "btnUploadCustomerKeyToReader_Click", () => Msg.Contains("Set Customer Key failed") && Label("lblCustomerKeyStatus") == "Customer Key Not Loaded", ("txtCustomerKey", key));
+			fx.Run("btnUploadCustomerKeyToReader_Click", () => Msg.Contains("Set Customer Key failed") && Label("lblCustomerKeyStatus") == "Customer Key Not Loaded", ("txtCustomerKey", key));
 
 			string state = Label("lblEpicActiveState");
 			fx.OnUi(() => fx.Get<ComboBox>("cbxAfecMode").SelectedIndex = 2);
-			Run(fx, "btnToggleEpicActiveState_Click", () => Label("lblEpicActiveState") != state && Label("lblEpicActiveState") != "");
+			fx.Run("btnToggleEpicActiveState_Click", () => Label("lblEpicActiveState") != state && Label("lblEpicActiveState") != "");
 			Assert.Equal("EPIC Enabled in Reader", Label("lblEpicActiveState"));
 			Assert.Equal("Disable EPIC in Reader", fx.Text("btnToggleEpicActiveState"));
 			fx.OnUi(() => fx.Get<ComboBox>("cbxAfecMode").SelectedIndex = 0);
 			ReaderSetupTests.Reread(fx, () => fx.OnUi(() => fx.Get<ComboBox>("cbxAfecMode").SelectedIndex) == 2 && Label("lblEpicActiveState") == "EPIC Enabled in Reader");
 			fx.OnUi(() => fx.Get<ComboBox>("cbxAfecMode").SelectedIndex = 0);
-			Run(fx, "btnToggleEpicActiveState_Click", () => Label("lblEpicActiveState") == "EPIC Disabled in Reader");
+			fx.Run("btnToggleEpicActiveState_Click", () => Label("lblEpicActiveState") == "EPIC Disabled in Reader");
 			Assert.Equal("Enable EPIC in Reader", fx.Text("btnToggleEpicActiveState"));
 		}
 

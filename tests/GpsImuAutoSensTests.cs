@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Linq;
 using System.Windows.Forms;
 using Xunit;
-using static Tests.NetworkSettingsTests;
 using static Tests.ReaderSetupTests;
 
 namespace Tests
@@ -27,56 +26,56 @@ namespace Tests
 		[Fact]
 		public void GpsFixIsReadAndItsConfigurationSetAndReadBack()
 		{
-			Connect(fx, "127.0.0.2");
-			Run(fx, "btnGetGPSInfo_Click", () => fx.Text("txtLatitude").StartsWith("47.37"), ("txtLatitude", ""));
+			fx.Connect("127.0.0.2");
+			fx.Run("btnGetGPSInfo_Click", () => fx.Text("txtLatitude").StartsWith("47.37"), ("txtLatitude", ""));
 			Assert.StartsWith("8.54", fx.Text("txtLongitude"));
 			Assert.Equal(fx.Text("txtLatitude"), fx.OnUi(() => fx.Get<Label>("lblGPSLatitude").Text));
 
 			Set("nudGPSRefreshRate", 5, ("chkLocation", false), ("chkRdrTime", true), ("chkGPSData", true));
-			Run(fx, "btnSetGPSConfig_Click", () => Msg.Contains("Set G P S Configuration succeeded") && fx.OnUi(() => fx.Get<Button>("btnSetGPSConfig").Enabled));
+			fx.Run("btnSetGPSConfig_Click", () => Msg.Contains("Set G P S Configuration succeeded") && fx.OnUi(() => fx.Get<Button>("btnSetGPSConfig").Enabled));
 			Set("nudGPSRefreshRate", 1, ("chkLocation", true), ("chkRdrTime", false), ("chkGPSData", false));
 			Reread(fx, () => Value("nudGPSRefreshRate") == 5);
 			Assert.Equal(new[] { false, true, true, true }, new[] { "chkLocation", "chkRdrTime", "chkGPSData", "chkElevation" }.Select(Checked));
 			Set("nudGPSRefreshRate", 1, ("chkLocation", true), ("chkRdrTime", false), ("chkGPSData", false));
-			Run(fx, "btnSetGPSConfig_Click", () => fx.OnUi(() => fx.Get<Button>("btnSetGPSConfig").Enabled));
+			fx.Run("btnSetGPSConfig_Click", () => fx.OnUi(() => fx.Get<Button>("btnSetGPSConfig").Enabled));
 		}
 
 		[Fact]
 		public void ImuValuesAreReadAndItsConfigurationSetAndReadBack()
 		{
-			Connect(fx, "127.0.0.2");
-			Run(fx, "btnGetIMUInfo_Click", () => fx.Text("txtAccelerometerZ") != "", ("txtAccelerometerZ", ""));
+			fx.Connect("127.0.0.2");
+			fx.Run("btnGetIMUInfo_Click", () => fx.Text("txtAccelerometerZ") != "", ("txtAccelerometerZ", ""));
 			Assert.InRange(double.Parse(fx.Text("txtAccelerometerZ"), CultureInfo.InvariantCulture), 0.95, 1.05);
 			Assert.InRange(double.Parse(fx.Text("txtThermometer"), CultureInfo.InvariantCulture), 25, 45);
 			Assert.False(fx.OnUi(() => fx.Get<Label>("lblIMUFailure").Visible));
 
 			Set("nudImuRefreshRate", 3, ("chkMagnetometer", false), ("chkIMUReaderTime", true), ("chkImuDataStream", true));
-			Run(fx, "btnSetIMUConfig_Click", () => Msg.Contains("Set I M U Configuration succeeded") && fx.OnUi(() => fx.Get<Button>("btnSetIMUConfig").Enabled));
+			fx.Run("btnSetIMUConfig_Click", () => Msg.Contains("Set I M U Configuration succeeded") && fx.OnUi(() => fx.Get<Button>("btnSetIMUConfig").Enabled));
 			Set("nudImuRefreshRate", 1, ("chkMagnetometer", true), ("chkIMUReaderTime", false), ("chkImuDataStream", false));
 			Reread(fx, () => Value("nudImuRefreshRate") == 3);
 			Assert.Equal(new[] { false, true, true, true }, new[] { "chkMagnetometer", "chkIMUReaderTime", "chkImuDataStream", "chkGyroscope" }.Select(Checked));
 			Set("nudImuRefreshRate", 1, ("chkMagnetometer", true), ("chkIMUReaderTime", false), ("chkImuDataStream", false));
-			Run(fx, "btnSetIMUConfig_Click", () => fx.OnUi(() => fx.Get<Button>("btnSetIMUConfig").Enabled));
+			fx.Run("btnSetIMUConfig_Click", () => fx.OnUi(() => fx.Get<Button>("btnSetIMUConfig").Enabled));
 		}
 
 		[Fact]
 		public void AutoSensProgramStartupConnectionAndClockAreSetAndReadBackThenItStartsAndStops()
 		{
-			Connect(fx, "127.0.0.1");
+			fx.Connect("127.0.0.1");
 			fx.OnUi(() => fx.Get<TextBox>("txtEngineeringMessages").Clear());
-			Run(fx, "btnSetAutoSensProgram_Click", () => fx.Text("txtAutoSensProgram").Replace("\r", "") == "INVENTORY 5;\nWAIT 10;\n",
+			fx.Run("btnSetAutoSensProgram_Click", () => fx.Text("txtAutoSensProgram").Replace("\r", "") == "INVENTORY 5;\nWAIT 10;\n",
 				("txtAutoSensProgram", "INVENTORY 5;WAIT 10"));
-			Run(fx, "btnSetConnectionInfo_Click", () => Eng.Contains("Connection string: 127.0.0.9:4001"), ("txtConnectionIPAddress", "127.0.0.9"), ("txtConnInfoPortNumber", "4001"));
+			fx.Run("btnSetConnectionInfo_Click", () => Eng.Contains("Connection string: 127.0.0.9:4001"), ("txtConnectionIPAddress", "127.0.0.9"), ("txtConnInfoPortNumber", "4001"));
 			fx.OnUi(() => fx.Get<CheckBox>("chkAutoSensStartupState").Checked = true);
-			Run(fx, "btnSetAutoSensStartupState_Click", () => Eng.Contains("Set Auto Sens Startup State succeeded"));
+			fx.Run("btnSetAutoSensStartupState_Click", () => Eng.Contains("Set Auto Sens Startup State succeeded"));
 			fx.OnUi(() => { fx.Get<CheckBox>("chkAutoSensStartupState").Checked = false; fx.Get<TextBox>("txtConnectionIPAddress").Text = ""; });
 			Reread(fx, () => Checked("chkAutoSensStartupState") && fx.Text("txtConnectionIPAddress") == "127.0.0.9");
 			Assert.Equal("4001", fx.Text("txtConnInfoPortNumber"));
 			fx.OnUi(() => { fx.Get<CheckBox>("chkAutoSensStartupState").Checked = false; fx.Get<TextBox>("txtEngineeringMessages").Clear(); });
-			Run(fx, "btnSetAutoSensStartupState_Click", () => Eng.Contains("Set Auto Sens Startup State succeeded"));
+			fx.Run("btnSetAutoSensStartupState_Click", () => Eng.Contains("Set Auto Sens Startup State succeeded"));
 
 			fx.OnUi(() => fx.Get<Label>("lblCurrentDateTime").Text = "");
-			Run(fx, "btnSetDateTime_Click", () => fx.OnUi(() => fx.Get<Label>("lblCurrentDateTime").Text) != "");
+			fx.Run("btnSetDateTime_Click", () => fx.OnUi(() => fx.Get<Label>("lblCurrentDateTime").Text) != "");
 			DateTime shown = DateTime.Parse(fx.OnUi(() => fx.Get<Label>("lblCurrentDateTime").Text).Replace("Current Setting: ", ""), CultureInfo.InvariantCulture);
 			Assert.InRange((DateTime.Now - shown).TotalSeconds, -1, 10);
 
@@ -98,8 +97,8 @@ namespace Tests
 		double Temperature()
 		{
 			fx.OnUi(() => fx.Get<Label>("lblModuleTemp").Text = "");
-			ConsoleFixture.WaitFor(() => Idle(fx));
-			Run(fx, "btnCheckTemperature_Click", () => fx.OnUi(() => fx.Get<Label>("lblModuleTemp").Text) != "");
+			ConsoleFixture.WaitFor(() => fx.Idle());
+			fx.Run("btnCheckTemperature_Click", () => fx.OnUi(() => fx.Get<Label>("lblModuleTemp").Text) != "");
 			return double.Parse(fx.OnUi(() => fx.Get<Label>("lblModuleTemp").Text), CultureInfo.InvariantCulture);
 		}
 	}

@@ -34,10 +34,6 @@ namespace Tests
 		public void ClickingAReaderConnectsAndReadsItsSettingsBack()
 		{
 			Assert.True(ConsoleFixture.WaitFor(() => Row("127.0.0.1") >= 0));
-			// The form's 17 background workers hold pool threads; the pool takes some seconds after start to grow past them.
-			var poolFree = new ManualResetEventSlim();
-			ThreadPool.QueueUserWorkItem(_ => poolFree.Set());
-			poolFree.Wait(30000);
 			int row = Row("127.0.0.1");
 			fx.SelectReader(row);
 			Assert.True(ConsoleFixture.WaitFor(() => fx.Text("lblSerialNumber") != "" && fx.Text("txtNetmask") != ""), fx.Text("messageResult"));

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Windows.Forms;
 using rfid_console;
 using Xunit;
-using static Tests.NetworkSettingsTests;
 
 namespace Tests
 {
@@ -26,16 +25,16 @@ namespace Tests
 		void Do(string handler, string message, params (string box, string text)[] boxes)
 		{
 			fx.OnUi(() => { fx.Get<TextBox>("txtEngineeringMessages").Clear(); fx.Get<TextBox>("messageResult").Clear(); });
-			Run(fx, handler, () => (Msg + Eng).Contains(message), boxes);
+			fx.Run(handler, () => (Msg + Eng).Contains(message), boxes);
 		}
 
 		// What a click on the selected reader does (once the reader has answered what went before): the form is cleared
 		// and the reader's settings are read again (the error count comes last).
 		public static void Reread(ConsoleFixture fx, Func<bool> shown)
 		{
-			ConsoleFixture.WaitFor(() => { bool idle = Idle(fx); System.Threading.Thread.Sleep(200); return idle && Idle(fx); });
+			ConsoleFixture.WaitFor(() => { bool idle = fx.Idle(); System.Threading.Thread.Sleep(200); return idle && fx.Idle(); });
 			fx.Call("ReadSensorSetup");
-			Assert.True(ConsoleFixture.WaitFor(() => Idle(fx) && fx.Text("txtErrorCount") != "" && shown()), fx.Text("messageResult"));
+			Assert.True(ConsoleFixture.WaitFor(() => fx.Idle() && fx.Text("txtErrorCount") != "" && shown()), fx.Text("messageResult"));
 		}
 		void Reread(Func<bool> shown) => Reread(fx, shown);
 
@@ -44,7 +43,7 @@ namespace Tests
 		[Fact]
 		public void AntennaSequenceWithDwellAndGapIsSetAndReadBack()
 		{
-			Connect(fx, "127.0.0.1");
+			fx.Connect("127.0.0.1");
 			Do("btnUpdateAntennaSequence_Click", "The read time must be a number >= 50 ms.", ("txtAntennaDwellTime", "40"));
 			Index("numOfAntInSeq", 1); Index("cbxSeq1", 2); Index("cbxSeq2", 0);
 			Do("btnUpdateAntennaSequence_Click", "Set Antenna Read Sequence succeeded", ("txtAntennaDwellTime", "300"));
@@ -57,14 +56,14 @@ namespace Tests
 		[Fact]
 		public void Gen2ParametersAndSearchModeAreSetAndReadBack()
 		{
-			Connect(fx, "127.0.0.1");
+			fx.Connect("127.0.0.1");
 			string[] combos = { "cbxAlgorithm", "cbxStartQ", "cbxMinQ", "cbxMaxQ", "cbxLinkFreq", "cbxTarget", "cbxAction", "cbxTruncate", "cbxGen2Session", "cbxQTarget", "cbxSel", "cbxDR", "cbxM", "cbxTRext" };
 			int[] set = { 1, 4, 2, 10, 3, 1, 2, 1, 2, 2, 3, 0, 1, 1 };
 			for (int i = 0; i < combos.Length; i++) Index(combos[i], set[i]);
 			Index("cbxMinQ", 11);
 			Dialog("btnSetGen2Params_Click", "Max Q must be larger than Min Q");
 			Index("cbxMinQ", 2);
-			Run(fx, "btnSetGen2Params_Click", () => Index("cbxQTarget") == 2 && Msg.Contains("Set Search Mode succeeded"));
+			fx.Run("btnSetGen2Params_Click", () => Index("cbxQTarget") == 2 && Msg.Contains("Set Search Mode succeeded"));
 			Assert.Equal(set, combos.Select(Index));
 			ResetDefaults();
 		}
@@ -72,7 +71,7 @@ namespace Tests
 		[Fact]
 		public void LinkModesSensitiveFastAndExpressoAreSetAndReadBack()
 		{
-			Connect(fx, "127.0.0.1");
+			fx.Connect("127.0.0.1");
 			Index("cbxLinkParameters", 2);
 			fx.OnUi(() => fx.Get<TextBox>("txtTagPop").Text = "0");
 			Dialog("btnSetLinkParameters_Click", "Invalid value for the estimated tag population.");
@@ -92,11 +91,11 @@ namespace Tests
 		[Fact]
 		public void GpiosAnd24VAreSetAndReadBack()
 		{
-			Connect(fx, "127.0.0.1");
+			fx.Connect("127.0.0.1");
 			Check(true, "chkGPO1", "chkGPO3"); Check(false, "chkGPO2", "chkGPO4");
 			Do("btnUpdateGPOs_Click", "Set G P O State succeeded");
 			Check(true, "chk24VState", "chkActivateOnStartup");
-			Run(fx, "btnUpdate24V_Click", () => Checked("chk24VState"));
+			fx.Run("btnUpdate24V_Click", () => Checked("chk24VState"));
 			Check(false, "chkGPO1", "chkGPO3", "chk24VState", "chkActivateOnStartup");
 			Reread(() => Checked("chkGPO3") && Checked("chkActivateOnStartup"));
 			Assert.Equal(new[] { true, false, true, false, true }, new[] { "chkGPO1", "chkGPO2", "chkGPO3", "chkGPO4", "chk24VState" }.Select(Checked));
@@ -106,7 +105,7 @@ namespace Tests
 		[Fact]
 		public void PoeSwitchesPseReadingsAndTemperatureAlertsAreSetAndReadBack()
 		{
-			Connect(fx, "127.0.0.1");
+			fx.Connect("127.0.0.1");
 			fx.OnUi(() => { if (!fx.Get<ToolStripMenuItem>("mniProductionView").Checked) fx.Get<ToolStripMenuItem>("mniProductionView").PerformClick(); });
 			// Each update reads all the switches back, so each group is ticked just before its update.
 			Check(true, "chkNC2", "chkNC3", "chkNC4"); Check(false, "chkNC1");
@@ -116,7 +115,7 @@ namespace Tests
 			Check(true, "chkPSE2", "chkPSE3", "chkPSE4"); Check(false, "chkPSE1");
 			Do("btnUpdatePseSetup_Click", "Set Pse Switches succeeded");
 			fx.Call("ClearPOECheckMarks");
-			Run(fx, "btnGetPOESetup_Click", () => fx.Text("txtPSE_I1") != "" && fx.OnUi(() => fx.Get<CheckBox>("chkPSE4").CheckState) != CheckState.Indeterminate);
+			fx.Run("btnGetPOESetup_Click", () => fx.Text("txtPSE_I1") != "" && fx.OnUi(() => fx.Get<CheckBox>("chkPSE4").CheckState) != CheckState.Indeterminate);
 			Assert.Equal(new[] { false, true, false, true, false, false, true }, new[] { "chkNC1", "chkNC2", "chkNO1", "chkNO2", "chkNO3", "chkPSE1", "chkPSE4" }.Select(Checked));
 			Assert.InRange(double.Parse(fx.Text("txtPSE_I1")), 0.11, 0.13);
 			Assert.NotEqual("", fx.Text("txtPSE_V1"));
@@ -124,7 +123,7 @@ namespace Tests
 			string[] boxes = { "txtNotificationInterval", "txtAlertInterval", "txtWarningThreshold", "txtAlertThreshold" };
 			fx.OnUi(() => fx.Get<TextBox>("txtWarningThreshold").Text = "warm");
 			Dialog("btnUpdateTempAlerts_Click", "One of the Temperature Notification settings was not a valid number.");
-			Run(fx, "btnUpdateTempAlerts_Click", () => fx.Text("txtWarningThreshold") == "50.50",
+			fx.Run("btnUpdateTempAlerts_Click", () => fx.Text("txtWarningThreshold") == "50.50",
 				("txtNotificationInterval", "30"), ("txtAlertInterval", "5"), ("txtWarningThreshold", "50.5"), ("txtAlertThreshold", "70"));
 			Assert.Equal(new[] { "30", "5", "50.50", "70.00" }, boxes.Select(fx.Text));
 			ResetDefaults();
@@ -133,7 +132,7 @@ namespace Tests
 		[Fact]
 		public void NameTypeAndConfigurationAreSetSavedRestoredAndReset()
 		{
-			Connect(fx, "127.0.0.1");
+			fx.Connect("127.0.0.1");
 			var list = fx.Get<ListView>("lstSensors");
 			Func<JalraLiaProperties> props = () => fx.OnUi(() => (JalraLiaProperties)list.SelectedItems[0].Tag);
 			Func<string, bool> named = name => ConsoleFixture.WaitFor(() => props().FindItem("ReaderName") == name, 5000);
@@ -152,14 +151,14 @@ namespace Tests
 			Assert.True(named("Reader 1"));
 			Do("btnSaveCurrentConfiguration_Click", "Save Current Configuration succeeded");
 
-			Run(fx, "btnGetReaderConfig_Click", () => fx.Text("txtCfgNumAntennas") == "4", ("txtCfgNumAntennas", ""));
+			fx.Run("btnGetReaderConfig_Click", () => fx.Text("txtCfgNumAntennas") == "4", ("txtCfgNumAntennas", ""));
 			Assert.Equal(new[] { "1", "4", "4", "Yes" }, new[] { "txtCfgNumEthernetPorts", "txtCfgNumGPIs", "txtCfgNumGPOs", "txtHasDCInput" }.Select(fx.Text));
 		}
 
 		[Fact]
 		public void WiFiIsSetOrClearedOnTheModelThatShowsIt()
 		{
-			Connect(fx, "127.0.0.2");
+			fx.Connect("127.0.0.2");
 			Assert.True(fx.OnUi(() => fx.Get<GroupBox>("gbxConfigureWiFi").Visible));
 			Do("btnConnectWiFi_Click", "The access point cannot be empty when a password is entered.", ("txtSSID", ""), ("txtPassword", "secret"));
 			Do("btnConnectWiFi_Click", "The access point name cannot be longer than 63 characters.", ("txtSSID", new string('a', 64)));

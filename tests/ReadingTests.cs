@@ -29,9 +29,6 @@ namespace Tests
 		{
 			var list = fx.Get<ListView>("lstSensors");
 			var slots = fx.Get<AsyncReader[]>("readerCollection");
-			var poolFree = new ManualResetEventSlim();
-			ThreadPool.QueueUserWorkItem(_ => poolFree.Set());
-			poolFree.Wait(30000);
 			var checkedSlots = new System.Collections.Generic.List<int>();
 			foreach (string ip in new[] { "127.0.0.1", "127.0.0.2" })
 			{

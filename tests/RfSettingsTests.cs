@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Windows.Forms;
 using Xunit;
-using static Tests.NetworkSettingsTests;
 
 namespace Tests
 {
@@ -11,7 +10,7 @@ namespace Tests
 	public class RfSettingsTests
 	{
 		readonly ConsoleFixture fx;
-		public RfSettingsTests(ConsoleFixture fx) { this.fx = fx; Connect(fx, "127.0.0.1"); }
+		public RfSettingsTests(ConsoleFixture fx) { this.fx = fx; fx.Connect("127.0.0.1"); }
 
 		string Msg => fx.Text("messageResult");
 		string Eng => fx.Text("txtEngineeringMessages");
@@ -25,23 +24,23 @@ namespace Tests
 			decimal[] power = { 20.5m, 21m, 22m, 23.5m };
 			string[] nuds = { "nudReadPower1", "nudReadPower2", "nudReadPower3", "nudReadPower4" };
 			fx.OnUi(() => { for (int i = 0; i < 4; i++) fx.Get<NumericUpDown>(nuds[i]).Value = power[i]; });
-			Run(fx, "btnUpdatePowerSettings_Click", () => Msg.Contains("Set Antenna Power Settings succeeded") && fx.OnUi(() => fx.Get<NumericUpDown>("nudReadPower4").Value) == 23.5m);
+			fx.Run("btnUpdatePowerSettings_Click", () => Msg.Contains("Set Antenna Power Settings succeeded") && fx.OnUi(() => fx.Get<NumericUpDown>("nudReadPower4").Value) == 23.5m);
 			Assert.Equal(power, nuds.Select(n => fx.OnUi(() => fx.Get<NumericUpDown>(n).Value)));
 			fx.OnUi(() => { foreach (string n in nuds) fx.Get<NumericUpDown>(n).Value = 27; });
-			Run(fx, "btnUpdatePowerSettings_Click", () => fx.OnUi(() => fx.Get<NumericUpDown>("nudReadPower4").Value) == 27);
+			fx.Run("btnUpdatePowerSettings_Click", () => fx.OnUi(() => fx.Get<NumericUpDown>("nudReadPower4").Value) == 27);
 		}
 
 		[Fact]
 		public void InventoryFilterIsSetReadBackAndCleared()
 		{
 			Index("cbxFilterMaskBank", 1);
-			Run(fx, "btnApplyInventoryFilter_Click", () => Eng.Contains("Set Inventory Filter exception: "), ("txtFilterMaskLength", "x"));
-			Run(fx, "btnApplyInventoryFilter_Click", () => Eng.Contains("Set Inventory Filter succeeded") && fx.Text("txtFilterMask2") == "33",
+			fx.Run("btnApplyInventoryFilter_Click", () => Eng.Contains("Set Inventory Filter exception: "), ("txtFilterMaskLength", "x"));
+			fx.Run("btnApplyInventoryFilter_Click", () => Eng.Contains("Set Inventory Filter succeeded") && fx.Text("txtFilterMask2") == "33",
 				("txtFilterStartAddress", "32"), ("txtFilterMaskLength", "24"), ("txtFilterMask1", "3008"), ("txtFilterMask2", "33"));
 			Assert.Equal(new[] { "32", "24", "3008", "" }, new[] { "txtFilterStartAddress", "txtFilterMaskLength", "txtFilterMask1", "txtFilterMask3" }.Select(fx.Text));
 			Assert.Equal(1, Index("cbxFilterMaskBank"));
 			Index("cbxFilterMaskBank", 0);
-			Run(fx, "btnApplyInventoryFilter_Click", () => Eng.Contains("Clear Inventory Filter succeeded"));
+			fx.Run("btnApplyInventoryFilter_Click", () => Eng.Contains("Clear Inventory Filter succeeded"));
 		}
 
 		[Fact]
@@ -50,24 +49,24 @@ namespace Tests
 			Clear();
 			// what shows after the Set is what the reader answers: the boxes are changed back right after the click
 			fx.OnUi(() => { Index("cbxInventoryMode", 4); Index("cbxNumberOfPreselects", 3); fx.Click("btnSetSelectParameters_Click"); Index("cbxInventoryMode", 0); });
-			Assert.True(ConsoleFixture.WaitFor(() => Idle(fx) && Eng.Contains("Set Select Parameters succeeded") && Index("cbxInventoryMode") == 4), Eng);
+			Assert.True(ConsoleFixture.WaitFor(() => fx.Idle() && Eng.Contains("Set Select Parameters succeeded") && Index("cbxInventoryMode") == 4), Eng);
 			Assert.Equal(3, Index("cbxNumberOfPreselects"));
 			Index("cbxInventoryMode", 0); Index("cbxNumberOfPreselects", 0);
-			Run(fx, "btnSetSelectParameters_Click", () => Index("cbxInventoryMode") == 0);
+			fx.Run("btnSetSelectParameters_Click", () => Index("cbxInventoryMode") == 0);
 
 			Index("cbxFreqHopTime", 3);
-			Run(fx, "btnSetHopTime_Click", () => Eng.Contains("Setting Frequency Hop Time succeeded") && Eng.Contains("Frequency Hop Time: 400"));
+			fx.Run("btnSetHopTime_Click", () => Eng.Contains("Setting Frequency Hop Time succeeded") && Eng.Contains("Frequency Hop Time: 400"));
 			Index("cbxFreqHopTime", 2);
-			Run(fx, "btnSetHopTime_Click", () => Eng.Contains("Frequency Hop Time: 200") && Index("cbxFreqHopTime") == 2);
+			fx.Run("btnSetHopTime_Click", () => Eng.Contains("Frequency Hop Time: 200") && Index("cbxFreqHopTime") == 2);
 
-			Run(fx, "btnToggleDRM_Click", () => fx.Text("lblDrmState") != "" && Eng.Contains("Set DRM State succeeded"));
+			fx.Run("btnToggleDRM_Click", () => fx.Text("lblDrmState") != "" && Eng.Contains("Set DRM State succeeded"));
 			string drm = fx.Text("lblDrmState");
-			Run(fx, "btnToggleDRM_Click", () => fx.Text("lblDrmState") != drm);
+			fx.Run("btnToggleDRM_Click", () => fx.Text("lblDrmState") != drm);
 			Assert.Equal(drm == "DRM Is On" ? "Turn DRM On" : "Turn DRM Off", fx.Text("btnToggleDRM"));
 
 			var step = fx.Get<NumericUpDown>("nudSJC_CoarseStepSize");
 			fx.OnUi(() => { Index("cbxSJC_Active", 0); Index("cbxSJC_RSSI_Reporting", 1); step.Value = 6; fx.Click("btnSetSjcParameters_Click"); step.Value = 0; });
-			Assert.True(ConsoleFixture.WaitFor(() => Idle(fx) && Eng.Contains("Set SJC Parameters succeeded") && fx.OnUi(() => step.Value) == 6), Eng);
+			Assert.True(ConsoleFixture.WaitFor(() => fx.Idle() && Eng.Contains("Set SJC Parameters succeeded") && fx.OnUi(() => step.Value) == 6), Eng);
 			Assert.Equal(new[] { 0, 1 }, new[] { Index("cbxSJC_Active"), Index("cbxSJC_RSSI_Reporting") });
 		}
 
@@ -77,32 +76,32 @@ namespace Tests
 			Clear();
 			Func<string, int> at = name => fx.OnUi(() => fx.Get<ComboBox>("cbxRegionCode").FindStringExact(name));
 			Index("cbxRegionCode", at("Europe"));
-			Run(fx, "btnSetRegionCode_Click", () => Eng.Contains("Region: Europe"));
+			fx.Run("btnSetRegionCode_Click", () => Eng.Contains("Region: Europe"));
 			Index("cbxRegionCode", at("Indonesia"));
-			Run(fx, "btnSetRegionCode_Click", () => Eng.Contains("Region: Indonesia"));
+			fx.Run("btnSetRegionCode_Click", () => Eng.Contains("Region: Indonesia"));
 			Index("cbxRegionCode", -1);
-			Run(fx, "btnGetRegionCode_Click", () => Index("cbxRegionCode") == at("Indonesia"));
+			fx.Run("btnGetRegionCode_Click", () => Index("cbxRegionCode") == at("Indonesia"));
 			Index("cbxRegionCode", at("North America"));
-			Run(fx, "btnSetRegionCode_Click", () => Eng.Contains("Region: North America"));
+			fx.Run("btnSetRegionCode_Click", () => Eng.Contains("Region: North America"));
 			Assert.DoesNotContain("failed", Eng);
 		}
 
 		[Fact]
 		public void BootloaderPortErrorsAndTemperatureAreShown()
 		{
-			Run(fx, "btnSetBLPortNumber_Click", () => (fx.LastDialog ?? "").Contains("Please input an integer between 0 to 65535 only."), ("txtBLPortNumber", "70000"));
-			Run(fx, "btnSetBLPortNumber_Click", () => Msg.Contains("Set Bootloader Port Number succeeded"), ("txtBLPortNumber", "3990"));
-			Run(fx, "btnGetBLPortNumber_Click", () => fx.Text("txtBLPortNumber") == "3990", ("txtBLPortNumber", ""));
+			fx.Run("btnSetBLPortNumber_Click", () => (fx.LastDialog ?? "").Contains("Please input an integer between 0 to 65535 only."), ("txtBLPortNumber", "70000"));
+			fx.Run("btnSetBLPortNumber_Click", () => Msg.Contains("Set Bootloader Port Number succeeded"), ("txtBLPortNumber", "3990"));
+			fx.Run("btnGetBLPortNumber_Click", () => fx.Text("txtBLPortNumber") == "3990", ("txtBLPortNumber", ""));
 			Assert.Equal("V2.5", fx.OnUi(() => fx.Get<Label>("lblBLVersionNumber").Text));
-			Run(fx, "btnSetBLPortNumber_Click", () => Msg.Contains("succeeded"), ("txtBLPortNumber", "3986"));
+			fx.Run("btnSetBLPortNumber_Click", () => Msg.Contains("succeeded"), ("txtBLPortNumber", "3986"));
 
 			fx.OnUi(() => fx.Get<TextBox>("txtErrorCount").Text = "");
-			Run(fx, "btnShowErrors_Click", () => fx.Text("txtErrorCount") != "");
-			Run(fx, "btnClearErrorList_Click", () => Msg.Contains("Clear Notifications succeeded"));
-			Run(fx, "btnShowErrors_Click", () => Msg.Contains("No errors logged.") && fx.Text("txtErrorCount") == "0");
+			fx.Run("btnShowErrors_Click", () => fx.Text("txtErrorCount") != "");
+			fx.Run("btnClearErrorList_Click", () => Msg.Contains("Clear Notifications succeeded"));
+			fx.Run("btnShowErrors_Click", () => Msg.Contains("No errors logged.") && fx.Text("txtErrorCount") == "0");
 
 			fx.OnUi(() => fx.Get<Label>("lblModuleTemp").Text = "");
-			Run(fx, "btnCheckTemperature_Click", () => fx.OnUi(() => fx.Get<Label>("lblModuleTemp").Text) != "");
+			fx.Run("btnCheckTemperature_Click", () => fx.OnUi(() => fx.Get<Label>("lblModuleTemp").Text) != "");
 			Assert.InRange(double.Parse(fx.OnUi(() => fx.Get<Label>("lblModuleTemp").Text)), 25, 45);
 		}
 
@@ -113,7 +112,7 @@ namespace Tests
 			fx.Answer = DialogResult.Cancel;
 			try { fx.Click("btnReboot_Click"); } finally { fx.Answer = DialogResult.OK; }
 			Assert.DoesNotContain("Reboot", Msg);
-			Run(fx, "btnReboot_Click", () => Msg.Contains("Reboot succeeded"));
+			fx.Run("btnReboot_Click", () => Msg.Contains("Reboot succeeded"));
 			Assert.Contains("Are you sure you want to reboot the device?", fx.LastDialog);
 		}
 	}

@@ -29,11 +29,7 @@ namespace Tests
 		// inventories the tags.
 		void Inventory()
 		{
-			var list = fx.Get<ListView>("lstSensors");
-			Func<int> row = () => fx.OnUi(() => list.Items.Cast<ListViewItem>().ToList().FindIndex(i => i.SubItems[1].Text == "127.0.0.1" && !i.Text.StartsWith("**")));
-			Assert.True(ConsoleFixture.WaitFor(() => row() >= 0, 20000), "127.0.0.1 not listed");
-			if (fx.OnUi(() => list.SelectedItems.Count == 0 || list.SelectedItems[0].Index != row())) fx.SelectReader(row());
-			Assert.True(ConsoleFixture.WaitFor(() => fx.Text("txtIPv4Address") == "127.0.0.1" && !Busy, 30000), fx.Text("messageResult"));
+			fx.Connect("127.0.0.1");
 			fx.OnUi(() =>
 			{
 				if (!fx.Get<ToolStripMenuItem>("mniProductionView").Checked) fx.Get<ToolStripMenuItem>("mniProductionView").PerformClick();
