@@ -3,8 +3,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Windows.Forms;
 using RFID.Reader;
-using RFID.Notifications;
-using AsyncRFIDReader;
 
 namespace rfid_console
 {
