@@ -111,6 +111,18 @@ namespace Tests
 		}
 
 		[Fact]
+		public void EachConnectGoesToTheAddressAndPortSetThen()
+		{
+			var updater = new CodeUpdater(CodeUpdater.UpdaterType.BOOTLOADER);
+			using (var first = Bootloader(updater))
+			using (var second = Bootloader(updater))
+			{
+				Exchange(second, updater.GetBootloaderVersion, true, new byte[] { 1, 0x10, 1, 2, 5, 0, 0, 4 });
+				Assert.Equal(0, first.Available);
+			}
+		}
+
+		[Fact]
 		public void VerifyAsksForTheCrcOfTheImageAndComparesTheAnswer()
 		{
 			var updater = new CodeUpdater(CodeUpdater.UpdaterType.BOOTLOADER);

@@ -65,6 +65,9 @@ namespace Tests
 			fx.OnUi(() => fx.Get<TextBox>("txtEngineeringMessages").Clear());
 			fx.Run("btnSetAutoSensProgram_Click", () => fx.Text("txtAutoSensProgram").Replace("\r", "") == "INVENTORY 5;\nWAIT 10;\n",
 				("txtAutoSensProgram", "INVENTORY 5;WAIT 10"));
+			// the program as shown, set again, reads back the same
+			fx.Run("btnSetAutoSensProgram_Click", () => Eng.Split('\n').Count(l => l.StartsWith("AutoSens Program => ")) == 2);
+			Assert.Equal("INVENTORY 5;\nWAIT 10;\n", fx.Text("txtAutoSensProgram").Replace("\r", ""));
 			fx.Run("btnSetConnectionInfo_Click", () => Eng.Contains("Connection string: 127.0.0.9:4001"), ("txtConnectionIPAddress", "127.0.0.9"), ("txtConnInfoPortNumber", "4001"));
 			fx.OnUi(() => fx.Get<CheckBox>("chkAutoSensStartupState").Checked = true);
 			fx.Run("btnSetAutoSensStartupState_Click", () => Eng.Contains("Set Auto Sens Startup State succeeded"));

@@ -117,8 +117,9 @@ namespace Tests
 			fx.Call("ClearPOECheckMarks");
 			fx.Run("btnGetPOESetup_Click", () => fx.Text("txtPSE_I1") != "" && fx.OnUi(() => fx.Get<CheckBox>("chkPSE4").CheckState) != CheckState.Indeterminate);
 			Assert.Equal(new[] { false, true, false, true, false, false, true }, new[] { "chkNC1", "chkNC2", "chkNO1", "chkNO2", "chkNO3", "chkPSE1", "chkPSE4" }.Select(Checked));
-			Assert.InRange(double.Parse(fx.Text("txtPSE_I1")), 0.11, 0.13);
-			Assert.NotEqual("", fx.Text("txtPSE_V1"));
+			// port 1 switched off reads nothing; port 4 reads like the others
+			Assert.Equal(new[] { "0.000", "0.0", "48.0" }, new[] { "txtPSE_I1", "txtPSE_V1", "txtPSE_V4" }.Select(fx.Text));
+			Assert.InRange(double.Parse(fx.Text("txtPSE_I4")), 0.11, 0.13);
 
 			string[] boxes = { "txtNotificationInterval", "txtAlertInterval", "txtWarningThreshold", "txtAlertThreshold" };
 			fx.OnUi(() => fx.Get<TextBox>("txtWarningThreshold").Text = "warm");

@@ -147,10 +147,28 @@ namespace Tests
 			finally { RecordingOff(); }
 
 			Assert.All(slots, s => Assert.Equal(epcs.Length, Rows(s).Length));
+			// each reader's antenna counts the tags new to it, though the other reader read them first
+			Assert.All(slots, s => Assert.Equal(epcs.Length, fx.OnUi(() => int.Parse(tags.Items.Cast<ListViewItem>().Single(i => i.Text == s.ToString() && i.Name.EndsWith("Antenna Total")).SubItems[5].Text))));
 			Assert.Contains("Concurrent Read Stopped.", fx.Text("txtNotifications"));
 			var lines = File.ReadAllLines(Directory.GetFiles(dir).Single()).Skip(2).ToArray();
 			Assert.Equal(2 * epcs.Length, lines.Length);
 			Assert.All(slots, s => Assert.Equal(epcs.Length, lines.Count(l => l.Split(',')[1].Trim() == s.ToString())));
+			Directory.Delete(dir, true);
+		}
+
+		[Fact]
+		public void OnlyWriteToFileRecordsTheFirstReadOfEachTagWithItsReader()
+		{
+			int[] slots = Readers("127.0.0.1", "127.0.0.2");
+			Set("txtReaderDwellTime", "0");
+			Check("chkDispPC", false); Check("chkDispXpc1", false); Check("chkOnlyWriteToFile", true);
+			string dir = Record(fx.Get<RadioButton>("radFirstReads"));
+			try { Read("btnReadConcurrently_Click", "btnReadConcurrently", "Start Concurrent Read"); }
+			finally { RecordingOff(); Check("chkOnlyWriteToFile", false); }
+
+			var lines = File.ReadAllLines(Directory.GetFiles(dir).Single()).Skip(2).ToArray();
+			Assert.All(slots, s => Assert.Equal(epcs.OrderBy(e => e), lines.Where(l => l.Split(',')[1].Trim() == s.ToString()).Select(l => l.Split(',')[3].Trim()).OrderBy(e => e)));
+			Assert.Equal(2 * epcs.Length, lines.Length);
 			Directory.Delete(dir, true);
 		}
 

@@ -63,6 +63,14 @@ namespace Tests
 			string drm = fx.Text("lblDrmState");
 			fx.Run("btnToggleDRM_Click", () => fx.Text("lblDrmState") != drm);
 			Assert.Equal(drm == "DRM Is On" ? "Turn DRM On" : "Turn DRM Off", fx.Text("btnToggleDRM"));
+			// selecting a reader shows its own DRM state: on for 127.0.0.2, off for this one
+			fx.Connect("127.0.0.2");
+			fx.Run("btnToggleDRM_Click", () => fx.Text("lblDrmState") == "DRM Is On");
+			fx.Connect("127.0.0.1");
+			Assert.True(ConsoleFixture.WaitFor(() => fx.Text("lblDrmState") == "DRM Is Off"), fx.Text("lblDrmState"));
+			fx.Connect("127.0.0.2");
+			fx.Run("btnToggleDRM_Click", () => fx.Text("lblDrmState") == "DRM Is Off");
+			fx.Connect("127.0.0.1");
 
 			var step = fx.Get<NumericUpDown>("nudSJC_CoarseStepSize");
 			fx.OnUi(() => { Index("cbxSJC_Active", 0); Index("cbxSJC_RSSI_Reporting", 1); step.Value = 6; fx.Click("btnSetSjcParameters_Click"); step.Value = 0; });

@@ -92,6 +92,26 @@ namespace Tests
 		}
 
 		[Fact]
+		public void UserWordsAreWrittenFromTheUserDataOffset()
+		{
+			Inventory();
+			Set("txtUserDataOffset", "4");
+			try
+			{
+				Select(Tag4);
+				Assert.Equal("090A", fx.Text("txtUM1"));
+				Set("txtUM1", "CAFE");
+				Write("chkUpdateUserData");
+				Select(Tag1);
+				Select(Tag4);
+				Assert.Equal(new[] { "CAFE", "0B0C", "1718" }, new[] { "txtUM1", "txtUM2", "txtUM8" }.Select(fx.Text));
+				Set("txtUM1", "090A");
+				Write("chkUpdateUserData");
+			}
+			finally { Set("txtUserDataOffset", ""); }
+		}
+
+		[Fact]
 		public void WrittenFieldsAreReadBack()
 		{
 			Inventory();

@@ -2527,7 +2527,10 @@ namespace AsyncRFIDReader
         {
             QueueUserActionTask(delegate()
             {
-                return updater.VerifyProgram() ? RFIDStatus.OK : RFIDStatus.Error;
+                updater.Connect();
+                bool verified = updater.VerifyProgram();
+                updater.CloseFile();
+                return verified ? RFIDStatus.OK : RFIDStatus.Error;
             }, "VerifyApplicationFirmware");
         }
 
@@ -2535,7 +2538,10 @@ namespace AsyncRFIDReader
         {
             QueueUserActionTask(delegate()
             {
-                return updater.VerifyProgram() ? RFIDStatus.OK : RFIDStatus.Error;
+                updater.Connect();
+                bool verified = updater.VerifyProgram();
+                updater.CloseFile();
+                return verified ? RFIDStatus.OK : RFIDStatus.Error;
             }, "VerifyBootloaderFirmware");
         }
 

@@ -244,15 +244,15 @@ namespace AsyncRFIDReader {
 		public bool Connect() {
 			bool result = false;
 			try {
-				if( this.BLclient == null) {
-					this.BLclient = new System.Net.Sockets.UdpClient();
-					this.ep = new System.Net.IPEndPoint(System.Net.IPAddress.Parse(this.sIPAddress), this.port);
-					System.Console.WriteLine("IPAddress: " + this.sIPAddress + "; Port: " + this.port);
+				// A client left by an earlier update is closed, so each connect goes to the address
+				// and port set now.
+				if( this.BLclient != null )	Close();
+				this.BLclient = new System.Net.Sockets.UdpClient();
+				this.ep = new System.Net.IPEndPoint(System.Net.IPAddress.Parse(this.sIPAddress), this.port);
+				System.Console.WriteLine("IPAddress: " + this.sIPAddress + "; Port: " + this.port);
 
-					this.BLclient.Connect(this.ep);
-					result = true; 
-				}
-				else	result = true;
+				this.BLclient.Connect(this.ep);
+				result = true; 
 			}
 			catch (Exception e) {
 				System.Console.WriteLine("Connecting: " + e.ToString() );

@@ -1014,6 +1014,7 @@ namespace rfid_console
 						rdrItem.Text = rdrProps["ReaderName"];
 						rdrProps["IPAddress"] = ipAddress;
 						rdrItem.SubItems[1].Text = ipAddress;
+						SaveReaderListManualEntries();
 					}
 				}
 			}
@@ -1028,8 +1029,9 @@ namespace rfid_console
 				ListViewItem rdrItem = sitems[0];
 				JalraLiaProperties rdrProps = (JalraLiaProperties)rdrItem.Tag;
 				messageResult.Text = "Disconnecting from " + rdrProps["ReaderName"] + Environment.NewLine;
-				// The saved list is rewritten so the removed reader is not reloaded. Unlike the
-				// timeout path, no reader manager is closed here.
+				// As in the timeout path, the reader manager holding this MAC address is closed,
+				// and the saved list is rewritten so the removed reader is not reloaded.
+				Array.Find(readerCollection, r => r.MACAddress == rdrProps.FindItem("MACAddress"))?.Close();
 				lstSensors.Items.Remove(rdrItem);
 				lstSensors.SelectedItems.Clear();
 				SaveReaderListManualEntries();

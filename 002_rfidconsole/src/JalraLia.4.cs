@@ -149,7 +149,8 @@ namespace rfid_console
           tagReadLogFile.AutoFlush = true;
           // Taken from the same DateTime as the header time stamp, so both describe one instant.
           startTickCount = now.Ticks;
-          tagReadLogFile.WriteLine(String.Format("{0}, Start Time Stamp:, {1}.{2:###}", timeStampedFileName, now.ToString("s"), now.Millisecond));
+          fileFirstReads.Clear();
+          tagReadLogFile.WriteLine(String.Format("{0}, Start Time Stamp:, {1}.{2:000}", timeStampedFileName, now.ToString("s"), now.Millisecond));
           tagReadLogFile.WriteLine("Elapsed Time (sec), Reader #, Antenna #, EPC, RSSI (dBm)");
         }
         catch (UnauthorizedAccessException)

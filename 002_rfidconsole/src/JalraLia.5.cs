@@ -321,6 +321,7 @@ namespace rfid_console
 		Dictionary<string, TagObject> uniqueEPCs = new Dictionary<string, TagObject>();
 
 		Dictionary<string, TagObject> antUniqueEPCs = new Dictionary<string, TagObject>();
+		HashSet<string> fileFirstReads = new HashSet<string>();	// reader/antenna/EPC keys already in the file-only log
 
 		bool badAntennaSelection = false;
 

@@ -51,6 +51,9 @@ namespace rfid_console
 			{
 				// Needs at least three entries, and the part number in entry 0 is not shown.
 				txtFirmwareId.Text = x[ 1 ];
+				// Drm-less build was build 3.1.7, hence the use of it as the dividing line here.
+				if( ActiveReader.modType != RFID.Reader.MODULE_TYPE.SIMULATOR && x[ 1 ].CompareTo( "3.1.7" ) >= 0 )
+					ActiveReader.GetDrmState();
 
 				this.lblModuleBuild.Text = x[ 1 ];
 				this.txtReaderId.Text = x[ 2 ];
@@ -631,8 +634,8 @@ namespace rfid_console
 		{
 			this.Invoke( (MethodInvoker)delegate
 			{
-				// Entries 0 to 2 are currents and entries 4 to 6 are voltages. Entry 3 and
-				// anything after 6 are ignored. Voltages are divided by 1,000,000, so 48,000,000
+				// Entries 0 to 3 are the currents and entries 4 to 7 the voltages of ports 1 to 4.
+				// Anything after 7 is ignored. Voltages are divided by 1,000,000, so 48,000,000
 				// shows as 48.0.
 				ClearIVReadings();
 
@@ -640,9 +643,11 @@ namespace rfid_console
 				txtPSE_I1.Text = ( ivValue[ 0 ] / EXPRESSO_READ_RATE ).ToString( "F3" );
 				txtPSE_I2.Text = ( ivValue[ 1 ] / EXPRESSO_READ_RATE ).ToString( "F3" );
 				txtPSE_I3.Text = ( ivValue[ 2 ] / EXPRESSO_READ_RATE ).ToString( "F3" );
+				txtPSE_I4.Text = ( ivValue[ 3 ] / EXPRESSO_READ_RATE ).ToString( "F3" );
 				txtPSE_V1.Text = ( ivValue[ 4 ] / 1000000.0 ).ToString( "F1" );
 				txtPSE_V2.Text = ( ivValue[ 5 ] / 1000000.0 ).ToString( "F1" );
 				txtPSE_V3.Text = ( ivValue[ 6 ] / 1000000.0 ).ToString( "F1" );
+				txtPSE_V4.Text = ( ivValue[ 7 ] / 1000000.0 ).ToString( "F1" );
 			} );
 		}
 

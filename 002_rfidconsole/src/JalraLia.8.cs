@@ -475,7 +475,33 @@ namespace rfid_console
         [Reworked]
         private void mniBLVerifyFirmware_Click(object sender, EventArgs e)
         {
-            readerCollection[activeReaderIndex].VerifyBootloaderFirmware(blUpdater);
+            blUpdater.Type = chkBootstrapCode.Checked ? CodeUpdater.UpdaterType.BOOTSTRAP : CodeUpdater.UpdaterType.BOOTLOADER;
+            if (OpenFileToVerify(blUpdater, txtBLFirmwareFilename.Text))
+                readerCollection[activeReaderIndex].VerifyBootloaderFirmware(blUpdater);
+        }
+
+        /// <summary>
+        /// Points the updater at the selected reader and the port box and opens the file named on
+        /// the page, for a Verify Firmware menu item; the verify task closes the file again.
+        /// </summary>
+        [Helper]
+        private bool OpenFileToVerify(CodeUpdater updater, string hexFilename)
+        {
+            try
+            {
+                updater.sIPAddress = gIPAddress;
+                updater.port = Convert.ToUInt16(txtBLPortNumber.Text);
+            }
+            catch (Exception exc)
+            {
+                DisplayUserMessage("Verify Firmware setup failed: " + exc.Message);
+                return false;
+            }
+            if (updater.OpenFile(hexFilename))
+                return true;
+            MessageBox.Show("Error verifying firmware file." + Environment.NewLine +
+                updater.ErrorMessage, "Firmware File Error");
+            return false;
         }
 
         [Reworked]
@@ -883,7 +909,10 @@ namespace rfid_console
         [UI_Only]
         private void mniVerifyFirmware_Click(object sender, EventArgs e)
         {
-            readerCollection[activeReaderIndex].VerifyApplicationFirmware(appUpdater);
+            appUpdater.bReaderIsEnterprise = (ActiveReader.readerType.Substring(0, 2) == "SE" ||
+                                              ActiveReader.readerType.Substring(0, 2) == "SO");
+            if (OpenFileToVerify(appUpdater, txtAppFirmwareFilename.Text))
+                readerCollection[activeReaderIndex].VerifyApplicationFirmware(appUpdater);
         }
 
         [Reworked]

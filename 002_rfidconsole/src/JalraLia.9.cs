@@ -193,8 +193,7 @@ namespace rfid_console
 
             if (chkOnlyWriteToFile.Checked)
             {
-                // File-only mode skips list updates, counters, first-read logging and database
-                // writes.
+                // File-only mode skips list updates, counters and database writes.
                 WriteContTagData(readInfo);
                 return;
             }
@@ -365,11 +364,10 @@ namespace rfid_console
                     }
 
                     // if unique options are enabled, need to note this also
-                    if (!uniqueEPCs.ContainsKey(readInfo.EPC))
+                    if (!antUniqueEPCs.ContainsKey(keyValueString))
                     {
-                        // This is tested against the EPC alone and before uniqueEPCs is updated
-                        // below. An EPC already seen on another antenna does not raise this
-                        // antenna's unique count.
+                        // This is tested against the reader/antenna/EPC key before antUniqueEPCs
+                        // is updated below, so each antenna counts the EPCs new to it.
                         creatingNewItem = true;
                     }
 
@@ -743,9 +741,9 @@ namespace rfid_console
         {
             Invoke(new MethodInvoker(() =>
             {
-                // Elapsed time here comes from when the UI thread handles the read, not the
-                // reader's timestamp, and the reader number is whatever activeReaderNumber holds.
-                DateTime receiveTimestamp = DateTime.Now;
+                // Elapsed time comes from the read's timestamp and the reader number from its Tag,
+                // as in DisplayTagData.
+                ushort readerNum = readInfo.Tag != null ? (ushort)readInfo.Tag : (ushort)0;
 
                 if (readInfo.EPC.Length == 0 || readInfo.EPC.Substring(0,3) == "Bad")
                 {
@@ -755,18 +753,18 @@ namespace rfid_console
                 //  check if this is a completed read and if we need to save it
                 if (readInfo.status == RFIDStatus.OPERATION_COMPLETE)
                 {
-                    // record all reads, including multiple reads
-                    if (radRecordAll.Checked)
+                    // record all reads, or the first read of each reader/antenna/EPC in this run;
+                    // no database record is written.
+                    if (radRecordAll.Checked || (radFirstReads.Checked &&
+                        fileFirstReads.Add(String.Format("{0:X2}-{1:X2}-{2}", readerNum, readInfo.antennaNumber, readInfo.EPC))))
                     {
-                        // Only record-all mode writes here. First-read mode logs nothing in
-                        // file-only mode, and no database record is written.
                         lock (tagReadLogFile)
                         {
-                            long relativeTicks = receiveTimestamp.Ticks;
+                            long relativeTicks = readInfo.timeStamp.Ticks;
                             TimeSpan relativeTimeSpan = new TimeSpan(relativeTicks - startTickCount);
 
                             tagReadLogFile.WriteLine(String.Format("{0:hh\\:mm\\:ss\\.fff}, {1}, {2}, {3}, {4:f1}",
-                                                                    relativeTimeSpan, activeReaderNumber, 
+                                                                    relativeTimeSpan, readerNum, 
                                                                     readInfo.antennaNumber, readInfo.EPC, readInfo.RSSI));
                         }
                     }

@@ -4293,6 +4293,7 @@ namespace rfid_console
             this.gbxAutoSensProgram.Controls.Add(this.txtAutoSensProgram);
             this.gbxAutoSensProgram.Controls.Add(this.btnSetAutoSensProgram);
             this.gbxAutoSensProgram.Controls.Add(this.btnStartAutoSens);
+            this.gbxAutoSensProgram.Controls.Add(this.btnStopAutomode);
             this.gbxAutoSensProgram.Location = new System.Drawing.Point(6, 177);
             this.gbxAutoSensProgram.Name = "gbxAutoSensProgram";
             this.gbxAutoSensProgram.Size = new System.Drawing.Size(740, 297);
@@ -4314,7 +4315,6 @@ namespace rfid_console
             this.btnStartAutoSens.Click += new System.EventHandler(this.btnStartAutoSens_Click);
             this.gbxAutoResumeCtls.Controls.Add(this.lblAutoSensPauseInterval);
             this.gbxAutoResumeCtls.Controls.Add(this.cbxAutoSensPauseInterval);
-            this.gbxAutoResumeCtls.Controls.Add(this.btnStopAutomode);
             this.gbxAutoResumeCtls.Location = new System.Drawing.Point(6, 480);
             this.gbxAutoResumeCtls.Name = "gbxAutoResumeCtls";
             this.gbxAutoResumeCtls.Size = new System.Drawing.Size(740, 51);
@@ -4327,7 +4327,7 @@ namespace rfid_console
             this.cbxAutoSensPauseInterval.Location = new System.Drawing.Point(109, 21);
             this.cbxAutoSensPauseInterval.Name = "cbxAutoSensPauseInterval";
             this.cbxAutoSensPauseInterval.Size = new System.Drawing.Size(60, 21);
-            this.btnStopAutomode.Location = new System.Drawing.Point(177, 20);
+            this.btnStopAutomode.Location = new System.Drawing.Point(234, 266);
             this.btnStopAutomode.Name = "btnStopAutomode";
             this.btnStopAutomode.Size = new System.Drawing.Size(105, 23);
             this.btnStopAutomode.Text = "Stop AutoSens";

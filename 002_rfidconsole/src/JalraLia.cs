@@ -61,9 +61,9 @@ namespace rfid_console
 
                 try {
                     // A string starting with 'H' in either case is shown whole, with the port
-                    // cleared. Anything else must be "address:port". An empty string throws before
-                    // any box changes. A string without ':' fills the address box before the port
-                    // lookup throws. Both are reported by the catch.
+                    // cleared. Anything else is "address:port", or the address alone, shown with
+                    // the port cleared. An empty string throws before any box changes and is
+                    // reported by the catch.
                     if (connectionString.ToUpper()[0] == 'H') {
                         txtConnectionIPAddress.Text = connectionString.Trim();
                         txtConnInfoPortNumber.Text = "";
@@ -72,7 +72,7 @@ namespace rfid_console
                     else {
                         string[] address = connInfo.Split(':');
                         txtConnectionIPAddress.Text = address[0];
-                        txtConnInfoPortNumber.Text = address[1];
+                        txtConnInfoPortNumber.Text = address.Length > 1 ? address[1] : "";
                     }
                 }
                 catch (Exception x) {
@@ -121,9 +121,9 @@ namespace rfid_console
             // Cleared first so a repeated reply replaces the text rather than appending.
             txtAutoSensProgram.Clear();
             // The program is ';'-separated; each statement gets its own line with its ';'
-            // restored, so "A;B" shows as "A;" and "B;". A trailing ';' yields an empty last
-            // element, shown as a lone ";".
-            foreach (string line in theProg.Split(';')) {
+            // restored, so "A;B" and "A;B;" both show as "A;" and "B;". Empty elements, such as
+            // the one after a trailing ';', are skipped.
+            foreach (string line in theProg.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries)) {
                 txtAutoSensProgram.AppendText(line + ";" + Environment.NewLine);
             }
         }, autoSensProgram);
@@ -132,7 +132,8 @@ namespace rfid_console
         private void btnSetAutoSensProgram_Click(object sender, EventArgs e) {
             if (!SetupCommunications(false)) return;
 
-            ActiveReader.SetAutoSensProgram(txtAutoSensProgram.Text);
+            // The line breaks the display put after each ';' are not part of the program.
+            ActiveReader.SetAutoSensProgram(txtAutoSensProgram.Text.Replace(Environment.NewLine, ""));
             ActiveReader.GetAutoSensProgram();
         }
         #endregion AutoSens Program 
@@ -584,8 +585,8 @@ namespace rfid_console
 
                 // Parallel arrays, one entry per field. Bank 0 words 0-1 and 2-3 are the kill and
                 // access passwords, bank 1 word 1 is the PC, bank 1 from word 2 is the EPC, and
-                // bank 3 from word 0 holds eight user words. The entry index also selects the case
-                // below.
+                // bank 3 from the user data offset (word 0 when blank) holds eight user words. The
+                // entry index also selects the case below.
                 byte[] bankCode = { 0, 0, 1, 1, 3 }; // Kill, Access, PC, EPC, User
                 ushort[] wordCounts = { 2, 2, 1, 6, 8 };
                 ushort[] wordStart = { 0, 2, 1, 2, 0 };
@@ -597,6 +598,8 @@ namespace rfid_console
 
                     writeDataBank.bank = bankCode[i];
                     writeDataBank.startWord = wordStart[i];
+                    if (writeDataBank.bank == 3 && txtUserDataOffset.Text.Trim() != "")
+                        writeDataBank.startWord = UInt16.Parse(txtUserDataOffset.Text, NumberStyles.HexNumber);
                     writeDataBank.dataWordLength = wordCounts[i];
 
                     // The PC write stays one word; only the EPC write grows to eight words when

@@ -161,14 +161,14 @@ namespace rfid_console
 				if (!jalraLiaForm.tabUpdateOptions.TabPages.Contains(jalraLiaForm.tpgUpdateModFW))
 					jalraLiaForm.tabUpdateOptions.TabPages.Add(jalraLiaForm.tpgUpdateModFW);
 				if (jalraLiaForm.tabctlAdvanced.TabPages.Contains(jalraLiaForm.tpgAutoSens))
-					jalraLiaForm.tabctlTopLevel.TabPages.Remove(jalraLiaForm.tpgAutoSens);
+					jalraLiaForm.tabctlAdvanced.TabPages.Remove(jalraLiaForm.tpgAutoSens);
 			}
 			else
 			{
 				if (jalraLiaForm.tabUpdateOptions.TabPages.Contains(jalraLiaForm.tpgUpdateModFW))
 					jalraLiaForm.tabUpdateOptions.TabPages.Remove(jalraLiaForm.tpgUpdateModFW);
 				if (!jalraLiaForm.tabctlAdvanced.TabPages.Contains(jalraLiaForm.tpgAutoSens))
-					jalraLiaForm.tabctlTopLevel.TabPages.Add(jalraLiaForm.tpgAutoSens);
+					jalraLiaForm.tabctlAdvanced.TabPages.Add(jalraLiaForm.tpgAutoSens);
 			}
 			
 			if (modType == RFID.Reader.MODULE_TYPE.MODULE_MERCURY6_0)

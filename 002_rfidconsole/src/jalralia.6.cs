@@ -421,11 +421,8 @@ namespace rfid_console
                 // The simulator skips the DRM, Expresso, SJC, hop time, select and EPIC queries.
                 if (reader.modType != RFID.Reader.MODULE_TYPE.SIMULATOR)
                 {
-                    // Determine application version running.
-
-                    // Drm-less build was build 3.1.7, hence the use of it as the dividing line here.
-                    if (txtFirmwareId.Text.CompareTo("3.1.7") >= 0)
-                        reader.GetDrmState();
+                    // Determine application version running: the DRM query goes out when the
+                    // module id reply is shown (DisplayModuleIds).
 
                     if (HasDirectExpressoModeSupport(reader))
                         reader.GetExpressoModeParameters();

@@ -35,10 +35,12 @@ namespace SimpleTagReadPlugin
         public SimpleReadTagIF(rfid_console.JalraLia jalraLiaForm)
         {
             // InitializeComponent runs before mainForm is set. The designer assigns the "0" and
-            // "500000" defaults before it wires TextChanged, so those defaults never reach the
-            // main form until the user edits a box.
+            // "500000" defaults before it wires TextChanged, so they are handed to the main form
+            // here.
             InitializeComponent();
             mainForm = jalraLiaForm;
+            txtSimpleStopAfter_TextChanged(null, null);
+            txtSimpleReaderDwell_TextChanged(null, null);
 
             // JalraLiaForm events that we need to respond to
             mainForm.ReadTagTimerTick += new EventHandler<int>(ReadTimeTickHandler);

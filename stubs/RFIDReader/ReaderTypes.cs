@@ -94,7 +94,12 @@ namespace RFID.Reader
 
     public class ReaderConfig { public int numberOfAntennas, numberOfEthernetPorts, numberOfGPIs, numberOfGPOs; public bool hasDCInput; }
 
-    public class SJC_Parameters { public bool SJC_Enabled, RSSI_ReportingEnabled; public int CoarseScanStep, CoarseScanSize, FineScanCount; }
+    public class SJC_Parameters
+    {
+        public bool SJC_Enabled, RSSI_ReportingEnabled; public int CoarseScanStep, CoarseScanSize, FineScanCount;
+        public override string ToString() => $"SJC_Enabled={SJC_Enabled}, RSSI_ReportingEnabled={RSSI_ReportingEnabled}, " +
+            $"CoarseScanStep={CoarseScanStep}, CoarseScanSize={CoarseScanSize}, FineScanCount={FineScanCount}";
+    }
 
     public class ExpressoModeParameters
     {

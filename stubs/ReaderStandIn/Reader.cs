@@ -5,7 +5,8 @@
 // Reboot (and TestWDT, a watchdog reset) reloads the saved configuration, restarts Uptime and HBCount and returns to
 // APP (AUT when AutoSens starts at power-up). Readers differ by position on the command line (Models).
 // GetRegisterContents (MTI module register commands): an odd command id whose data is a 2-byte register reads back
-// what command id - 1 last wrote there; any other command writes data[2..] to register data[0..1]. The response is
+// what command id - 1 last wrote there; any other command writes data[2..] to register data[0..1]. The random-data
+// pulse times have no register: 0x84 stores its data whole and 0x85 (no data) reads it back. The response is
 // [command id, data length, register lo, register hi, 0, command id, 0 (success), value (at least 4 bytes)].
 using System;
 using System.Collections.Generic;
@@ -167,9 +168,10 @@ namespace ReaderStandIn
                     {
                         int id = (int)a[0];
                         byte[] d = Bytes(a[1]) ?? new byte[0];
-                        bool read = (id & 1) == 1 && d.Length == 2;
-                        string k = $"R:{(read ? id - 1 : id):X2}{BitConverter.ToString(d.Take(2).ToArray())}";
-                        byte[] v = read ? Bytes(S[k]) ?? new byte[0] : d.Skip(2).ToArray();
+                        int r = (id | 1) == 0x85 ? 0 : 2;     // register bytes: the pulse-time pair 0x84/0x85 has none
+                        bool read = (id & 1) == 1 && d.Length == r;
+                        string k = $"R:{(read ? id - 1 : id):X2}{BitConverter.ToString(d.Take(r).ToArray())}";
+                        byte[] v = read ? Bytes(S[k]) ?? new byte[0] : d.Skip(r).ToArray();
                         if (!read) S[k] = Tok(v);
                         byte[] head = { (byte)id, (byte)d.Length, d.Length > 0 ? d[0] : (byte)0, d.Length > 1 ? d[1] : (byte)0, 0, (byte)id, 0 };
                         return Ok(head.Concat(v).Concat(new byte[Math.Max(0, 4 - v.Length)]).ToArray());
@@ -192,7 +194,7 @@ namespace ReaderStandIn
                 case "GetMtiConnectedAntennas": return Ok(Antennas);
                 case "GetPSEIVReadings":
                     {
-                        byte[] p = Bytes(V("PseSwitchStatus")[0]);
+                        byte[] p = Bytes(V("PseSwitchStatus")[0]).Reverse().ToArray();    // the console writes port N's switch in entry 4-N
                         return Ok(p.Select(x => x != 0 ? (uint)Rnd.Next(110, 130) : 0u).ToArray(), p.Select(x => x != 0 ? 48000000u : 0u).ToArray());
                     }
                 case "GetGPSData" when Version[0] == 'C':   // a stationary GPS fix
