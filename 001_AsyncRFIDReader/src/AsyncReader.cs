@@ -2527,21 +2527,26 @@ namespace AsyncRFIDReader
         {
             QueueUserActionTask(delegate()
             {
-                updater.Connect();
-                bool verified = updater.VerifyProgram();
-                updater.CloseFile();
-                return verified ? RFIDStatus.OK : RFIDStatus.Error;
+                return ConnectAndVerify(updater);
             }, "VerifyApplicationFirmware");
+        }
+
+        /// <summary>
+        /// Connect, verify and close the hex file run in that order on the updater passed in.
+        /// </summary>
+        private static RFIDStatus ConnectAndVerify(CodeUpdater updater)
+        {
+            updater.Connect();
+            bool verified = updater.VerifyProgram();
+            updater.CloseFile();
+            return verified ? RFIDStatus.OK : RFIDStatus.Error;
         }
 
         public void VerifyBootloaderFirmware(CodeUpdater updater)
         {
             QueueUserActionTask(delegate()
             {
-                updater.Connect();
-                bool verified = updater.VerifyProgram();
-                updater.CloseFile();
-                return verified ? RFIDStatus.OK : RFIDStatus.Error;
+                return ConnectAndVerify(updater);
             }, "VerifyBootloaderFirmware");
         }
 

@@ -572,21 +572,7 @@ namespace rfid_console
             // Now try to open a file for writing, if the user hit "Save Info" checkbox
             if (!VerifyAndOpenTagInfoSaveFile())
                 return false;
-
-            // The database link is opened as for a sequential read; the cancelled read closes it.
-            try
-            {
-                if (dbConnection.dbWritesEnabled)
-                    dbConnection.OpenConnection();
-            }
-            catch (Exception dbEx)
-            {
-                MessageBox.Show(this, "Cannot start read due to database connection error:"
-                    + Environment.NewLine + dbEx.Message, "Database Error");
-
-                return false;
-            }
-            return true;
+            return OpenDatabaseForRead();
         }
 
         private void ConcurrentReadDwellTimer_Tick(object obj)

@@ -60,19 +60,7 @@ namespace rfid_console
         if (!performingCommissioningInventory)
         {
             if (!VerifyAndOpenTagInfoSaveFile()) return false;
-
-            try
-            {
-                if (dbConnection.dbWritesEnabled)
-                    dbConnection.OpenConnection();
-            }
-            catch (Exception dbEx)
-            {
-                MessageBox.Show(this, "Cannot start read due to database connection error:"
-                    + Environment.NewLine + dbEx.Message, "Database Error");
-
-                return false;
-            }
+            if (!OpenDatabaseForRead()) return false;
         }
 
         if (!radStdMode.Checked)
@@ -116,6 +104,27 @@ namespace rfid_console
         return true;
       }
     }
+    /// <summary>
+    /// Opens the database link when writes are enabled, for a sequential or concurrent read; the
+    /// cancelled read closes it. Returns false with a notice when it cannot be opened.
+    /// </summary>
+    private bool OpenDatabaseForRead()
+    {
+        try
+        {
+            if (dbConnection.dbWritesEnabled)
+                dbConnection.OpenConnection();
+        }
+        catch (Exception dbEx)
+        {
+            MessageBox.Show(this, "Cannot start read due to database connection error:"
+                + Environment.NewLine + dbEx.Message, "Database Error");
+
+            return false;
+        }
+        return true;
+    }
+
     /// <summary>
     /// 	This method checks to verify that enough information is provided(folder and filename)
     ///     so that the system can begin saving tag data to the specified file.

@@ -363,13 +363,10 @@ namespace rfid_console
                             });
                     }
 
-                    // if unique options are enabled, need to note this also
-                    if (!antUniqueEPCs.ContainsKey(keyValueString))
-                    {
-                        // This is tested against the reader/antenna/EPC key before antUniqueEPCs
-                        // is updated below, so each antenna counts the EPCs new to it.
-                        creatingNewItem = true;
-                    }
+                    // if unique options are enabled, need to note this also: this branch is the
+                    // first read of the reader/antenna/EPC key, so each antenna counts the EPCs
+                    // new to it.
+                    creatingNewItem = true;
 
                     // record by unique ants and EPC
 
