@@ -82,6 +82,11 @@ namespace Tests
 			return dir;
 		}
 
+		// The read's state when Started is raised: a tag-list tick from then on must not take the read for a finished one.
+		JalraLia.ContinuousReadState stateAtStarted;
+		void OnStarted(object sender, JalraLia.ConcurrentReadState e) { if (e == JalraLia.ConcurrentReadState.Started) stateAtStarted = fx.Form.continuousReadState; }
+		void OnStarted(object sender, JalraLia.ContinuousReadReportingState e) { if (e == JalraLia.ContinuousReadReportingState.Started) stateAtStarted = fx.Form.continuousReadState; }
+
 		[Fact]
 		public void ContinuousReadListsTheTagsAndStopsAfterTheSetTime()
 		{
@@ -91,8 +96,10 @@ namespace Tests
 			Check("chkDetailedView", false); Check("chkDispPC", false); Check("chkDispXpc1", false);
 			string dir = Record(fx.Get<RadioButton>("radRecordAll"));
 			fx.Click("btnClearTagList_Click");
+			fx.Form.ContinuousReadStateChanged += OnStarted;
 			try { Read("btnReadContinous_Click", "btnReadContinuous", "Read", stopAfter: "2"); }
-			finally { RecordingOff(); }
+			finally { RecordingOff(); fx.Form.ContinuousReadStateChanged -= OnStarted; }
+			Assert.Equal(JalraLia.ContinuousReadState.RUNNING, stateAtStarted);
 
 			Assert.Equal("2", fx.Text("txtTagReadTime"));
 			var rows = Rows(slot);
@@ -256,7 +263,10 @@ namespace Tests
 			Func<string, Control> c = name => fx.OnUi(() => page.Controls[name]);
 			var start = (Button)c("btnSimpleCRead");
 			fx.OnUi(() => top.SelectedTab = page);
+			fx.Form.ConcurrentReadStateChanged += OnStarted;
 			fx.OnUi(() => start.PerformClick());
+			fx.Form.ConcurrentReadStateChanged -= OnStarted;
+			Assert.Equal(JalraLia.ContinuousReadState.RUNNING, stateAtStarted);
 			Assert.True(ConsoleFixture.WaitFor(() => fx.Text("btnReadConcurrently") == "Stop Concurrent Read" && fx.OnUi(() => start.Text) == "Stop"));
 			Assert.True(ConsoleFixture.WaitFor(() => fx.OnUi(() => int.Parse(c("lblSimpleTotalCount").Text)) > 0));
 			fx.OnUi(() => start.PerformClick());

@@ -440,9 +440,9 @@ namespace rfid_console
 
                     Console.WriteLine("Concurrent read starting @{0}", DateTime.Now.ToString("mm:ss.ffffff"));
 
-                    OnConcurrentReadStateChanged(ConcurrentReadState.Started);
-
                     continuousReadState = ContinuousReadState.RUNNING;
+
+                    OnConcurrentReadStateChanged(ConcurrentReadState.Started);
 
                     lock (clockLock)
                     {

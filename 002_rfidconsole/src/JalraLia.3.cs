@@ -785,9 +785,9 @@ namespace rfid_console
             // Is this the standard mode, or should we include selects?
             if (tabctlEpicMultiSelect.Enabled)
             {
-                OnContinuousReadStateChanged(ContinuousReadReportingState.Started);
-
                 continuousReadState = JalraLia.ContinuousReadState.RUNNING;
+
+                OnContinuousReadStateChanged(ContinuousReadReportingState.Started);
                 // The flag is reset under clockLock so the write does not interleave with other
                 // code holding that lock.
                 lock (clockLock)

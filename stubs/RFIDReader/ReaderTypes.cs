@@ -97,8 +97,7 @@ namespace RFID.Reader
     public class SJC_Parameters
     {
         public bool SJC_Enabled, RSSI_ReportingEnabled; public int CoarseScanStep, CoarseScanSize, FineScanCount;
-        public override string ToString() => $"SJC_Enabled={SJC_Enabled}, RSSI_ReportingEnabled={RSSI_ReportingEnabled}, " +
-            $"CoarseScanStep={CoarseScanStep}, CoarseScanSize={CoarseScanSize}, FineScanCount={FineScanCount}";
+        public override string ToString() => $"SJC={SJC_Enabled}, RSSI={RSSI_ReportingEnabled}, CoarseStep={CoarseScanStep}, CoarseSize={CoarseScanSize}, FineCount={FineScanCount}";
     }
 
     public class ExpressoModeParameters
