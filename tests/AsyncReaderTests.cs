@@ -80,5 +80,31 @@ namespace Tests
 				() => reader.WriteTagData(0x11111111, EpcFilter(Epc(tags[1])), user, 1, RFIDWriteMethod.WriteTagData, 1, true, true), RFIDStatus.Error);
 			Assert.NotEqual(0, refused.accessError);
 		}
+
+		[Fact]
+		public void ChinaCustomModeRunsToTheEndWithNobodyListeningForItsReplies()
+		{
+			var faults = new ConcurrentQueue<string>();
+			reader.EngineeringValueReplyException += (ex, caller) => faults.Enqueue(caller + ": " + ex.Message);
+			reader.ProgramChinaCustomMode();
+			Reply<string>(h => reader.GetReaderNameReply += h, reader.GetReaderName);
+			Assert.Empty(faults);
+		}
+
+		[Fact]
+		public void UpdateThatCannotReachTheBootloaderIsReportedAsFailed()
+		{
+			// A reader already in application update mode; its bootloader address (127.0.0.10) has nobody answering.
+			reader.readerType = "SE24370";
+			var steps = new[] { new FirmwareUpdaterStateMachine.UpdaterStep { code_type = "application", file_location = CodeUpdaterTests.HexFile(0x1D05, 0x1D1F, 0x8000) } };
+			var updater = new FirmwareUpdaterStateMachine(reader, "127.0.0.10", new FirmwareUpdaterStateMachine.UpdaterConfigInfo { Steps = steps }, true);
+			var progress = new ConcurrentQueue<string>();
+			updater.OnProgressInfoSent += (state, info) => progress.Enqueue(state + " " + info);
+			var run = System.Threading.Tasks.Task.Run(() => updater.Run());
+			var heartbeat = new RFID.Notifications.HeartbeatProperties { ["OpMode"] = "UPD" };
+			Assert.True(StandIn.WaitFor(() => { updater.ProcessHeartbeatMessage(heartbeat); return run.Wait(500); }, 30000), string.Join("\n", progress));
+			Assert.Contains(progress, p => p.StartsWith("READY_TO_CONNECT Fatal Error(2)."));
+			Assert.StartsWith("UPDATE_ERROR Reader Update Failed.", progress.Last());
+		}
 	}
 }

@@ -89,6 +89,10 @@ namespace Tests
 			// an enterprise reader needs the longer image
 			var enterprise = new CodeUpdater(CodeUpdater.UpdaterType.APPLICATION) { bReaderIsEnterprise = true };
 			Assert.False(enterprise.OpenFile(HexFile(0x1D05, 0x1D0F, 0x8000)));
+
+			// a line that is no hex record is refused like a bad range
+			Assert.False(updater.OpenFile(HexFile(0, 0, 0, "", Rec(4, 0, 0x1D, 0x05), ":10zz")));
+			Assert.NotEqual("", updater.ErrorMessage);
 		}
 
 		[Fact]

@@ -286,6 +286,9 @@ namespace AsyncRFIDReader
             while (true)
             {
                 TaskManagerMRE.WaitOne();
+                // The event is reset before the queue is drained. Each enqueue calls Set, so a
+                // command queued while the queue drains wakes the loop again.
+                TaskManagerMRE.Reset();
                 try
                 {
                     Task t = null;
@@ -304,12 +307,6 @@ namespace AsyncRFIDReader
                 catch (Exception ex)
                 {
                     Console.WriteLine("ReaderTasks_DoWork Exception: " + ex.Message);
-                }
-                finally
-                {
-                    // The event is reset only after the queue has been drained. Each enqueue calls
-                    // Set, so the loop wakes again when more work arrives.
-                    TaskManagerMRE.Reset();
                 }
             }
         }
@@ -367,7 +364,7 @@ namespace AsyncRFIDReader
                         RFIDStatus result = theAction();
 
                         if (result != RFIDStatus.OK)
-                            SetEngineeringValueReply(result, caller);
+                            SetEngineeringValueReply?.Invoke(result, caller);
                     }
                     catch (Exception ex)
                     {
@@ -1864,7 +1861,11 @@ namespace AsyncRFIDReader
 
                     result = reader.GetConnectedAntennas(out maxAntennas, out antennaIsConnected, MODULE_TYPE.M5E);
                     if (result != RFIDStatus.OK)
+                    {
+                        // The module goes back to its own power before the failure is reported.
+                        reader.SetModulePowerSetting(currentModReadPwr, currentModWritePwr);
                         return result;
+                    }
 
                     // Trims the result to the antenna count the check reports.
                     System.Array.Resize<bool>(ref antennaIsConnected, maxAntennas);
@@ -2826,9 +2827,9 @@ namespace AsyncRFIDReader
                                         byte[] commandResponse;
                                         RFIDStatus result = reader.GetRegisterContents(commandId, commandData, out commandResponse);
                                         if (result == RFIDStatus.OK)
-                                            M200RegisterPokeReply(result, commandResponse, "ProgramChinaCustomMode (1/4)");
+                                            M200RegisterPokeReply?.Invoke(result, commandResponse, "ProgramChinaCustomMode (1/4)");
                                         else
-                                            SetEngineeringValueReply(result, "ProgramChinaCustomMode(1/4)");
+                                            SetEngineeringValueReply?.Invoke(result, "ProgramChinaCustomMode(1/4)");
                                     }
                                     break;
 
@@ -2855,9 +2856,9 @@ namespace AsyncRFIDReader
                                             byte[] commandResponse;
                                             RFIDStatus result = reader.GetRegisterContents(commandId, commandData, out commandResponse);
                                             if (result == RFIDStatus.OK)
-                                                M200RegisterPokeReply(result, commandResponse, "ProgramChinaCustomMode (2/3a)");
+                                                M200RegisterPokeReply?.Invoke(result, commandResponse, "ProgramChinaCustomMode (2/3a)");
                                             else
-                                                SetEngineeringValueReply(result, "ProgramChinaCustomMode(2/3a)");
+                                                SetEngineeringValueReply?.Invoke(result, "ProgramChinaCustomMode(2/3a)");
 
                                             currentRegister++;
                                         }
@@ -2876,9 +2877,9 @@ namespace AsyncRFIDReader
                                             byte[] commandResponse;
                                             RFIDStatus result = reader.GetRegisterContents(commandId, commandData, out commandResponse);
                                             if (result == RFIDStatus.OK)
-                                                M200RegisterPokeReply(result, commandResponse, "ProgramChinaCustomMode (2/3b)");
+                                                M200RegisterPokeReply?.Invoke(result, commandResponse, "ProgramChinaCustomMode (2/3b)");
                                             else
-                                                SetEngineeringValueReply(result, "ProgramChinaCustomMode (2/3b)");
+                                                SetEngineeringValueReply?.Invoke(result, "ProgramChinaCustomMode (2/3b)");
 
                                             currentRegister++;
                                         }
@@ -2895,9 +2896,9 @@ namespace AsyncRFIDReader
                                             byte[] commandResponse;
                                             RFIDStatus result = reader.GetRegisterContents(commandId, commandData, out commandResponse);
                                             if (result == RFIDStatus.OK)
-                                                M200RegisterPokeReply(result, commandResponse, "ProgramChinaCustomMode (2/3c)");
+                                                M200RegisterPokeReply?.Invoke(result, commandResponse, "ProgramChinaCustomMode (2/3c)");
                                             else
-                                                SetEngineeringValueReply(result, "ProgramChinaCustomMode (2/3c)");
+                                                SetEngineeringValueReply?.Invoke(result, "ProgramChinaCustomMode (2/3c)");
 
                                             currentRegister++;
                                         }
@@ -2946,7 +2947,7 @@ namespace AsyncRFIDReader
                 case "VIETNAM": ProgramCustomRegion(regionName, new byte[] { 0x56, 0x4E }, new byte[] { 0x32, 0x30 }, new byte[] { 0x59, 0x63, 0x5B, 0x6B, 0x5D, 0x69, 0x5F, 0x67, 0x61, 0x65 }); // VN
                     break;
                 default:
-                    SetEngineeringValueReply(RFIDStatus.Error, string.Format("Invalid custom region name: {0}", regionName));
+                    SetEngineeringValueReply?.Invoke(RFIDStatus.Error, string.Format("Invalid custom region name: {0}", regionName));
                     break;
             }
         }
@@ -3011,7 +3012,7 @@ namespace AsyncRFIDReader
                                         byte[] commandResponse;
                                         RFIDStatus result = reader.GetRegisterContents(commandId, commandData, out commandResponse);
                                         if (result == RFIDStatus.Error)
-                                            SetEngineeringValueReply(result, string.Format("Program {0} Custom Region (1/4)", regionName));
+                                            SetEngineeringValueReply?.Invoke(result, string.Format("Program {0} Custom Region (1/4)", regionName));
                                     }
                                     break;
 
@@ -3036,7 +3037,7 @@ namespace AsyncRFIDReader
                                             byte[] commandResponse;
                                             RFIDStatus result = reader.GetRegisterContents(commandId, commandData, out commandResponse);
                                             if (result == RFIDStatus.Error)
-                                                SetEngineeringValueReply(result, string.Format("Program {0} Custom Region (2/3a)", regionName));
+                                                SetEngineeringValueReply?.Invoke(result, string.Format("Program {0} Custom Region (2/3a)", regionName));
 
                                             currentRegister++;
                                         }
@@ -3053,7 +3054,7 @@ namespace AsyncRFIDReader
                                             byte[] commandResponse;
                                             RFIDStatus result = reader.GetRegisterContents(commandId, commandData, out commandResponse);
                                             if (result == RFIDStatus.Error)
-                                                SetEngineeringValueReply(result, string.Format("Program {0} Custom Region (2/3b)", regionName));
+                                                SetEngineeringValueReply?.Invoke(result, string.Format("Program {0} Custom Region (2/3b)", regionName));
 
                                             currentRegister++;
                                         }
@@ -3070,7 +3071,7 @@ namespace AsyncRFIDReader
                                             byte[] commandResponse;
                                             RFIDStatus result = reader.GetRegisterContents(commandId, commandData, out commandResponse);
                                             if (result == RFIDStatus.Error)
-                                                SetEngineeringValueReply(result, string.Format("Program {0} Custom Region (2/3c)", regionName));
+                                                SetEngineeringValueReply?.Invoke(result, string.Format("Program {0} Custom Region (2/3c)", regionName));
 
                                             currentRegister++;
                                         }

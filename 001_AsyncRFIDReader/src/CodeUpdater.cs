@@ -151,13 +151,20 @@ namespace AsyncRFIDReader {
 					uint	    startAddress;
 					uint	    progLen;
 					ushort	crc;
-					if ( !CalcHexFileAddressesAndCRC( out startAddress, out progLen, out crc ) ) {
-						switch( this.Type ) {
-							case UpdaterType.APPLICATION:	bRT = false; ErrorMessage = "Address range of hex file is not valid for the Application firmware."; break;
-							case UpdaterType.BOOTLOADER:	bRT = false; ErrorMessage = "Address range of hex file is not valid for the Bootloader firmware."; break;
-							case UpdaterType.BOOTSTRAP:	bRT = false; ErrorMessage = "Address range of hex file is not valid for the BOOTSTRAP firmware."; break;
-							default:			bRT = false; ErrorMessage = "Program error: Unknown or no updater type specified."; break;
+					try {
+						if ( !CalcHexFileAddressesAndCRC( out startAddress, out progLen, out crc ) ) {
+							switch( this.Type ) {
+								case UpdaterType.APPLICATION:	bRT = false; ErrorMessage = "Address range of hex file is not valid for the Application firmware."; break;
+								case UpdaterType.BOOTLOADER:	bRT = false; ErrorMessage = "Address range of hex file is not valid for the Bootloader firmware."; break;
+								case UpdaterType.BOOTSTRAP:	bRT = false; ErrorMessage = "Address range of hex file is not valid for the BOOTSTRAP firmware."; break;
+								default:			bRT = false; ErrorMessage = "Program error: Unknown or no updater type specified."; break;
+							}
 						}
+					}
+					catch ( Exception e ) {
+						// A line that is no hex record
+						ErrorMessage = e.Message;
+						bRT	    = false;
 					}
 				}
 				
@@ -516,6 +523,8 @@ namespace AsyncRFIDReader {
 					this.BLclient.Close();
 					this.BLclient	= null;
 					state		= UpdaterStates.ERROR;
+					// There is no client left to retry with.
+					break;
 				} catch (SocketException e) {
 					Console.WriteLine("UDP Client Receive threw an exception: " + e.SocketErrorCode.ToString() );
 					// On timeout the socket is replaced with a new one before the next retry.
@@ -590,7 +599,7 @@ namespace AsyncRFIDReader {
 			
 				case HEX_REC_TYPE.EXT_SEG_ADRS_RECORD: {
 					// Segment and linear bases exclude each other; setting one clears the other.
-					rec.ExtSegAddress = ((uint)rec.Data[0]        <<16) & 0x00FF0000 | ((uint)rec.Data[1]<<8) & 0x0000FF00;
+					rec.ExtSegAddress = ((uint)rec.Data[0]        <<12) & 0x000FF000 | ((uint)rec.Data[1]<<4) & 0x00000FF0;
 					rec.ExtLinAddress = 0;
 					break;
 				}
@@ -686,7 +695,7 @@ namespace AsyncRFIDReader {
 				}
 				
 				case HEX_REC_TYPE.EXT_SEG_ADRS_RECORD: {
-					rec.ExtSegAddress = ((uint) rec.Data[0] << 16) & 0x00FF0000 | ((uint)rec.Data[1] << 8) & 0x0000FF00;
+					rec.ExtSegAddress = ((uint) rec.Data[0] << 12) & 0x000FF000 | ((uint)rec.Data[1] << 4) & 0x00000FF0;
 					rec.ExtLinAddress = 0;
 					break;
 				}

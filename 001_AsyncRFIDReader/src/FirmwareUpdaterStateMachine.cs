@@ -115,6 +115,8 @@ namespace AsyncRFIDReader
                 Next();
                 System.Threading.Thread.Sleep(100);
             }
+            // The error paths leave the image file open; it is closed here.
+            _CodeUpdater.CloseFile();
             if (CurrentUpdaterState == UpdaterState.ALL_STEPS_COMPLETE)
                 OnProgressInfoSent?.Invoke(CurrentUpdaterState, "Reader Update Completed Successfully");
             else OnProgressInfoSent?.Invoke(CurrentUpdaterState, "Reader Update Failed." + Environment.NewLine + "Make sure reader has power, then retry the update process");
@@ -267,7 +269,7 @@ namespace AsyncRFIDReader
                     }
                     break;
 
-                // The image file is closed only on this path. On the error paths it stays open.
+                // The image file is closed here, or by Run when the update ends in an error.
                 case UpdaterState.VERIFIED:
                     _CodeUpdater.CloseFile();
                     _CodeUpdater.RestartApplication();

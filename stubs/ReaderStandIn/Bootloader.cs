@@ -90,7 +90,7 @@ namespace ReaderStandIn
                             uint a = (uint)(b[p + 1] << 8 | b[p + 2]) + ExtLin + ExtSeg | 0x80000000;
                             for (int i = 0; i < len; i++) Poke(a + (uint)i, b[p + 4 + i]);
                         }
-                        else if (type == 2) { ExtSeg = (uint)(b[p + 4] << 16 | b[p + 5] << 8); ExtLin = 0; }
+                        else if (type == 2) { ExtSeg = (uint)(b[p + 4] << 12 | b[p + 5] << 4); ExtLin = 0; }
                         else if (type == 4) { ExtLin = (uint)(b[p + 4] << 24 | b[p + 5] << 16); ExtSeg = 0; }
                         else ExtLin = ExtSeg = 0;
                     }
