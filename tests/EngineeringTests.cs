@@ -38,6 +38,8 @@ namespace Tests
 
 			Index("cbxSubsystemID", 0);
 			fx.Run("btnGetFirmwareInfo_Click", () => Eng.Contains("Please select a subsystem for your info request."));
+			Clear(); Index("cbxSubsystemID", -1);
+			fx.Run("btnGetFirmwareInfo_Click", () => Eng.Contains("Please select a subsystem for your info request."), ("txtSubcommandID", "05"));
 			Index("cbxSubsystemID", 2);
 			fx.Run("btnGetFirmwareInfo_Click", () => Label("lblFirmwareStateInfo") == "02-05-00-41-50-50", ("txtSubcommandID", "05"));
 

@@ -51,6 +51,19 @@ namespace Tests
 		}
 
 		[Fact]
+		public void TheReadTagsEpicPageFollowsItsSetUpBox()
+		{
+			var pages = fx.Get<TabControl>("tabctlEpicMultiSelect");
+			var epic = fx.Get<TabPage>("tbEPIC");
+			foreach (bool on in new[] { true, false, true })
+			{
+				fx.OnUi(() => fx.Get<CheckBox>("cbEPICEnabled").Checked = on);
+				Assert.Equal(on ? 1 : 0, fx.OnUi(() => pages.TabPages.Cast<TabPage>().Count(p => p == epic)));
+				Assert.Equal(on, (bool)ConsoleFixture.Settings["EPICPowered"]);
+			}
+		}
+
+		[Fact]
 		public void AKeyFileUploadIsRefusedByTheReaderAndEpicIsToggledInTheReader()
 		{
 			fx.Run("btnUploadCustomerKeyToReader_Click", () => Msg.Contains("A non-blank customer key file name must be provided."), ("txtCustomerKey", ""));

@@ -221,6 +221,7 @@ namespace rfid_console
 
 					mac = rdrProps.FindItem("MACAddress");
 					firmware = rdrProps.FindItem("ReaderVersion");
+					int previousReaderIndex = activeReaderIndex;
 					activeReaderIndex = -1;
 					// There are two passes. First the slot already holding this MAC is reused, so
 					// a reader keeps its manager. Otherwise the first slot with an empty MAC is
@@ -250,6 +251,8 @@ namespace rfid_console
 
 					if (activeReaderIndex == -1)
 					{
+						// The reader set up before stays the active one.
+						activeReaderIndex = previousReaderIndex;
 						MessageBox.Show(this, "The maximum number of readers that can be set up has been exceeded."
 						  + Environment.NewLine + "    Clear the reader list and try again.");
 						return false;
@@ -726,6 +729,8 @@ namespace rfid_console
 
 		private void lstUserDataSources_SelectedIndexChanged(object sender, EventArgs e)
 		{
+			if (lstUserDataSources.SelectedItem == null)
+				return;
 			string dsnName = lstUserDataSources.SelectedItem.ToString();
 			try
 			{
@@ -812,6 +817,7 @@ namespace rfid_console
 				int rows = dbConnection.CountTestRecords(readerNum, antNum, epcText);
 				if (rows == 0)
 				{
+					dbConnection.CloseConnection();
 					MessageBox.Show(this, "The connection to your database failed." + Environment.NewLine);
 					return;
 				}
@@ -821,6 +827,7 @@ namespace rfid_console
 			}
 			catch (Exception ex)
 			{
+				dbConnection.CloseConnection();
 				MessageBox.Show(this, "The connection to your database failed:" + Environment.NewLine + ex.Message);
 				Console.WriteLine(ex.ToString());
 			}

@@ -843,9 +843,12 @@ namespace rfid_console
 
         private void cbEPICEnabled_CheckedChanged(object sender, EventArgs e)
         {
-            Properties.Settings.Default.EPICPowered = true;
+            Properties.Settings.Default.EPICPowered = cbEPICEnabled.Checked;
             Properties.Settings.Default.Save();
-            tabctlEpicMultiSelect.TabPages.Insert(0, tbEPIC);
+            if (!cbEPICEnabled.Checked)
+                tabctlEpicMultiSelect.TabPages.Remove(tbEPIC);
+            else if (!tabctlEpicMultiSelect.TabPages.Contains(tbEPIC))
+                tabctlEpicMultiSelect.TabPages.Insert(0, tbEPIC);
         }
 
         private void chkDecodeOnConsole_CheckedChanged(object sender, EventArgs e)

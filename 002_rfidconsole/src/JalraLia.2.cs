@@ -87,8 +87,8 @@ namespace rfid_console
 
                     // The fields are result code, PC as four uppercase hex digits, decoded data,
                     // and error count. The data length depends on the code: 0 gives 12 bytes (24
-                    // hex characters), 2 gives 14, and 5 gives 18. Any other code leaves EPIC[2]
-                    // null.
+                    // hex characters), 2 gives 14, and 5 gives 18. Any other code keeps the data
+                    // as read.
                     readInfo.EPIC = new string[4];
                     readInfo.EPIC[0] = retval.ToString();
                     readInfo.EPIC[1] = (readInfo.PC >> 8).ToString("X2") + (readInfo.PC & 0xFF).ToString("X2"); 
@@ -102,6 +102,10 @@ namespace rfid_console
                             break;
                         case 5:
                             readInfo.EPIC[2] = BitConverter.ToString(EPICData, 0, 18).Replace("-", "");
+                            break;
+                        default:
+                            // A failed decode keeps the PC and EPC as they were read.
+                            readInfo.EPIC[2] = BitConverter.ToString(DataBuff).Replace("-", "");
                             break;
                     }
                     readInfo.EPIC[3] = numErrors[0].ToString();
@@ -161,7 +165,7 @@ namespace rfid_console
             else
             {
                 string epcOut;
-                if (EPICFormat == 2)
+                if (type == EPIC_CODEC_TYPE.EPIC_CODEC_BCH_128 && EPICFormat == 2)
                     epcOut = readInfo.EPIC[3];
                 else
                     epcOut = readInfo.EPIC[2];
@@ -622,9 +626,10 @@ namespace rfid_console
 
                     readerCollection[readerSequence[ix]].StartContinuousRead(chkFastTidActive.Checked, chkIncludeReaderTimestamp.Checked);
                 }
-                // Invoke blocks until the UI thread runs this. The method is also called from a
-                // reader callback thread when a dwell restart happens.
-                this.Invoke(new MethodInvoker(() => 
+                // BeginInvoke does not wait for the UI thread. The method is also called from a
+                // reader callback thread that holds contStopLock during a dwell restart, while a
+                // Stop click on the UI thread may be waiting for that lock.
+                this.BeginInvoke(new MethodInvoker(() => 
                 {
                     txtNotifications.AppendText("Concurrent Read Started: " + DateTime.Now.ToString() + Environment.NewLine);
                     lblContReadIP.Text = "Multi-Reader";
@@ -643,7 +648,9 @@ namespace rfid_console
             // The final SensorInfo is queued before Stopped is raised, so it is drained with the
             // tag data.
             sensorInfoQueue.Enqueue(sensorInfo);
-            this.Invoke(new MethodInvoker(() =>
+            // BeginInvoke, as the caller holds contStopLock, which a Stop click on the UI thread
+            // may be waiting for.
+            this.BeginInvoke(new MethodInvoker(() =>
             {
                 // A due time of -1 halts both timers without disposing them, so the next cycle can
                 // call Change again.
@@ -862,13 +869,12 @@ namespace rfid_console
                     string Line = "";
                     HoppingTable hoppingTable = new HoppingTable();
                     hoppingTable.numberOfFreqs = 0;
-                    StreamReader sr = new StreamReader(ofd.FileName);
                     // Each line must be one unsigned decimal frequency. A blank or non-numeric
                     // line, or more lines than frequencies can hold, throws before anything is
-                    // sent to the reader.
-                    while ((Line = sr.ReadLine()) != null)
-                        hoppingTable.frequencies[hoppingTable.numberOfFreqs++] = Convert.ToUInt32(Line);
-                    sr.Close();
+                    // sent to the reader, and the file is closed.
+                    using (StreamReader sr = new StreamReader(ofd.FileName))
+                        while ((Line = sr.ReadLine()) != null)
+                            hoppingTable.frequencies[hoppingTable.numberOfFreqs++] = Convert.ToUInt32(Line);
                     messageResult.Clear();
                     readerCollection[activeReaderIndex].SetTestFrequency(hoppingTable);
                     // The table is read back so that the list shows what the reader stored.

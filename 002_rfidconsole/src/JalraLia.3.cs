@@ -80,7 +80,7 @@ namespace rfid_console
             if (!SetupCommunications(false)) return;
             // Index 0 is rejected, so subsystem IDs start at 1.
             byte subSystem = (byte)cbxSubsystemID.SelectedIndex;
-            if (subSystem < 1)
+            if (cbxSubsystemID.SelectedIndex < 1)
             {
                 DisplayEngineeringMessage("Please select a subsystem for your info request.");
                 return;
@@ -948,7 +948,7 @@ namespace rfid_console
             // for this run.
             savedCommInventoryTime = this.txtInventoryTime.Text; // save for read timings
 
-            return true;
+            return success;
         }
 
 

@@ -119,6 +119,12 @@ namespace rfid_console
         {
             MessageBox.Show(this, "Cannot start read due to database connection error:"
                 + Environment.NewLine + dbEx.Message, "Database Error");
+            // The tag log this start opened is closed again.
+            if (tagReadLogFile != null)
+            {
+                tagReadLogFile.Close();
+                tagReadLogFile = null;
+            }
 
             return false;
         }
@@ -240,7 +246,9 @@ namespace rfid_console
 
     private void ContinuousReadStopped()
     {
-        Invoke(new MethodInvoker(delegate {
+        // BeginInvoke, as a reader callback calls this holding stopLock, which a Stop click on
+        // the UI thread may be waiting for.
+        BeginInvoke(new MethodInvoker(delegate {
             TagReadInfo tagInfo = new TagReadInfo();
             tagInfo.status = RFIDStatus.SENSOR_TIMEOUT;
             sensorInfoQueue.Enqueue(tagInfo);   // This is done to signal tag info to outapps that inventory is done
@@ -498,7 +506,8 @@ namespace rfid_console
                             }
                             currentReader = readerSequence[readerSequenceIndex];
                             this.activeReaderNumber = readerCollection[currentReader].ReaderNumber;
-                            Invoke(new MethodInvoker(delegate {
+                            // BeginInvoke: a Stop click on the UI thread may be waiting for stopLock.
+                            BeginInvoke(new MethodInvoker(delegate {
                                lblContReadIP.Text = readerCollection[currentReader].ipAddress;
                             DoModuleTemperatureDisplay((readerCollection[currentReader]).CurrentTemperature);
                         }));
@@ -631,9 +640,12 @@ namespace rfid_console
         {
             if (readTime >= readStopTime)
             {
-                // The button captions act as the running state of each read type.
-                if (btnReadConcurrently.Text == "Stop Concurrent Read") btnReadConcurrently_Click(null, null);
-                if (btnReadContinuous.Text == "Stop") StopContinuousRead();
+                // The button captions act as the running state of each read type. They are read,
+                // and the stop is made, on the UI thread.
+                Invoke(new MethodInvoker(delegate {
+                    if (btnReadConcurrently.Text == "Stop Concurrent Read") btnReadConcurrently_Click(null, null);
+                    if (btnReadContinuous.Text == "Stop") StopContinuousRead();
+                }));
             }
         }
     }

@@ -461,13 +461,15 @@ namespace rfid_console
 			lblGPSlongitude.Text = "";
 			lblGPSElevation.Text = "";
 
-			// Invoke runs the close on this form's UI thread. splash is nulled so it is not closed
-			// twice.
-			Invoke((MethodInvoker)(() =>
-			{
-				splash.Close();
-				splash = null;
-			}));
+			// The splash belongs to its own thread, so the close runs there, once that thread has
+			// made and shown it. splash is nulled so it is not closed twice.
+			SpinWait.SpinUntil(() => splash != null && splash.IsHandleCreated, 10000);
+			if (splash != null && splash.IsHandleCreated)
+				splash.Invoke((MethodInvoker)(() =>
+				{
+					splash.Close();
+				}));
+			splash = null;
 
 			LoadReadListManualEntries();
 			Activate();

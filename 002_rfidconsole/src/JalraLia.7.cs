@@ -237,6 +237,11 @@ namespace rfid_console
 						MessageBox.Show( "Invalid value for the antenna dwell time." + Environment.NewLine + "Value must be greater than 100 milliseconds" );
 						return;
 					}
+					// Expresso mode is set up only on module types 1 and 2; nothing is sent for others.
+					if ( ActiveReader.modType != (MODULE_TYPE)1 && ActiveReader.modType != (MODULE_TYPE)2 ) {
+						MessageBox.Show( "Expresso mode is not valid for M701 units." );
+						return;
+					}
 				}
 			}
 			catch ( Exception ) {
@@ -261,8 +266,8 @@ namespace rfid_console
 				// Phase 1 time never falls below 150.
 				ushort phase1Time = (ushort)Math.Max( desiredTagPop / EXPRESSO_READ_RATE * EXPRESSO_READ_RATE, 150d );
 
-				// The RF mode request and read-back have already gone out above, so this throw for
-				// module types other than 1 and 2 happens after mode 4 was sent.
+				// Module types other than 1 and 2 were turned away above, before mode 4 was sent, so
+				// this throw is not reached.
 				if ( ActiveReader.modType != (MODULE_TYPE)1 && ActiveReader.modType != (MODULE_TYPE)2 )
 					throw new Exception( "TODO: Expresso mode not valid for M701 units. Need to filter list in UI" );
 

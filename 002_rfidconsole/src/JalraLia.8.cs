@@ -960,7 +960,7 @@ namespace rfid_console
             {
                 txtModuleFirmwareFilename.Text = objFileDialog.FileName;
 
-                if (initFilename != txtAppFirmwareFilename.Text)
+                if (initFilename != txtModuleFirmwareFilename.Text)
                 {
                     Properties.Settings.Default.UpdaterModFwFilename = txtModuleFirmwareFilename.Text;
                     Properties.Settings.Default.Save();
@@ -988,14 +988,13 @@ namespace rfid_console
             {
                 try
                 {
-                    StreamWriter outputFile = new StreamWriter(saveFile.FileName);
                     // Each entry in the hopping frequency list is written as one line, using its
-                    // ToString text.
+                    // ToString text. The file is closed even when a write fails.
+                    using (StreamWriter outputFile = new StreamWriter(saveFile.FileName))
                     for (int index = 0; index < lstHoppingFrequencies.Items.Count; index++)
                     {
                         outputFile.WriteLine(lstHoppingFrequencies.Items[index].ToString());
                     }
-                    outputFile.Close();
                 }
                 catch (Exception exc)
                 {

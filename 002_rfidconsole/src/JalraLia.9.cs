@@ -303,12 +303,16 @@ namespace rfid_console
                     sameEPCItem.SubItems[displayOffset + 4].Text = cache.count.ToString();
                     sameEPCItem.SubItems[displayOffset + 7].Text = timeStamp;
 
-                    GetEpicAnnotations(antUniqueEPCs[keyValueString], out String epicSensorStatus,
-                                                                      out int EPCDataLengthInChars,
-                                                                      out Color annotationColor);
+                    // A tag not yet read completely has no record to annotate from.
+                    if (antUniqueEPCs.ContainsKey(keyValueString))
+                    {
+                        GetEpicAnnotations(antUniqueEPCs[keyValueString], out String epicSensorStatus,
+                                                                          out int EPCDataLengthInChars,
+                                                                          out Color annotationColor);
 
-                    sameEPCItem.ForeColor = annotationColor;
-                    sameEPCItem.SubItems[displayOffset + 8].Text = epicSensorStatus;
+                        sameEPCItem.ForeColor = annotationColor;
+                        sameEPCItem.SubItems[displayOffset + 8].Text = epicSensorStatus;
+                    }
                 }
                 else if (antUniqueEPCs.ContainsKey(keyValueString))
                 {
@@ -841,8 +845,8 @@ namespace rfid_console
         {
             Invoke(new MethodInvoker(() =>
             {
-                // There is no empty check here, so an EPC shorter than three characters throws.
-                if (readInfo.EPC.Substring(0, 3) == "Bad") return;
+                // An empty read is skipped, as in DisplayTagData.
+                if (readInfo.EPC.Length == 0 || readInfo.EPC.Substring(0, 3) == "Bad") return;
                 
                 // The EPC length in words sits in PC bits 15–11. For example, PC 0x3000 gives 6
                 // words, which is 12 bytes.
@@ -1005,7 +1009,8 @@ namespace rfid_console
                                 if (!chkDetailedView.Checked)
                                     UpdateListOnReadDone();
 
-                                OnContinuousReadStateChanged(ContinuousReadReportingState.ReadComplete);
+                                // The state handlers change controls, so they run on the UI thread.
+                                Invoke(new MethodInvoker(() => OnContinuousReadStateChanged(ContinuousReadReportingState.ReadComplete)));
                             }
 
                             else if (bConcurrentReadActive)
@@ -1013,7 +1018,7 @@ namespace rfid_console
                                 if (!chkDetailedView.Checked)
                                     UpdateListOnReadDone();
 
-                                OnConcurrentReadStateChanged(ConcurrentReadState.ReadComplete);
+                                Invoke(new MethodInvoker(() => OnConcurrentReadStateChanged(ConcurrentReadState.ReadComplete)));
                             }
                         }
                     }
@@ -1146,11 +1151,10 @@ namespace rfid_console
                     // excluding updates via event handlers to complete processing that may add
                     // event handling back onto the queue for processing.
                     TimeSpan time_span = timing1 - timing0;
-                    // Milliseconds is the 0–999 millisecond component, not TotalMilliseconds. A
-                    // read complete 5.080 s after Started gives 80 and fails; 5.330 s gives 330
-                    // and passes. Until a check passes the button stays disabled, and the timer
+                    // The whole time since Started counts: a read complete 5.080 s after Started
+                    // passes. Until the check passes the button stays disabled, and the timer
                     // keeps sending ReadComplete.
-                    if (time_span.Milliseconds > 100)
+                    if (time_span.TotalMilliseconds > 100)
                     {
                         btnReadContinuous.Enabled = true;
                         btnReadContinuous.Text = "Read";
@@ -1205,9 +1209,9 @@ namespace rfid_console
                     // excluding updates via event handlers to complete processing that may add
                     // event handling back onto the queue for processing.
                     TimeSpan time_span = timing1 - timing0;
-                    // This is the same millisecond-component test as the continuous handler, with
+                    // This is the same elapsed-time test as the continuous handler, with
                     // MAX_NUMBER_OF_MANAGED_READERS as the threshold.
-                    if (time_span.Milliseconds > MAX_NUMBER_OF_MANAGED_READERS)
+                    if (time_span.TotalMilliseconds > MAX_NUMBER_OF_MANAGED_READERS)
                     {
                         btnReadConcurrently.Enabled = true;
                         btnReadConcurrently.Text = "Start Concurrent Read";

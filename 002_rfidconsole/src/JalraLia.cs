@@ -844,16 +844,17 @@ namespace rfid_console
                         string oldTIDkey = lstTagInventory.SelectedItem.ToString();
                         string newTIDkey = BitConverter.ToString(bBuffer, 0, tagData.dataWordLength * 2);
 
+                        // Re-keyed before the list changes, so lookups by list text, the
+                        // selection handler's among them, find the tag's TID.
+                        string pcWord = tagTIDs[oldTIDkey];
+                        tagTIDs.Remove(oldTIDkey);
+                        tagTIDs.Add(newTIDkey, pcWord);
+
                         lstTagInventory.Items.RemoveAt(lstTagInventory.SelectedIndex);
                         int n = lstTagInventory.Items.Add(newTIDkey);
                         // Setting SelectedIndex raises SelectedIndexChanged, but its handler is refused
                         // while this write's task keeps the reader busy, so the tag is re-read below.
                         lstTagInventory.SelectedIndex = n;
-
-                        // Re-keyed so later lookups by list text still find the tag's TID.
-                        string pcWord = tagTIDs[oldTIDkey];
-                        tagTIDs.Remove(oldTIDkey);
-                        tagTIDs.Add(newTIDkey, pcWord);
 
                         //Update display fields
                         _uiActiveDataBank = 0;
@@ -1007,6 +1008,7 @@ namespace rfid_console
                 tagFilter.memoryBankId = 2;                       // Per C1G2 this is the TID bank
                 tagFilter.offsetFromStartOfMemoryBankInBits = 0;  // Always start at TID marker
                 tagFilter.lengthOfFilterInBits = 12 * 8;
+                tagFilter.dataBits = new byte[12];
 
                 // 96 bits over 16 gives six words, txtTID1 to txtTID6, each split high byte first
                 // into twelve filter bytes.

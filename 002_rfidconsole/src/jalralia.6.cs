@@ -376,7 +376,7 @@ namespace rfid_console
 
             // The wait cursor turned on here for the nano module is turned off by
             // DisplayIPv4Settings when the IPv4 reply arrives.
-            if (ActiveReader.modType == RFID.Reader.MODULE_TYPE.MERC_M6E_NANO) Application.UseWaitCursor = true;
+            if (ActiveReader.modType == RFID.Reader.MODULE_TYPE.MERC_M6E_NANO) this.Invoke((Action)delegate { Application.UseWaitCursor = true; });
             reader.GetIPv4Settings();
             reader.GetHeartbeatSettings();
             this.Invoke((Action)delegate { lblLocalIpAddress.Text = reader.reader.GetLocalIpAddress(); });
@@ -766,16 +766,16 @@ namespace rfid_console
                 DisplayUserMessage("Setting heartbeat info failed.");
                 return;
             }
-            // The port parses as UInt32 here, so only the lower bound of 1024 is checked.
-            if (!UInt32.TryParse(txtHBPortNumber.Text, out heartbeatSettings.portNumber) || (heartbeatSettings.portNumber < 1024))
+            // The port parses as UInt32 here, so both bounds, 1024 and 65535, are checked.
+            if (!UInt32.TryParse(txtHBPortNumber.Text, out heartbeatSettings.portNumber) || (heartbeatSettings.portNumber < 1024) || (heartbeatSettings.portNumber > 65535))
             {
                 DisplayUserMessage("  The heartbeat port number was not a valid value.");
                 DisplayUserMessage("  The heartbeat port number must be between 1024 and 65535.");
                 DisplayUserMessage("Setting heartbeat info failed.");
                 return;
             }
-            // The interval only has to parse as an unsigned number.
-            if (!UInt32.TryParse(txtHBInterval.Text, out heartbeatSettings.interval))
+            // The interval must parse as an unsigned number greater than 0.
+            if (!UInt32.TryParse(txtHBInterval.Text, out heartbeatSettings.interval) || (heartbeatSettings.interval == 0))
             {
                 DisplayUserMessage("  The heartbeat interval was not a valid value.");
                 DisplayUserMessage("  The heartbeat interval must a number greater than 0.");

@@ -107,7 +107,7 @@ namespace SimpleTagReadPlugin
                     txtSimpleReadTime.Text = "0";
                     btnSimpleCRead.Text = "Stop";
                     txtSimpleStopAfter.Enabled = false;
-                    txtSimpleReadTime.Enabled = false;
+                    txtSimpleReaderDwell.Enabled = false;
                     lblClearingBuffer.Text = "";
                     break;
 
@@ -137,7 +137,7 @@ namespace SimpleTagReadPlugin
                     btnSimpleCRead.Enabled = true;
                     btnSimpleCRead.Text = "Start";
                     txtSimpleStopAfter.Enabled = true;
-                    txtSimpleReadTime.Enabled = true;
+                    txtSimpleReaderDwell.Enabled = true;
                     break;
             }
         }
