@@ -463,12 +463,8 @@ namespace rfid_console
 
 			// The splash belongs to its own thread, so the close runs there, once that thread has
 			// made and shown it. splash is nulled so it is not closed twice.
-			SpinWait.SpinUntil(() => splash != null && splash.IsHandleCreated, 10000);
-			if (splash != null && splash.IsHandleCreated)
-				splash.Invoke((MethodInvoker)(() =>
-				{
-					splash.Close();
-				}));
+			if (SpinWait.SpinUntil(() => splash != null && splash.IsHandleCreated, 10000))
+				splash.Invoke((MethodInvoker)splash.Close);
 			splash = null;
 
 			LoadReadListManualEntries();

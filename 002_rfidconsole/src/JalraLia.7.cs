@@ -266,11 +266,6 @@ namespace rfid_console
 				// Phase 1 time never falls below 150.
 				ushort phase1Time = (ushort)Math.Max( desiredTagPop / EXPRESSO_READ_RATE * EXPRESSO_READ_RATE, 150d );
 
-				// Module types other than 1 and 2 were turned away above, before mode 4 was sent, so
-				// this throw is not reached.
-				if ( ActiveReader.modType != (MODULE_TYPE)1 && ActiveReader.modType != (MODULE_TYPE)2 )
-					throw new Exception( "TODO: Expresso mode not valid for M701 units. Need to filter list in UI" );
-
 				if ( HasDirectExpressoModeSupport( ActiveReader ) )
 					ActiveReader.SetExpressoModeParameters( phase1Time, phase2StartQ );
 				else {
