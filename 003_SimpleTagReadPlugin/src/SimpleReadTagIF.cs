@@ -25,7 +25,7 @@ namespace SimpleTagReadPlugin
         public Button btnSimpleCRead;
         public TextBox txtSimpleReaderDwell;
         private Label simpleReaderDwell;
-        public Button btnSimpleClear2;
+        public Button btnSimpleClear;
 
         /// <summary>
         /// Required designer variable.
@@ -100,7 +100,7 @@ namespace SimpleTagReadPlugin
 
         private void ConcurrentReadStateChangedHandler(object sender, JalraLia.ConcurrentReadState e)
         {
-            switch ((JalraLia.ConcurrentReadState)e)
+            switch (e)
             {
                 case JalraLia.ConcurrentReadState.Started:
                     // Elapsed time restarts at 0 for every new read.
@@ -144,7 +144,7 @@ namespace SimpleTagReadPlugin
 
         private void ContinuousReadStateChangedHandler(object sender, JalraLia.ContinuousReadReportingState e)
         {
-            switch ((JalraLia.ContinuousReadReportingState)e)
+            switch (e)
             {
                 case JalraLia.ContinuousReadReportingState.Started:
                     // Both state handlers set btnSimpleCRead.Enabled, so whichever event comes
@@ -199,7 +199,7 @@ namespace SimpleTagReadPlugin
             this.btnSimpleCRead = new System.Windows.Forms.Button();
             this.txtSimpleReaderDwell = new System.Windows.Forms.TextBox();
             this.simpleReaderDwell = new System.Windows.Forms.Label();
-            this.btnSimpleClear2 = new System.Windows.Forms.Button();
+            this.btnSimpleClear = new System.Windows.Forms.Button();
             this.tabControl1.SuspendLayout();
             this.tpgSimpleReadTags.SuspendLayout();
             this.SuspendLayout();
@@ -228,7 +228,7 @@ namespace SimpleTagReadPlugin
             this.tpgSimpleReadTags.Controls.Add(this.btnSimpleCRead);
             this.tpgSimpleReadTags.Controls.Add(this.txtSimpleReaderDwell);
             this.tpgSimpleReadTags.Controls.Add(this.simpleReaderDwell);
-            this.tpgSimpleReadTags.Controls.Add(this.btnSimpleClear2);
+            this.tpgSimpleReadTags.Controls.Add(this.btnSimpleClear);
             this.tpgSimpleReadTags.Location = new System.Drawing.Point(4, 33);
             this.tpgSimpleReadTags.Margin = new System.Windows.Forms.Padding(6);
             this.tpgSimpleReadTags.Name = "tpgSimpleReadTags";
@@ -369,17 +369,17 @@ namespace SimpleTagReadPlugin
             this.simpleReaderDwell.TabIndex = 50;
             this.simpleReaderDwell.Text = "Reader Dwell Time (ms):";
             // 
-            // btnSimpleClear2
+            // btnSimpleClear
             // 
-            this.btnSimpleClear2.Font = new System.Drawing.Font("Microsoft Sans Serif", 20.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
-            this.btnSimpleClear2.Location = new System.Drawing.Point(1217, 650);
-            this.btnSimpleClear2.Margin = new System.Windows.Forms.Padding(6);
-            this.btnSimpleClear2.Name = "btnSimpleClear2";
-            this.btnSimpleClear2.Size = new System.Drawing.Size(455, 196);
-            this.btnSimpleClear2.TabIndex = 43;
-            this.btnSimpleClear2.Text = "Clear";
-            this.btnSimpleClear2.UseVisualStyleBackColor = true;
-            this.btnSimpleClear2.Click += new System.EventHandler(this.btnSimpleClear_Click);
+            this.btnSimpleClear.Font = new System.Drawing.Font("Microsoft Sans Serif", 20.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
+            this.btnSimpleClear.Location = new System.Drawing.Point(1217, 650);
+            this.btnSimpleClear.Margin = new System.Windows.Forms.Padding(6);
+            this.btnSimpleClear.Name = "btnSimpleClear";
+            this.btnSimpleClear.Size = new System.Drawing.Size(455, 196);
+            this.btnSimpleClear.TabIndex = 43;
+            this.btnSimpleClear.Text = "Clear";
+            this.btnSimpleClear.UseVisualStyleBackColor = true;
+            this.btnSimpleClear.Click += new System.EventHandler(this.btnSimpleClear_Click);
             // 
             // SimpleReadTagIF
             // 
