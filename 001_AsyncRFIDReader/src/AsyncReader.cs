@@ -761,27 +761,27 @@ namespace AsyncRFIDReader
         [FunctionGroup("Reader Configuration Access")]
         public void GetReaderIds()
         {
-            QueueUserGetValueTask(delegate(out string[] moduleIds)
+            QueueUserGetValueTask(delegate(out string[] readerIds)
             {
-                moduleIds = new string[3];
+                readerIds = new string[3];
                 // result keeps the most recent non-OK status from the three calls. Later successes
                 // do not overwrite an earlier failure.
-                RFIDStatus result = reader.GetHardwareId(ref moduleIds[0]);
-                var id = reader.GetFirmwareId(ref moduleIds[1]);
-                if (id != RFIDStatus.OK)
-                    result = id;
+                RFIDStatus result = reader.GetHardwareId(ref readerIds[0]);
+                RFIDStatus status = reader.GetFirmwareId(ref readerIds[1]);
+                if (status != RFIDStatus.OK)
+                    result = status;
 
                 // When oldFirmware is set, the serial number is not queried and the third slot
                 // holds "Unavailable".
                 if (oldFirmware)
                 {
-                    moduleIds[2] = "Unavailable";
+                    readerIds[2] = "Unavailable";
                 }
                 else
                 {
-                    id = reader.GetSerialNumber(ref moduleIds[2]);
-                    if (id != RFIDStatus.OK)
-                        result = id;
+                    status = reader.GetSerialNumber(ref readerIds[2]);
+                    if (status != RFIDStatus.OK)
+                        result = status;
                 }
 
                 return result;
@@ -794,13 +794,13 @@ namespace AsyncRFIDReader
             {
                 moduleIds = new string[3];
                 RFIDStatus result = reader.GetModuleHardwareId(ref moduleIds[0]);
-                RFIDStatus id = reader.GetModuleFirmwareId(ref moduleIds[1]);
-                if (id != RFIDStatus.OK)
-                    result = id;
+                RFIDStatus status = reader.GetModuleFirmwareId(ref moduleIds[1]);
+                if (status != RFIDStatus.OK)
+                    result = status;
 
-                id = reader.GetModuleReaderId(ref moduleIds[2]);
-                if (id != RFIDStatus.OK)
-                    result = id;
+                status = reader.GetModuleReaderId(ref moduleIds[2]);
+                if (status != RFIDStatus.OK)
+                    result = status;
 
                 return result;
             }, GetModuleIdsReply);
@@ -810,8 +810,7 @@ namespace AsyncRFIDReader
         {
             QueueEngineeringGetValueTask(delegate(out string buildVersion)
             {
-                RFIDStatus status = (reader.GetFirmwareBuild(out buildVersion));
-                return status;
+                return reader.GetFirmwareBuild(out buildVersion);
             }, GetBuildVersionReply);
         }
 
@@ -934,9 +933,7 @@ namespace AsyncRFIDReader
             QueueUserGetValueTask(delegate(out SntpSettings sntpSettings)
             {
                 sntpSettings = new SntpSettings();
-                RFIDStatus result = reader.GetSntpConfig(out sntpSettings.sntpEnabled, out sntpSettings.sntpServer);
-
-                return result;
+                return reader.GetSntpConfig(out sntpSettings.sntpEnabled, out sntpSettings.sntpServer);
             }, GetSntpSettingsReply);
         }
 
@@ -1151,10 +1148,10 @@ namespace AsyncRFIDReader
             uint numberOfErrors = 0;
             // Fixed 32-entry buffers. ErrorList receives numberOfErrors together with the full
             // arrays.
-            uint[] codes = new uint[32];
-            ushort[] count = new ushort[32];
-            short[] modules = new short[32];
-            short[] severities = new short[32];
+            uint[] codes = new uint[ErrorList.MaxErrorCount];
+            ushort[] count = new ushort[ErrorList.MaxErrorCount];
+            short[] modules = new short[ErrorList.MaxErrorCount];
+            short[] severities = new short[ErrorList.MaxErrorCount];
 
             RFIDStatus result = reader.GetErrorList(ref numberOfErrors, ref codes, ref count, ref modules, ref severities);
 
@@ -1190,9 +1187,7 @@ namespace AsyncRFIDReader
             QueueEngineeringGetValueTask(delegate(out byte[] values)
             {
                 values = new byte[4];
-                RFIDStatus result = reader.GetNcSwitchStatus(ref values);
-
-                return result;
+                return reader.GetNcSwitchStatus(ref values);
             }, GetNcSwitchStatusReply);
         }
 
@@ -1201,9 +1196,7 @@ namespace AsyncRFIDReader
             QueueEngineeringGetValueTask(delegate(out byte[] values)
             {
                 values = new byte[4];
-                RFIDStatus result = reader.GetNoSwitchStatus(ref values);
-
-                return result;
+                return reader.GetNoSwitchStatus(ref values);
             }, GetNoSwitchStatusReply);
         }
 
@@ -1212,9 +1205,7 @@ namespace AsyncRFIDReader
             QueueEngineeringGetValueTask(delegate(out byte[] values)
             {
                 values = new byte[4];
-                RFIDStatus result = reader.GetPseSwitchStatus(ref values);
-
-                return result;
+                return reader.GetPseSwitchStatus(ref values);
             }, GetPseSwitchStatusReply);
         }
 
@@ -1645,7 +1636,7 @@ namespace AsyncRFIDReader
             {
                 RFIDStatus status = RFIDStatus.Error;
                 data = new TagData(tagData);
-                TagData passwordBankData;
+                TagData readBackData;
                 uint finalAccessPassword = 0;
 
                 // Retry updates at least a few times if not successful
@@ -1687,10 +1678,10 @@ namespace AsyncRFIDReader
                     }
                     
                     // Setup to read the data back for validate
-                    passwordBankData = new TagData(data);
+                    readBackData = new TagData(data);
                     // Reads the same bank range back to check the write.
-                    status = this.reader.ReadTagData(finalAccessPassword, tagFilter, passwordBankData.bank,
-                        passwordBankData.startWord, passwordBankData.dataWordLength, ref passwordBankData.data, out passwordBankData.accessError);
+                    status = this.reader.ReadTagData(finalAccessPassword, tagFilter, readBackData.bank,
+                        readBackData.startWord, readBackData.dataWordLength, ref readBackData.data, out readBackData.accessError);
 
                     // If read is OK - validate the read is the same.
                     if (status == RFIDStatus.OK)
@@ -1700,12 +1691,12 @@ namespace AsyncRFIDReader
                         // Compare the values. If they are all the same, we can exit our retry loop. 
                         // If not - retry the whole process from the beginning.
                         // in this way, we heavily emphasize trying to make sure things are actually correct.
-                        for (j = 0; j < passwordBankData.dataWordLength; j++)
-                            if (passwordBankData.data[j] != data.data[j])
+                        for (j = 0; j < readBackData.dataWordLength; j++)
+                            if (readBackData.data[j] != data.data[j])
                                 break;
 
                         // Everything compared successfully, we've got a winner!
-                        if (j == passwordBankData.dataWordLength)
+                        if (j == readBackData.dataWordLength)
                         {
                             Console.WriteLine(String.Format("Validation succeeded for {0} on attempt #{1}"
                                 , tagData.DataBankName, overallAttempt));
@@ -2005,13 +1996,13 @@ namespace AsyncRFIDReader
         [Helper]
         private RFIDStatus _GetHoppingTable(out HoppingTable hoppingTable)
         {
-            int tagCount = 0;
+            int freqCount = 0;
 
             hoppingTable = new HoppingTable();
 
-            RFIDStatus result = this.reader.GetHoppingFrequencies(1, ref tagCount, ref hoppingTable.frequencies);
+            RFIDStatus result = this.reader.GetHoppingFrequencies(1, ref freqCount, ref hoppingTable.frequencies);
             // The frequency count is narrowed to a byte.
-            hoppingTable.numberOfFreqs = (byte)tagCount;
+            hoppingTable.numberOfFreqs = (byte)freqCount;
 
             return result;
         }
@@ -2124,12 +2115,12 @@ namespace AsyncRFIDReader
             return reader.SetHoppingFrequencies(hoppingTable.frequencies, hoppingTable.numberOfFreqs);
         }
 
-        public void SetRegionSetting(byte protocolValue)
+        public void SetRegionSetting(byte regionCode)
         {
             QueueEngineeringSetValueTask(delegate(byte x)
             {
                 return reader.SetRegionCode(x);
-            }, protocolValue, "SetRegionSetting");
+            }, regionCode, "SetRegionSetting");
         }
 
         public void GetRegionSetting()
@@ -2253,8 +2244,7 @@ namespace AsyncRFIDReader
         {
             QueueEngineeringGetValueTask(delegate(out byte afecMode)
             {
-                RFIDStatus result = reader.GetAFECMode(out afecMode);
-                return result;
+                return reader.GetAFECMode(out afecMode);
             }, GetAfecModeReply);
         }
 
@@ -2472,24 +2462,23 @@ namespace AsyncRFIDReader
         {
             QueueBootloaderActionTask(delegate()
             {
-                var u = updater;
                 bool keepGoing = true;
                 while (keepGoing)
                 {
-                    keepGoing = u.Next();
+                    keepGoing = updater.Next();
                     if (!keepGoing)
                     {
                         if (FirmwareUpdaterErrorReporter != null)
-                            FirmwareUpdaterErrorReporter(u.ErrorMessage);
+                            FirmwareUpdaterErrorReporter(updater.ErrorMessage);
                         break;
                     }
 
                     Thread.Sleep(100);
 
                     if (FirmwareUpdateProgressReporter != null)
-                        FirmwareUpdateProgressReporter(u);
+                        FirmwareUpdateProgressReporter(updater);
 
-                    if (u.state == CodeUpdater.UpdaterStates.IDLE)
+                    if (updater.state == CodeUpdater.UpdaterStates.IDLE)
                     {
                         // work complete!
                         break;
@@ -2769,7 +2758,7 @@ namespace AsyncRFIDReader
         }
 
         /// <summary>
-        /// Four passes in order: the first two template entries, one frame per registerData entry,
+        /// Four passes in order: the first two template entries, one frame per freqIndex entry,
         /// filler frames up to 50 in total, and then the remaining five template entries. Each
         /// frame writes three consecutive registers from 0x2237, so 50 frames cover 150 registers,
         /// from 0x2237 up to 0x22CC.
@@ -2801,11 +2790,11 @@ namespace AsyncRFIDReader
                         registers.Add(new byte[] { 0xCF, 0x22, 0x53, 0x31, 0x00, 0x00 });
                         registers.Add(new byte[] { 0x05, 0x1b, 0x54, 0x30, 0x00, 0x00 });
 
-                        byte[] registerData = new byte[]{ 0x61, 0x6B, 0x63, 0x73, 0x69, 0x71, 0x67, 0x6F, 0x65, 0x6D };
+                        byte[] freqIndex = new byte[]{ 0x61, 0x6B, 0x63, 0x73, 0x69, 0x71, 0x67, 0x6F, 0x65, 0x6D };
                         int numSelectFrames = 2;
                         // Filler count that brings the frame total to 50. Example: 10 entries
                         // leave 40.
-                        int unusedState1FrameCount = 50 - registerData.Length;
+                        int unusedState1FrameCount = 50 - freqIndex.Length;
                         int state23FrameCount = registers.Count - numSelectFrames;
                         
                         //send custom mode select data
@@ -2835,8 +2824,8 @@ namespace AsyncRFIDReader
 
                                 case 2:
                                 case 3:
-                                    int start23 = (i == 2 ? 0 : registerData.Length);
-                                    int count23 = (i == 2 ? registerData.Length : unusedState1FrameCount);
+                                    int start23 = (i == 2 ? 0 : freqIndex.Length);
+                                    int count23 = (i == 2 ? freqIndex.Length : unusedState1FrameCount);
 
                                     for (int j = start23; j < (start23 + count23); j++)
                                     {
@@ -2868,7 +2857,7 @@ namespace AsyncRFIDReader
                                             registerId = new byte[] { (byte)((currentRegister & 0x00FF)), (byte)((currentRegister & 0xFF00) >> 8) };
                                             // The index byte is ORed into the low byte. Example:
                                             // 0x61 gives 0x00180E61, sent as 61 0E 18 00.
-                                            value = Int32ToLittleEndianBytes(((i == 2) ? (State2FrameData | (uint)registerData[j]) : State3FrameData));
+                                            value = Int32ToLittleEndianBytes(((i == 2) ? (State2FrameData | (uint)freqIndex[j]) : State3FrameData));
                                             byte[] commandData = new byte[registerId.Length + value.Length];
                                             Array.Copy(registerId, commandData, registerId.Length);
                                             Array.Copy(value, 0, commandData, registerId.Length, value.Length);
@@ -2955,10 +2944,10 @@ namespace AsyncRFIDReader
         /// <summary>
         /// Same four-pass sequence as ProgramChinaCustomMode, 50 frames of three registers, but
         /// only RFIDStatus.Error is reported. Template entries 5 and 6 get their bytes 2 and 3
-        /// replaced by regionId1 and regionId2. code3b is the third register of each filler frame,
+        /// replaced by regionId1 and regionId2. state3FrameEnd is the third register of each filler frame,
         /// and its default equals State2FrameEnd.
         /// </summary>
-        private void ProgramCustomRegion(string regionName, byte[] regionId1, byte[] regionId2, byte[] freqIndex, uint code3b = 0x14070100)
+        private void ProgramCustomRegion(string regionName, byte[] regionId1, byte[] regionId2, byte[] freqIndex, uint state3FrameEnd = 0x14070100)
         {
             try
             {
@@ -3062,7 +3051,7 @@ namespace AsyncRFIDReader
                                         // Third command
                                         {
                                             registerId = new byte[] { (byte)((currentRegister & 0x00FF)), (byte)((currentRegister & 0xFF00) >> 8) };
-                                            value = Int32ToLittleEndianBytes(((i == 2) ? State2FrameEnd : code3b));
+                                            value = Int32ToLittleEndianBytes(((i == 2) ? State2FrameEnd : state3FrameEnd));
                                             byte[] commandData = new byte[registerId.Length + value.Length];
                                             Array.Copy(registerId, commandData, registerId.Length);
                                             Array.Copy(value, 0, commandData, registerId.Length, value.Length);

@@ -277,8 +277,6 @@ namespace AsyncRFIDReader {
 	
 
 		public bool GetBootloaderVersion() {
-			bool result = false;
-
 			this.BuffLen = 0;
 			this.TxPacketLen = 0;
 			
@@ -294,8 +292,7 @@ namespace AsyncRFIDReader {
 			Buff[this.BuffLen++] = (byte)(crcVal & 0xFF);
 			Buff[this.BuffLen++] = (byte)((crcVal >> 8) & 0xFF);
 			
-			result = PrepAndSendPacket();
-			return result;
+			return PrepAndSendPacket();
 		}
 		
 
@@ -360,12 +357,11 @@ namespace AsyncRFIDReader {
 						// length, address, type and checksum bytes are all sent as is.
 						s = s.Substring(1);
 						for( int i = 0; i < s.Length/2; i++ ) {
-							String s1 = s.Substring( i*2, 2 );
-							Buff[this.BuffLen++] = System.Convert.ToByte( s1, 16);
+							Buff[this.BuffLen++] = System.Convert.ToByte( s.Substring( i*2, 2 ), 16);
 						}
 					}
 					// Integer division; 37 of 200 lines reports 18.
-					int percentageProgress = 0 + ( 100*this.currentProgramLine )/this.hexFileLineCount;
+					int percentageProgress = ( 100*this.currentProgramLine )/this.hexFileLineCount;
 					if( this.OnProgressPercentage != null) this.OnProgressPercentage( percentageProgress );
 
 					//2 byte crc
@@ -437,7 +433,7 @@ namespace AsyncRFIDReader {
 					if( this.Type == UpdaterType.BOOTSTRAP )
 						this.ErrorMessage = string.Format( "Bootstrap CRC incorrect: expected {0}, got {1}", 0x0001, this.fwCRC );
 					else
-						this.ErrorMessage = string.Format( string.Format( "Firmware CRC incorrect: expected {0:X}, got {1:X}", fCRC, this.fwCRC ));
+						this.ErrorMessage = string.Format( "Firmware CRC incorrect: expected {0:X}, got {1:X}", fCRC, this.fwCRC );
 					Console.WriteLine(this.ErrorMessage);
 					bRT = false;
 				}
@@ -556,9 +552,7 @@ namespace AsyncRFIDReader {
 	
 		private uint PA_TO_KVA0( uint adr ) {
 			// Sets the top bit, so physical 0x1D000000 maps to 0x9D000000.
-			uint va = adr | 0x80000000;
-		
-			return va;
+			return adr | 0x80000000;
 		}
 
 		
@@ -574,8 +568,7 @@ namespace AsyncRFIDReader {
 				BuffLen		= 0;
 				s			= s.Substring(1);
 				for( int i = 0; i < s.Length/2; i++ ) {
-					String s1	= s.Substring( i*2, 2 );
-					Buff[BuffLen++]	= System.Convert.ToByte( s1, 16);
+					Buff[BuffLen++]	= System.Convert.ToByte( s.Substring( i*2, 2 ), 16);
 				}
 				rec.RecDataLen	= Buff[0];
 				rec.RecType	= (HEX_REC_TYPE) Buff[3];
@@ -587,12 +580,12 @@ namespace AsyncRFIDReader {
 					// base.
 					rec.Address = ( ( ( (uint) Buff[1]) << 8 & 0xFF00) | (uint) Buff[2] & 0x00FF) & 0xFFFF;
 					rec.Address = rec.Address + rec.ExtLinAddress + rec.ExtSegAddress;
-					uint tempAdrs = PA_TO_KVA0( rec.Address );
-					if (rec.MaxAddress < tempAdrs + rec.RecDataLen) {
-						rec.MaxAddress = tempAdrs + rec.RecDataLen;
+					uint kVA0_Address = PA_TO_KVA0( rec.Address );
+					if (rec.MaxAddress < kVA0_Address + rec.RecDataLen) {
+						rec.MaxAddress = kVA0_Address + rec.RecDataLen;
 					}
-					if (rec.MinAddress > tempAdrs) {
-						rec.MinAddress = tempAdrs;
+					if (rec.MinAddress > kVA0_Address) {
+						rec.MinAddress = kVA0_Address;
 					}
 					break;
 				}
@@ -670,8 +663,7 @@ namespace AsyncRFIDReader {
 				BuffLen		= 0;
 				s			= s.Substring(1);
 				for( int i = 0; i < s.Length/2; i++ ) {
-					String s1	= s.Substring( i*2, 2 );
-					Buff[BuffLen++]	= System.Convert.ToByte( s1, 16);
+					Buff[BuffLen++]	= System.Convert.ToByte( s.Substring( i*2, 2 ), 16);
 				}
 				rec.RecDataLen	= Buff[0];
 				rec.RecType		= (HEX_REC_TYPE) Buff[3];

@@ -80,10 +80,10 @@ namespace AsyncRFIDReader
             INTERNAL_ERROR = 12
         }
 
-        public FirmwareUpdaterStateMachine(AsyncReader oReaderToUpdate, String sIpAddress, UpdaterConfigInfo aUpdaterSteps, bool bForceLoadAppFirst)
+        public FirmwareUpdaterStateMachine(AsyncReader oReaderToUpdate, String sIpAddress, UpdaterConfigInfo oUpdaterConfigInfo, bool bForceLoadAppFirst)
         {
             ActiveReader = oReaderToUpdate;
-            jUpdaterConfigInfo = aUpdaterSteps;
+            jUpdaterConfigInfo = oUpdaterConfigInfo;
             _bForceLoadAppFirst = bForceLoadAppFirst;            
             // Removing before adding keeps the handler subscribed only once if the same reader is
             // passed to another updater.
@@ -357,9 +357,9 @@ namespace AsyncRFIDReader
             if (_iLoadStep < jUpdaterConfigInfo.Steps.Length)
             {
                 // Example: _iLoadStep 1 of 3 steps gives "Step 2 of 3. Updating bootloader.".
-                String sRemainingSteps = String.Format("Step {0} of {1}. ", _iLoadStep + 1,jUpdaterConfigInfo.Steps.Length) +
+                String sStepMessage = String.Format("Step {0} of {1}. ", _iLoadStep + 1,jUpdaterConfigInfo.Steps.Length) +
                     "Updating " + jUpdaterConfigInfo.Steps[_iLoadStep].code_type + ".";
-                OnProgressInfoSent?.Invoke(CurrentUpdaterState, sRemainingSteps);
+                OnProgressInfoSent?.Invoke(CurrentUpdaterState, sStepMessage);
 
                 if (jUpdaterConfigInfo.Steps[_iLoadStep].code_type == "bootloader")
                 {
