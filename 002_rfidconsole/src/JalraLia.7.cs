@@ -120,7 +120,6 @@ namespace rfid_console
 		/// <summary>
 		/// Set the search mode from the UI.
 		/// </summary>
-		[Reworked]
 		private void btnSetGen2Params_Click( object sender, EventArgs e )
 		{
 			if( !SetupCommunications( false ) ) return;
@@ -215,7 +214,6 @@ namespace rfid_console
 		/// <summary>
 		/// Sets the link parameters from the UI.
 		/// </summary>
-		[Reworked]
 		private void btnSetLinkParameters_Click( object sender, EventArgs e )
 		{
 			if( !SetupCommunications( false ) ) return;
@@ -402,7 +400,6 @@ namespace rfid_console
         /// Sets the reader name from the UI.
         /// </summary>
         [FunctionGroup( "Get/Set Reader Name, Type & Configuration" )]
-        [Reworked]
         private void btnSetReaderName_Click( object sender, EventArgs e )
 		{
 			if( !SetupCommunications( false ) ) return;
@@ -424,7 +421,6 @@ namespace rfid_console
 		/// <summary>
 		/// Gets the reader configuration from the ui.
 		/// </summary>
-		[Reworked]
 		private void btnGetReaderConfig_Click( object sender, EventArgs e )
 		{
 			if( !SetupCommunications( false ) ) return;
@@ -569,7 +565,6 @@ namespace rfid_console
 		/// Fetches status of all POE switches from the UI.
 		/// </summary>
 		[FunctionGroup( "POE Query and Control" )]
-		[Reworked]
 		private void btnGetPOESetup_Click( object sender, EventArgs e )
 		{
 			if( !SetupCommunications( false ) ) return;
@@ -654,7 +649,6 @@ namespace rfid_console
 		/// <summary>
 		/// Sets the PoE Switches of the type Normally Closed from the UI
 		/// </summary>
-		[Reworked]
 		private void btnUpdateNCSetup_Click( object sender, EventArgs e )
 		{
 			if( !SetupCommunications( false ) ) return;
@@ -674,7 +668,6 @@ namespace rfid_console
 		/// <summary>
 		/// Sets the PoE Switches of the type Normally Open from the UI
 		/// </summary>
-		[Reworked]
 		private void btnUpdateNOSetup_Click( object sender, EventArgs e )
 		{
 			if( !SetupCommunications( false ) ) return;
@@ -694,7 +687,6 @@ namespace rfid_console
 		/// <summary>
 		/// Sets the PoE Switches of the type Power Source Equipment from the UI
 		/// </summary>
-		[Reworked]
 		private void btnUpdatePseSetup_Click( object sender, EventArgs e )
 		{
 			if( !SetupCommunications( false ) ) return;
@@ -718,7 +710,6 @@ namespace rfid_console
 		/// <summary>
 		/// Sets the GPOs individually from the UI
 		/// </summary>
-		[Reworked]
 		private void btnUpdateGPOs_Click( object sender, EventArgs e )
 		{
 			if( !SetupCommunications( false ) ) return;
@@ -761,7 +752,6 @@ namespace rfid_console
 		/// Sets the 24V State and Activate on Startup with the 24V State
 		/// from the UI
 		/// </summary>
-		[Reworked]
 		private void btnUpdate24V_Click( object sender, EventArgs e )
 		{
 			if( !SetupCommunications( false ) ) return;
@@ -800,7 +790,6 @@ namespace rfid_console
 		/// <summary>
 		/// Updates the Temperature Notification Settings from the UI
 		/// </summary>
-		[Reworked]
 		private void btnUpdateTempAlerts_Click( object sender, EventArgs e )
 		{
 			if( !SetupCommunications( false ) ) return;
@@ -847,7 +836,6 @@ namespace rfid_console
 		/// <summary>
 		/// Saves the current configuration per the UI.
 		/// </summary>
-		[Reworked]
 		private void btnSaveCurrentConfiguration_Click( object sender, EventArgs e )
 		{
 			if( !SetupCommunications( false ) ) return;
@@ -862,7 +850,6 @@ namespace rfid_console
 		/// <summary>
 		/// Restores the saved configuration from the UI.
 		/// </summary>
-		[Reworked]
 		private void btnRestoreSavedConfig_Click( object sender, EventArgs e )
 		{
 			if( !SetupCommunications( false ) ) return;
@@ -877,7 +864,6 @@ namespace rfid_console
 		/// <summary>
 		/// Restore the factory default configuration per the UI.
 		/// </summary>
-		[Reworked]
 		private void btnResetToDefaultConfig_Click( object sender, EventArgs e )
 		{
 			if( !SetupCommunications( false ) ) return;
@@ -896,7 +882,6 @@ namespace rfid_console
 		/// <summary>
 		/// Changes the antenna sequence and restarts reader.
 		/// </summary>
-		[Reworked]
 		public void btnUpdateAntennaSequence_Click( object sender, EventArgs e )
 		{
 			// The read buttons' text is the only record of an inventory in progress. Calling a

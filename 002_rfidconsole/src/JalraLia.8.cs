@@ -56,7 +56,6 @@ namespace rfid_console
             badAntennaSelection = currentView.UpdateConnectedAntennas(connectedAntennasG, antennaSequenceG);
         }
 
-        [Reworked]
         private void btnCheckTemperature_Click(object sender, EventArgs e)
         {
             if (!SetupCommunications(false))
@@ -76,7 +75,6 @@ namespace rfid_console
                 DisplayUserCommandStatus(status, caller);
         }
 
-        [Reworked]
         private void btnGetReturnLoss_Click(object sender, EventArgs e)
         {
             if (!SetupCommunications(false))
@@ -96,7 +94,6 @@ namespace rfid_console
             this.DoInvokedUpdate(x => txtPortReturnLoss.Text = x.ToString("0.0"), portReturnLoss);
         }
  
-        [Reworked]
         private void btnGetProfileTime_Click(object sender, EventArgs e)
         {
             if (!SetupCommunications(false))
@@ -135,7 +132,6 @@ namespace rfid_console
             lblBLStatus.Text = blUpdater.StateString();
         }
 
-        [Reworked]
         private void btnReboot_Click(object sender, EventArgs e)
         {
             if (!SetupCommunications(false))
@@ -186,7 +182,6 @@ namespace rfid_console
             }
         }
 
-        [Reworked]
         private void btnBLNext_Click(object sender, EventArgs e)
         {
 	        // The iType selects the tag in ValidUpgradeCheck: 0 is bootloader, 1 is application
@@ -472,7 +467,6 @@ namespace rfid_console
             }));
         }
 
-        [Reworked]
         private void mniBLVerifyFirmware_Click(object sender, EventArgs e)
         {
             blUpdater.Type = chkBootstrapCode.Checked ? CodeUpdater.UpdaterType.BOOTSTRAP : CodeUpdater.UpdaterType.BOOTLOADER;
@@ -504,7 +498,6 @@ namespace rfid_console
             return false;
         }
 
-        [Reworked]
         private void mniBLRestartApplication_Click(object sender, EventArgs e)
         {
             progbarBLProgramming.Enabled = false;
@@ -558,7 +551,6 @@ namespace rfid_console
             }
         }
 
-        [Reworked]
         private void btnNext_Click(object sender, EventArgs e)
         {
 	        if (!developerView && !ValidUpgradeCheck(txtAppFirmwareFilename.Text, 1))
@@ -915,7 +907,6 @@ namespace rfid_console
                 readerCollection[activeReaderIndex].VerifyApplicationFirmware(appUpdater);
         }
 
-        [Reworked]
         private void mniRestartApplication_Click(object sender, EventArgs e)
         {
             progbarProgramming.Enabled = false;

@@ -809,7 +809,6 @@ namespace rfid_console
         /// <summary>
         /// Restore the continous read setup with the starting reader settings. 
         /// </summary>
-        [Reworked]
         void RestoreContinuousReadSetup()
         {
             // restore the original display values

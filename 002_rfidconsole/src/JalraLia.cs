@@ -248,7 +248,6 @@ namespace rfid_console
             if (chkUpdateEPC.Checked) chkUpdatePC.Checked = false;
         }
 
-        [Reworked]
         private void lstTagInventory_SelectedIndexChanged(object sender, EventArgs e) {
             if (lstTagInventory.SelectedItem == null) return;
             if (!SetupCommunications(false)) return;
@@ -895,7 +894,6 @@ namespace rfid_console
         /// Each combo adds a lock or unlock setting only for the exact, case-sensitive text "Lock"
         /// or "Unlock". Any other choice leaves that field as constructed.
         /// </summary>
-        [Reworked]
         private void btnUpdateTagLocks_Click(object sender, EventArgs e) {
             if (!SetupCommunications(false)) return;
             DisplayTagAccessMessage("");
@@ -954,7 +952,6 @@ namespace rfid_console
         /// The kill password is confirmed in a dialog that reopens until it parses or is cancelled.
         /// The filter is built from the TID boxes, so the targeted tag is the one they show.
         /// </summary>
-        [Reworked]
         private void btnKillTag_Click(object sender, EventArgs e) {
             if (!SetupCommunications(false)) return;
             DisplayTagAccessMessage("");

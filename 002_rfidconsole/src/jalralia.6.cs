@@ -309,7 +309,6 @@ namespace rfid_console
         #endregion Reader Discovery handling
 
 
-        [Reworked]
         private void ReadSensorSetup()
         {
             // The form is cleared first, so values from a previously selected reader never remain
@@ -468,7 +467,6 @@ namespace rfid_console
             });
         }
 
-        [Reworked]
         public void ReadAutostartSensorSetup(int autostartIndex)
         {
             // Later replies and button handlers find the reader through this index.
@@ -506,7 +504,6 @@ namespace rfid_console
             reader.GetReaderIds();
         }
 
-        [Reworked]
         private void btnApplyInventoryFilter_Click(object sender, EventArgs e)
         {
             if (SetupCommunications(false) == false) return;
@@ -657,7 +654,6 @@ namespace rfid_console
 
       
         #region Set Connection(Ethernet and Heartbeat) properties functions
-        [Reworked]
         private void btnSetIpv4Info_Click(object sender, EventArgs e)
         {
             if (SetupCommunications(false) == false) return;
@@ -751,7 +747,6 @@ namespace rfid_console
             });
         }
 
-        [Reworked]
         private void btnSetHeartbeatInfo_Click(object sender, EventArgs e)
         {
             if (SetupCommunications(false) == false) return;
@@ -834,7 +829,6 @@ namespace rfid_console
             });
         }
 
-        [Reworked]
         private void btnToggleLocatorSignal_Click(object sender, EventArgs e)
         {
             if (SetupCommunications(false) == false) return;
@@ -860,7 +854,6 @@ namespace rfid_console
             });
         }
 
-        [Reworked]
         private void btnGetBLPortNumber_Click(object sender, EventArgs e)
         {
             if (SetupCommunications(false) == false) return;
@@ -883,7 +876,6 @@ namespace rfid_console
                     lblBLVersionNumber.Text = String.Format("V{0}.{1}", blInfo.major, blInfo.minor);
             });
 
-        [Reworked]
         private void btnSetBLPortNumber_Click(object sender, EventArgs e)
         {
             ushort portNumber;
@@ -901,7 +893,6 @@ namespace rfid_console
             readerCollection[activeReaderIndex].SetBootloaderPortNumber(portNumber);
         }
 
-        [Reworked]
         private void btnShowErrors_Click(object sender, EventArgs e)
         {
             if (SetupCommunications(false) == false) return;
@@ -930,7 +921,6 @@ namespace rfid_console
                 txtErrorCount.Text = errorList.errorCount.ToString();
             });
 
-        [Reworked]
         private void btnClearErrorList_Click(object sender, EventArgs e)
         {
             if (SetupCommunications(false) == false) return;

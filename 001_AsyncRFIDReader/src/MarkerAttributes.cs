@@ -4,9 +4,6 @@ namespace AsyncRFIDReader {
 	/// <summary>
 	/// Marker attribute with no members; it changes no behavior by itself.
 	/// </summary>
-	public class Reworked : Attribute {
-		public Reworked() : base() { }
-	}
 	public class Helper : Attribute {
 		public Helper() : base() { }
 	}
