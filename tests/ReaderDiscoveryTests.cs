@@ -56,7 +56,7 @@ namespace Tests
 			Assert.Contains("\"IPAddress\":\"127.0.0.3\"", (string)ConsoleFixture.Settings["SavedReaders"]);
 
 			fx.Click("btnClearReaderList_Click");
-			fx.Call("LoadReadListManualEntries");
+			fx.Call("LoadReaderListManualEntries");
 			int row = Row("127.0.0.3", "** 127.0.0.3 **");
 			Assert.Equal("Yes", Props(row).FindItem("Manual"));
 

@@ -227,7 +227,7 @@ namespace Tests
 			fx.Click("copyToolStripMenuItem_Click");
 			Assert.Equal("10002000300040005000600070008000", fx.OnUi(() => Clipboard.GetText()));
 			fx.OnUi(() => Clipboard.SetText("3400-0001-0002-0003-0004-0005-0006-0007-0008"));
-			fx.Click("toolStripMenuItem1_Click");
+			fx.Click("pasteUserDataToolStripMenuItem_Click");
 			Assert.Equal(new[] { "0001", "0008" }, new[] { "txtUM1", "txtUM8" }.Select(fx.Text));
 		}
 	}

@@ -8,7 +8,7 @@ namespace rfid_console
     public class AdvancedFeaturesWarning : Form
     {
         private Label lblWarning;
-        public CheckBox cbxSuppressWarning;
+        public CheckBox chkSuppressWarning;
         private Button btnOK;
         private Button btnCancel;
 
@@ -22,7 +22,7 @@ namespace rfid_console
         private void InitializeComponent()
         {
             this.lblWarning = new System.Windows.Forms.Label();
-            this.cbxSuppressWarning = new System.Windows.Forms.CheckBox();
+            this.chkSuppressWarning = new System.Windows.Forms.CheckBox();
             this.btnOK = new System.Windows.Forms.Button();
             this.btnCancel = new System.Windows.Forms.Button();
             this.SuspendLayout();
@@ -34,13 +34,13 @@ namespace rfid_console
             this.lblWarning.Size = new System.Drawing.Size(356, 60);
             this.lblWarning.Text = "These pages change advanced reader settings. Wrong values can stop the reader from reading tags. Continue?";
             // 
-            // cbxSuppressWarning
+            // chkSuppressWarning
             // 
-            this.cbxSuppressWarning.AutoSize = true;
-            this.cbxSuppressWarning.Location = new System.Drawing.Point(12, 80);
-            this.cbxSuppressWarning.Name = "cbxSuppressWarning";
-            this.cbxSuppressWarning.TabIndex = 2;
-            this.cbxSuppressWarning.Text = "Do not show this warning again";
+            this.chkSuppressWarning.AutoSize = true;
+            this.chkSuppressWarning.Location = new System.Drawing.Point(12, 80);
+            this.chkSuppressWarning.Name = "chkSuppressWarning";
+            this.chkSuppressWarning.TabIndex = 2;
+            this.chkSuppressWarning.Text = "Do not show this warning again";
             // 
             // btnOK
             // 
@@ -64,7 +64,7 @@ namespace rfid_console
             this.CancelButton = this.btnCancel;
             this.ClientSize = new System.Drawing.Size(380, 143);
             this.Controls.Add(this.lblWarning);
-            this.Controls.Add(this.cbxSuppressWarning);
+            this.Controls.Add(this.chkSuppressWarning);
             this.Controls.Add(this.btnOK);
             this.Controls.Add(this.btnCancel);
             this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog;

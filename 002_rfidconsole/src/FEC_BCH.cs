@@ -73,23 +73,23 @@ namespace rfid_console
 		/// Takes the n-bit word (data in its first dataSize bits, the rest ignored) and returns the whole
 		/// code word: the same data bits followed by the check bits.
 		/// </summary>
-		public void encode(byte[] dataIn, out byte[] errorCorrection)
+		public void encode(byte[] dataIn, out byte[] codeWord)
 		{
 			int r = n - dataSize;
 			int[] rem = new int[r];	// remainder of data(x) * x^r divided by gen(x)
-			errorCorrection = new byte[(n + 7) / 8];
+			codeWord = new byte[(n + 7) / 8];
 			for (int i = 0; i < dataSize; i++)
 			{
 				int bit = Bit(dataIn, i), fb = bit ^ rem[r - 1];
 				if (bit == 1)
-					Flip(errorCorrection, i);
+					Flip(codeWord, i);
 				for (int j = r - 1; j > 0; j--)
 					rem[j] = rem[j - 1] ^ (fb & gen[j]);
 				rem[0] = fb & gen[0];
 			}
 			for (int j = 0; j < r; j++)
 				if (rem[r - 1 - j] == 1)
-					Flip(errorCorrection, dataSize + j);
+					Flip(codeWord, dataSize + j);
 		}
 
 		/// <summary>

@@ -583,13 +583,13 @@ namespace rfid_console
 		/// <param name="e"></param>
 		private void chkClearNonCommunicatingReaders_CheckedChanged(object sender, EventArgs e)
 		{
-			// The first check runs 30 s after enabling and then every 120 s. A due time of -1
-			// stops the timer. Because two equal samples are needed, a silent reader is dropped
-			// about 120 to 240 s after its last heartbeat.
+			// The first check runs 30 s after enabling and then every 120 s. A due time of
+			// Timeout.Infinite stops the timer. Because two equal samples are needed, a silent
+			// reader is dropped about 120 to 240 s after its last heartbeat.
 			if (chkClearNonCommunicatingReaders.Checked)
 				checkTimedOutReadersTimer.Change(30000, 120000);
 			else
-				checkTimedOutReadersTimer.Change(-1, 120000);
+				checkTimedOutReadersTimer.Change(System.Threading.Timeout.Infinite, 120000);
 
 			rfid_console.Properties.Settings.Default.ClearNonCommReaders = chkClearNonCommunicatingReaders.Checked;
 			rfid_console.Properties.Settings.Default.Save();
@@ -638,7 +638,7 @@ namespace rfid_console
 			if (tabConsoleSetup.SelectedTab != tbpSaveToDb)
 				return;
 
-			List<string> sysDsnList = new List<string>();
+			List<string> dsnList = new List<string>();
 			lstSystemDataSources.Items.Clear();
 			lstUserDataSources.Items.Clear();
 			lstTables.Items.Clear();
@@ -646,16 +646,16 @@ namespace rfid_console
 
 			// System DSNs come from HKLM and user DSNs from HKCU. A saved DSN is looked up only
 			// among the user DSNs.
-			sysDsnList.AddRange(dbConnection.EnumSystemDSNs(Registry.LocalMachine));
-			foreach (string sdsn in sysDsnList)
+			dsnList.AddRange(dbConnection.EnumSystemDSNs(Registry.LocalMachine));
+			foreach (string sdsn in dsnList)
 			{
 				lstSystemDataSources.Items.Add(sdsn);
 				Console.WriteLine(sdsn);
 			}
 
-			sysDsnList.Clear();
-			sysDsnList.AddRange(dbConnection.EnumUserDSNs(Registry.CurrentUser));
-			foreach (string dsn in sysDsnList)
+			dsnList.Clear();
+			dsnList.AddRange(dbConnection.EnumUserDSNs(Registry.CurrentUser));
+			foreach (string dsn in dsnList)
 			{
 				lstUserDataSources.Items.Add(dsn);
 				Console.WriteLine(dsn);
@@ -900,8 +900,7 @@ namespace rfid_console
 				JalraLiaProperties rdrProps = (JalraLiaProperties)lstSensors.SelectedItems[0].Tag;
 				string name = rdrProps.FindItem("ReaderName");
 				messageResult.Text = "Disconnecting from " + name + Environment.NewLine;
-				AsyncReader activeReaderManager = readerCollection[activeReaderIndex];
-				activeReaderManager.Close();
+				readerCollection[activeReaderIndex].Close();
 			}
 		}
 
@@ -1008,8 +1007,7 @@ namespace rfid_console
 					}
 
 					messageResult.Text = "Disconnecting from " + rdrProps["ReaderName"] + Environment.NewLine;
-					AsyncReader activeReaderManager = readerCollection[activeReaderIndex];
-					activeReaderManager.Close();
+					readerCollection[activeReaderIndex].Close();
 
 					// Name and address change only while the name still has the "** ip **" form
 					// built when the reader was added. Otherwise the address typed in the dialog
@@ -1047,30 +1045,30 @@ namespace rfid_console
 
 		private void SaveReaderListManualEntries()
 		{
-			List<JalraLiaProperties> l = new List<JalraLiaProperties>();
+			List<JalraLiaProperties> manualEntries = new List<JalraLiaProperties>();
 			foreach (ListViewItem rdrItem in lstSensors.Items)
 			{
 				JalraLiaProperties rdrProps = (JalraLiaProperties)rdrItem.Tag;
 				if (rdrProps.FindItem("Manual") == "Yes") 
-					l.Add(rdrProps);
+					manualEntries.Add(rdrProps);
 			}
 
 			// Only entries with Manual = "Yes" are stored, as a JSON array that
-			// LoadReadListManualEntries reads back.
-			string json = Newtonsoft.Json.JsonConvert.SerializeObject(l);
+			// LoadReaderListManualEntries reads back.
+			string json = Newtonsoft.Json.JsonConvert.SerializeObject(manualEntries);
 			System.Console.WriteLine(json);
 			rfid_console.Properties.Settings.Default.SavedReaders = json;
 			rfid_console.Properties.Settings.Default.Save();
 		}
 
-		private void LoadReadListManualEntries()
+		private void LoadReaderListManualEntries()
 		{
 			string json = rfid_console.Properties.Settings.Default.SavedReaders;
 			// An empty setting is read as an empty array, so nothing is loaded on first use.
 			if (json == "") json = "[]";
-			List<JalraLiaProperties> l =
+			List<JalraLiaProperties> manualEntries =
 				Newtonsoft.Json.JsonConvert.DeserializeObject<List<JalraLiaProperties>>(json);
-			foreach (JalraLiaProperties rdrPropsItem in l)
+			foreach (JalraLiaProperties rdrPropsItem in manualEntries)
 			{
 				HeartbeatEventArgs e_hb = new HeartbeatEventArgs();
 				e_hb.HeartbeatProperties = rdrPropsItem;

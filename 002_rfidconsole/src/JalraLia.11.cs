@@ -435,7 +435,7 @@ namespace rfid_console
                 }
                 else
                 {
-                    cbxFilterMaskBank.SelectedItem = (int)0;
+                    cbxFilterMaskBank.SelectedItem = 0;
                     cbxFilterMaskBank.SelectedIndex = 0;
                     txtFilterMaskLength.Text = "0";
                     txtFilterStartAddress.Text = "0";
@@ -940,7 +940,7 @@ namespace rfid_console
             Clipboard.SetText(sTempText);
         }
 
-        private void toolStripMenuItem1_Click(object sender, EventArgs e)
+        private void pasteUserDataToolStripMenuItem_Click(object sender, EventArgs e)
         {
             string[] saParsedData = new string[8];
 
@@ -956,7 +956,7 @@ namespace rfid_console
             txtUM8.Text = saParsedData[7];
         }
 
-        private void copyToolStripMenuItem1_Click(object sender, EventArgs e)
+        private void copyUserDataToolStripMenuItem_Click(object sender, EventArgs e)
         {
             string sTempText = "";
             sTempText += txtUM1.Text;
@@ -970,7 +970,7 @@ namespace rfid_console
             Clipboard.SetText(sTempText);
         }
 
-        private void label31_Click(object sender, EventArgs e)
+        private void lblGeneralConsoleSettings_Click(object sender, EventArgs e)
         {
 
         }

@@ -7,7 +7,7 @@ using RFID.Reader;
 namespace rfid_console
 {
 	/// <summary>
-	/// Nested types, constants and fields of JalraLia that the other parts use but no part declared.
+	/// Nested types, constants and fields shared by the other parts of JalraLia.
 	/// </summary>
 	public partial class JalraLia
 	{
@@ -38,6 +38,6 @@ namespace rfid_console
 		private ConcurrentQueue<SensorInfo> sensorInfoQueue;	// reads waiting for TagListUpdateTimer_Tick
 		private Splash splash;					// set on the splash thread, closed in JalraLia_Load
 		private readonly object lockObject = new object();	// keeps TagListUpdateTimer_Tick ticks from overlapping
-		private DateTime timing0, timing1;		// read start and read complete times
+		private DateTime readStartTime, readCompleteTime;		// read start and read complete times
 	}
 }

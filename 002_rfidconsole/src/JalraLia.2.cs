@@ -424,8 +424,8 @@ namespace rfid_console
             //Start Concurrent Read
             if (btnReadConcurrently.Text == "Start Concurrent Read")
             {
-                bool shouldContinue = false;
-                // Answering No sets shouldContinue, which skips the whole start.
+                bool cancelRead = false;
+                // Answering No sets cancelRead, which skips the whole start.
                 if (badAntennaSelection && btnReadContinuous.Text == "Read")
                 {
                     DialogResult result = MessageBox.Show("The current antenna sequence includes a port without an antenna connected. " +
@@ -433,11 +433,11 @@ namespace rfid_console
                     if (result == System.Windows.Forms.DialogResult.No)
                     {
                         messageResult.Clear();
-                        shouldContinue = true;
+                        cancelRead = true;
                     }
                 }
 
-                if (!shouldContinue)
+                if (!cancelRead)
                 {
                     if (!DoConcurrentReadValidation())
                         return;
@@ -456,7 +456,7 @@ namespace rfid_console
                         // This 200 ms one-shot runs StartupClockTimer_Tick. readClocksStarted is
                         // cleared under clockLock first, so a previous cycle stopped during
                         // startup does not stop the clocks from starting.
-                        readerDwellTimer = new System.Threading.Timer(StartupClockTimer_Tick, WhichInventoryActive.CONCURRENT_READING, 200, -1);
+                        readerDwellTimer = new System.Threading.Timer(StartupClockTimer_Tick, WhichInventoryActive.CONCURRENT_READING, 200, Timeout.Infinite);
                     }
                     if (!InitiateConcurrentRead()) //Start readers inventory loops
                         return;
@@ -494,7 +494,7 @@ namespace rfid_console
                 {
                     // A period of -1 makes this a one-shot timer. The callback rearms it after
                     // each restart. A dwell of 0 never fires, so the readers read on.
-                    readerDwellTimer = new System.Threading.Timer(ConcurrentReadDwellTimer_Tick, null, readerDwellTime == 0 ? Timeout.Infinite : readerDwellTime, -1);
+                    readerDwellTimer = new System.Threading.Timer(ConcurrentReadDwellTimer_Tick, null, readerDwellTime == 0 ? Timeout.Infinite : readerDwellTime, Timeout.Infinite);
                     readTimeTimer.Change(1000, 1000);       //Start up seconds timer - the one that updates the label
                     readClocksStarted = true;
                 }
@@ -654,8 +654,8 @@ namespace rfid_console
             {
                 // A due time of -1 halts both timers without disposing them, so the next cycle can
                 // call Change again.
-                readTimeTimer.Change(-1, 1000);
-                readerDwellTimer.Change(-1, 5000);
+                readTimeTimer.Change(Timeout.Infinite, 1000);
+                readerDwellTimer.Change(Timeout.Infinite, 5000);
                 OnConcurrentReadStateChanged(ConcurrentReadState.Stopped);
             })
                 );
@@ -700,7 +700,7 @@ namespace rfid_console
                                 // starts them all again.
                                 InitiateConcurrentRead();
                                 continuousReadState = ContinuousReadState.RUNNING;
-                                readerDwellTimer.Change(readerDwellTime, -1);
+                                readerDwellTimer.Change(readerDwellTime, Timeout.Infinite);
                                 break;
                             case ContinuousReadState.USER_ISSUED_STOP:
                                 // We've been issued a user stop while the inventory loop was spinning
@@ -916,16 +916,16 @@ namespace rfid_console
             if (!SetupCommunications(false))
                 return;
             messageResult.Clear();
-            uint regtoWrite;
+            uint regToRead;
             // HexNumber accepts only bare hex digits, so a "0x" prefix fails. Only the low byte is
             // sent, so "1FF" goes out as FF.
-            bool success = uint.TryParse(txt5980Register.Text, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out regtoWrite);
+            bool success = uint.TryParse(txt5980Register.Text, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out regToRead);
             if (!success)
             {
                 DisplayEngineeringMessage("Improperly formatted register id. Please enter a hex value");
                 return;
             }
-            readerCollection[activeReaderIndex].Get5980RegisterContents((byte)regtoWrite);
+            readerCollection[activeReaderIndex].Get5980RegisterContents((byte)regToRead);
         }
 
         [Helper]
@@ -971,14 +971,14 @@ namespace rfid_console
                 return;
 
             messageResult.Clear();
-            uint regtoWrite;
-            bool success = uint.TryParse(txtEthChipRegister.Text, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out regtoWrite);
+            uint regToRead;
+            bool success = uint.TryParse(txtEthChipRegister.Text, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out regToRead);
             if (!success)
             {
                 DisplayEngineeringMessage("Improperly formatted register id. Please enter a hex value");
                 return;
             }
-            readerCollection[activeReaderIndex].ReadEthernetChipRegister((byte)regtoWrite);
+            readerCollection[activeReaderIndex].ReadEthernetChipRegister((byte)regToRead);
         }
 
         [Helper]

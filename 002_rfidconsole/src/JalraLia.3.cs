@@ -350,22 +350,22 @@ namespace rfid_console
             this.DoInvokedUpdate((x) =>
             {
                 // Status for the 0x88 command is reversed - need to remap to the other setting
-                string onIsOff = "Off";
+                string cwSetting = "Off";
                 // The status byte for 0x88 is read the other way round: zero means CW is On. For
                 // any other code, a nonzero byte means On.
                 if (x[5] == 0x88)
                 {
                     if (x[6] == 0)
-                        onIsOff = "On";
+                        cwSetting = "On";
                 }
                 else
                 {
                     if (x[6] != 0)
-                        onIsOff = "On";
+                        cwSetting = "On";
                 }
                 // end of inverted conversion
 
-                if (onIsOff == "On")
+                if (cwSetting == "On")
                 {
                     btnTurnCWOn.Enabled = false;
                     btnTurnCWOff.Enabled = true;
@@ -375,7 +375,7 @@ namespace rfid_console
                     btnTurnCWOn.Enabled = true;
                     btnTurnCWOff.Enabled = false;
                 }
-                DisplayEngineeringMessage("CW Setting is " + onIsOff);
+                DisplayEngineeringMessage("CW Setting is " + cwSetting);
             }, commandReply);
         }
 
@@ -398,7 +398,7 @@ namespace rfid_console
             else
             {
                 advancedTabOkForSession = true;
-                Settings.Default.SuppressAdvancedFeaturesWarning = aw.cbxSuppressWarning.Checked;
+                Settings.Default.SuppressAdvancedFeaturesWarning = aw.chkSuppressWarning.Checked;
                 Settings.Default.Save();
             }
         }
@@ -422,7 +422,7 @@ namespace rfid_console
             else
             {
                 advancedTabOkForSession = true;
-                Settings.Default.SuppressAdvancedFeaturesWarning = aw.cbxSuppressWarning.Checked;
+                Settings.Default.SuppressAdvancedFeaturesWarning = aw.chkSuppressWarning.Checked;
                 Settings.Default.Save();
             }
         }
@@ -495,9 +495,9 @@ namespace rfid_console
         }
 
         [Helper]
-        private void DisplayFreqHopTimeSettingStatus(RFIDStatus status, RFIDStatus status2, string caller)
+        private void DisplayFreqHopTimeSettingStatus(RFIDStatus status, RFIDStatus setStatus, string caller)
         {
-            DisplayEngineeringMessage("Setting Frequency Hop Time " + (status2 == RFIDStatus.OK ? "succeeded" : "failed"));
+            DisplayEngineeringMessage("Setting Frequency Hop Time " + (setStatus == RFIDStatus.OK ? "succeeded" : "failed"));
         }
 
         private void btnSetSjcParameters_Click(object sender, EventArgs e)
@@ -522,9 +522,8 @@ namespace rfid_console
         [Helper]
         private void DisplaySjcSettings(RFIDStatus status, SJC_Parameters sjcParameters, string caller)
         {
-            this.DoInvokedUpdate((SJC_Parameters p) =>
+            this.DoInvokedUpdate((SJC_Parameters settings) =>
                 {
-                    SJC_Parameters settings = p;
                     // The raw register text is shown before the controls are filled. A value
                     // outside a control's range throws ArgumentOutOfRangeException, caught below.
                     lblSJC_RegContents.Text = settings.ToString();
@@ -545,9 +544,9 @@ namespace rfid_console
 
 
         [Helper]
-        private void DisplaySetSjcParametersStatus(RFIDStatus status, RFIDStatus status2, string caller)
+        private void DisplaySetSjcParametersStatus(RFIDStatus status, RFIDStatus setStatus, string caller)
         {
-            DisplayEngineeringMessage("Setting SJC Parameters " + (status2 == RFIDStatus.OK ? "succeeded" : "failed"));
+            DisplayEngineeringMessage("Setting SJC Parameters " + (setStatus == RFIDStatus.OK ? "succeeded" : "failed"));
         }
 
         private void btnProgramCustomRegion_Click(object sender, EventArgs e)
@@ -963,7 +962,7 @@ namespace rfid_console
         }
 
         // The View menu (Standard, Certification, Production, Standard Tabs): closes the current view and opens the chosen one.
-        private void mniViewStandardTabs_Click(object sender, EventArgs e)
+        private void mniView_Click(object sender, EventArgs e)
         {
             currentView.Close();
             currentView = sender == mniProductionView ? new ProductionView(this) : sender == mniCertificationView ? new CertificationView(this) : new StandardView(this);

@@ -199,8 +199,7 @@ namespace rfid_console
             if (performingCommissioningInventory)
             {
                 this.activeReaderNumber = readerCollection[currentReader].ReaderNumber;
-                AsyncReader tagReader = readerCollection[currentReader];
-                this.StartCommissioningInventoryRead(tagReader);
+                this.StartCommissioningInventoryRead(readerCollection[currentReader]);
             }
             else
             {
@@ -252,9 +251,9 @@ namespace rfid_console
             TagReadInfo tagInfo = new TagReadInfo();
             tagInfo.status = RFIDStatus.SENSOR_TIMEOUT;
             sensorInfoQueue.Enqueue(tagInfo);   // This is done to signal tag info to outapps that inventory is done
-            // A due time of -1 disables the timer; the period argument has no effect then.
-            this.readTimeTimer.Change(-1, 1000);     // Stop inventory time count
-            this.readerDwellTimer.Change(-1, 5000);  // Stop inventory dwell timer
+            // A due time of Timeout.Infinite disables the timer; the period argument has no effect then.
+            this.readTimeTimer.Change(Timeout.Infinite, 1000);     // Stop inventory time count
+            this.readerDwellTimer.Change(Timeout.Infinite, 5000);  // Stop inventory dwell timer
             OnContinuousReadStateChanged(ContinuousReadReportingState.Stopped);
             // In read-before-select mode, the start button handler is called again instead of
             // going idle.
@@ -424,8 +423,8 @@ namespace rfid_console
         // Runs on the UI thread. Post-select mode ends the run here with the end-of-inventory
         // marker. Pre-select mode resets the read time and starts the sequential read.
         Invoke(new MethodInvoker(delegate {
-            this.readTimeTimer.Change(-1, 1000);     // Stop inventory time count
-            this.readerDwellTimer.Change(-1, 5000);  // Stop inventory dwell timer
+            this.readTimeTimer.Change(Timeout.Infinite, 1000);     // Stop inventory time count
+            this.readerDwellTimer.Change(Timeout.Infinite, 5000);  // Stop inventory dwell timer
             if (radReadB4Select.Checked)
             {
                 this.txtNotifications.AppendText("Post-Selects Finished." + System.Environment.NewLine);
@@ -455,7 +454,7 @@ namespace rfid_console
                     readClocksStarted = false;
                     // One-shot fallback. If no tag is read within 200 ms, this timer starts the
                     // read and dwell clocks anyway.
-                    readerDwellTimer = new System.Threading.Timer(StartupClockTimer_Tick, WhichInventoryActive.SEQUENTIAL_READING, 200, -1);
+                    readerDwellTimer = new System.Threading.Timer(StartupClockTimer_Tick, WhichInventoryActive.SEQUENTIAL_READING, 200, Timeout.Infinite);
                 }
                 InitiateContinuousRead();
             }
@@ -513,9 +512,9 @@ namespace rfid_console
                         }));
                             readerCollection[currentReader].StartContinuousRead(this.chkFastTidActive.Checked, this.chkIncludeReaderTimestamp.Checked);
                             this.continuousReadState = ContinuousReadState.RUNNING;
-                            // The dwell timer is one-shot (period -1), so it must be rearmed for
+                            // The dwell timer is one-shot (period Timeout.Infinite), so it must be rearmed for
                             // each reader.
-                            this.readerDwellTimer.Change(readerDwellTime, -1);        // ... Restart Reader Dwell Timer
+                            this.readerDwellTimer.Change(readerDwellTime, Timeout.Infinite);        // ... Restart Reader Dwell Timer
                             break;  
                         case ContinuousReadState.USER_ISSUED_STOP:
                             ContinuousReadStopped();
@@ -541,7 +540,7 @@ namespace rfid_console
         // output.
         if (sensorInfo.status == RFIDStatus.SENSOR_TIMEOUT)
         {   // If the sensor tag info has timed out, device has completed its inventory. Reader needs to ...
-            ((RFIDReader)tagReader).ResetReceiveTimeout();    // ... Reset RFID Reader's timeout parameter because timeout is intentional
+            tagReader.ResetReceiveTimeout();    // ... Reset RFID Reader's timeout parameter because timeout is intentional
             lock (selectStopLock)
             {
                 switch (continuousReadState)
@@ -560,7 +559,7 @@ namespace rfid_console
                             // ExtraSelectDwellTimer_Tick cannot act on the new cycle before it is
                             // RUNNING.
                             continuousReadState = ContinuousReadState.RUNNING;
-                            readerDwellTimer.Change(readerDwellTime, -1);
+                            readerDwellTimer.Change(readerDwellTime, Timeout.Infinite);
                         }
                         else
                         {
@@ -610,7 +609,7 @@ namespace rfid_console
         {
             if (!readClocksStarted)
             {   // Create a Threading.Timer for Dwell Time (a dwell of 0 never fires: the first reader reads on)
-                readerDwellTimer = new System.Threading.Timer(ReaderDwellTimer_Tick, null, readerDwellTime == 0 ? Timeout.Infinite : readerDwellTime, -1);
+                readerDwellTimer = new System.Threading.Timer(ReaderDwellTimer_Tick, null, readerDwellTime == 0 ? Timeout.Infinite : readerDwellTime, Timeout.Infinite);
           readTimeTimer.Change(1000, 1000);   // Start the read time clock
                 readClocksStarted = true;
             }

@@ -444,7 +444,7 @@ namespace rfid_console
 			if (Settings.Default.InventoryAppActive)
 			{
 				mniStandardView.Checked = false;
-				mniViewStandardTabs_Click(null, null);
+				mniView_Click(null, null);
 			}
 			if (Settings.Default.UpdateConfigFilename != "")
 			{
@@ -467,7 +467,7 @@ namespace rfid_console
 				splash.Invoke((MethodInvoker)splash.Close);
 			splash = null;
 
-			LoadReadListManualEntries();
+			LoadReaderListManualEntries();
 			Activate();
 			Focus();
 			BringToFront();

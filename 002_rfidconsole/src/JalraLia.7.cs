@@ -235,8 +235,8 @@ namespace rfid_console
 						MessageBox.Show( "Invalid value for the antenna dwell time." + Environment.NewLine + "Value must be greater than 100 milliseconds" );
 						return;
 					}
-					// Expresso mode is set up only on module types 1 and 2; nothing is sent for others.
-					if ( ActiveReader.modType != (MODULE_TYPE)1 && ActiveReader.modType != (MODULE_TYPE)2 ) {
+					// Expresso mode is set up only on module types B and C; nothing is sent for others.
+					if ( ActiveReader.modType != MODULE_TYPE_B && ActiveReader.modType != MODULE_TYPE_C ) {
 						MessageBox.Show( "Expresso mode is not valid for M701 units." );
 						return;
 					}
@@ -269,7 +269,7 @@ namespace rfid_console
 				else {
 					double desiredReadPower = (double)nudReadPower1.Value;
 					int desiredAntSeqIndex = cbxSeq1.SelectedIndex;
-					if ( ActiveReader.modType == (MODULE_TYPE)1 )
+					if ( ActiveReader.modType == MODULE_TYPE_B )
 						desiredAntSeqIndex = new int[] { 0, 3, 2, 1 }[ desiredAntSeqIndex ];
 					int minQ = 3;
 					int maxQ = 1;
@@ -887,17 +887,17 @@ namespace rfid_console
 			// The read buttons' text is the only record of an inventory in progress. Calling a
 			// click handler with null arguments toggles that read off here and back on after the
 			// sequence is sent.
-			bool restartConcurrentInventory = ( this.btnReadConcurrently.Text == "Stop Concurrent Read" || this.btnReadContinuous.Text == "Stop" );
-			bool restartRead2Inventory = false;
-			bool restartRead1Inventory = false;
+			bool readInProgress = ( this.btnReadConcurrently.Text == "Stop Concurrent Read" || this.btnReadContinuous.Text == "Stop" );
+			bool restartContinuousRead = false;
+			bool restartConcurrentRead = false;
 			// Restart the reader if it is reading
-			if ( restartConcurrentInventory ) {
+			if ( readInProgress ) {
 				if ( this.btnReadContinuous.Text == "Stop" ) {
 					this.btnReadContinous_Click( null, null );
-					restartRead2Inventory = true;
+					restartContinuousRead = true;
 				}
 				else if ( this.btnReadConcurrently.Text == "Stop Concurrent Read" ) {
-					restartRead1Inventory = true;
+					restartConcurrentRead = true;
 					this.btnReadConcurrently_Click( null, null );
 				}
 
@@ -962,8 +962,8 @@ namespace rfid_console
 				readerCollection[ activeReaderIndex ].SetAntennaReadSequence( ant_seq );
 				
 				// Restart continuous and concurrent reads
-				if ( restartRead2Inventory ) this.btnReadContinous_Click( null, null );
-				if ( restartRead1Inventory ) this.btnReadConcurrently_Click( null, null );
+				if ( restartContinuousRead ) this.btnReadContinous_Click( null, null );
+				if ( restartConcurrentRead ) this.btnReadConcurrently_Click( null, null );
 
                 // Entries of antennaSequenceG past the new length keep their previous values.
                 for ( byte i = 0; i < ant_seq.Length; i++ ) {

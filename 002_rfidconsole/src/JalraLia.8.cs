@@ -154,7 +154,7 @@ namespace rfid_console
         {
             // The last chosen file seeds the dialog. If the stored path cannot be parsed, the
             // exception is swallowed and the dialog keeps its defaults.
-            string initFilename = Properties.Settings.Default.UpdaterBLFwFilename.ToString();
+            string initFilename = Properties.Settings.Default.UpdaterBLFwFilename;
             if (initFilename != "")
             {
                 try
@@ -348,8 +348,7 @@ namespace rfid_console
             var selectedSensorCollection = lstSensors.SelectedItems;
             var sensorProperties = (JalraLiaProperties) selectedSensorCollection[0].Tag;
             String model_name = sensorProperties.GetModelName();
-            Dictionary<String, String[]> file_reader_dict;
-            Dictionary<String, String[]> my_dict = new Dictionary<String, String[]>
+            Dictionary<String, String[]> file_reader_dict = new Dictionary<String, String[]>
             {
                 ["S33111"] = new[] { "test1" },
                 ["S32000"] = new[] { "test1" },
@@ -357,7 +356,6 @@ namespace rfid_console
                 ["SP13350"] = new[] { "SAPro_BL", "SAPro_PICFW", "SAPro_Bootstrap" },
                 ["SE24370"] = new[] { "SAEnt_BL", "SAEnt_PICFW", "SAEnt_Bootstrap" }
             };
-            file_reader_dict = my_dict;
             String[] fileTags;
             // Unknown models and out-of-range iType values are rejected here. Models listed with a
             // single tag can only pass for iType 0; bootstrap (2) and application (1) checks
@@ -505,10 +503,10 @@ namespace rfid_console
             try
             {
                 blUpdater.sIPAddress = gIPAddress;
-                // A blank port box falls back to 3986. That value is written back into the box, so
+                // A blank port box falls back to DEFAULT_FIRMWARE_UPDATER_PORT. That value is written back into the box, so
                 // later updates use it too.
                 if (txtBLPortNumber.Text == "")
-                    txtBLPortNumber.Text = "3986";
+                    txtBLPortNumber.Text = DEFAULT_FIRMWARE_UPDATER_PORT.ToString();
                 blUpdater.port = Convert.ToUInt16(txtBLPortNumber.Text);
             }
             catch (Exception exc)
@@ -524,7 +522,7 @@ namespace rfid_console
 
         private void btnBrowseAppFW_Click(object sender, EventArgs e)
         {
-            string initFilename = Properties.Settings.Default.UpdaterAppFwFilename.ToString();
+            string initFilename = Properties.Settings.Default.UpdaterAppFwFilename;
             if(initFilename != "")
             {
                 try
@@ -914,10 +912,10 @@ namespace rfid_console
             try
             {
                 appUpdater.sIPAddress = gIPAddress;
-                // This uses the same default of 3986 as the bootloader restart, also written back
+                // This uses the same default port as the bootloader restart, also written back
                 // into the shared port box.
                 if (txtBLPortNumber.Text == "")
-                    txtBLPortNumber.Text = "3986";
+                    txtBLPortNumber.Text = DEFAULT_FIRMWARE_UPDATER_PORT.ToString();
                 appUpdater.port = Convert.ToUInt16(txtBLPortNumber.Text);
             }
             catch (Exception exc)
@@ -930,7 +928,7 @@ namespace rfid_console
 
         private void btnBrowseModuleFw_Click(object sender, EventArgs e)
         {
-            string initFilename = Properties.Settings.Default.UpdaterModFwFilename.ToString();
+            string initFilename = Properties.Settings.Default.UpdaterModFwFilename;
             if (initFilename != "")
             {
                 try

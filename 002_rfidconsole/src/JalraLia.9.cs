@@ -384,10 +384,9 @@ namespace rfid_console
                         // needs tagReadLogFile set. This write happens for any read status.
                         lock (tagReadLogFile)
                         {
-                            long relativeTicks = readInfo.timeStamp.Ticks;
                             // startTickCount must be in DateTime ticks. A read 12.5 s after it
                             // gives 125,000,000 ticks, printed as 00:00:12.500.
-                            TimeSpan relativeTimeSpan = new TimeSpan(relativeTicks - startTickCount);
+                            TimeSpan relativeTimeSpan = new TimeSpan(readInfo.timeStamp.Ticks - startTickCount);
 
                             // Each line holds elapsed time, reader, antenna, EPC and RSSI to one
                             // decimal. hh drops whole days, so the time wraps after 24 hours.
@@ -409,8 +408,7 @@ namespace rfid_console
 
                         lock (tagReadLogFile)
                         {
-                            long relativeTicks = readInfo.timeStamp.Ticks;
-                            TimeSpan relativeTimeSpan = new TimeSpan(relativeTicks - startTickCount);
+                            TimeSpan relativeTimeSpan = new TimeSpan(readInfo.timeStamp.Ticks - startTickCount);
 
                             tagReadLogFile.WriteLine(String.Format("{0:hh\\:mm\\:ss\\.fff}, {1}, {2}, {3}, {4:f1}",
                                                                     relativeTimeSpan, readerNum, readInfo.antennaNumber, readInfo.EPC,
@@ -428,12 +426,12 @@ namespace rfid_console
                     }
 
                     // update the overall totals in the first row
-                    ListViewItem resetTotalEPC = lstTagDisplay.Items[0];
+                    ListViewItem totalsRow = lstTagDisplay.Items[0];
 
                     // Row 0 must be the overall totals row. AddNewTagListItem never inserts in
                     // front of it.
                     totalReadCount++;
-                    resetTotalEPC.SubItems[displayOffset + 4].Text = totalReadCount.ToString();
+                    totalsRow.SubItems[displayOffset + 4].Text = totalReadCount.ToString();
 
                     // Per-key records are created only on complete reads, starting at count 1.
                     if (!antUniqueEPCs.ContainsKey(keyValueString))
@@ -487,7 +485,7 @@ namespace rfid_console
 
                         uniqueEPCs.Add(readInfo.EPC, newUnqITag);
                         totalUniqueCount++;
-                        resetTotalEPC.SubItems[displayOffset + 5].Text = totalUniqueCount.ToString();
+                        totalsRow.SubItems[displayOffset + 5].Text = totalUniqueCount.ToString();
                     }
 
                     OnTagCountInfo(new TagInfoData(totalReadCount, totalUniqueCount));
@@ -550,7 +548,6 @@ namespace rfid_console
                 string key = String.Format("{0:X2}+{1:X2}-", activeReaderNumber, gpsInfo.antennaNumber);
                 string keyValueString = "";
                 ListViewItem item = null;
-                bool creatingNewItem = false;
                 int msgCount = 0;
                 string timeStampString = gpsInfo.timeStamp.ToString(DB_TIMESTAMP_FORMAT);
                 string timeStamp = timeStampString.Substring(11);
@@ -643,7 +640,6 @@ namespace rfid_console
                 string key = String.Format("{0:X2}+{1:X2}-", activeReaderNumber, imuInfo.antennaNumber);
                 string keyValueString = "";
                 ListViewItem item = null;
-                bool creatingNewItem = false;
                 int msgCount = 0;
                 string timeStampString = imuInfo.timeStamp.ToString(DB_TIMESTAMP_FORMAT);
                 string timeStamp = timeStampString.Substring(11); 
@@ -761,8 +757,7 @@ namespace rfid_console
                     {
                         lock (tagReadLogFile)
                         {
-                            long relativeTicks = readInfo.timeStamp.Ticks;
-                            TimeSpan relativeTimeSpan = new TimeSpan(relativeTicks - startTickCount);
+                            TimeSpan relativeTimeSpan = new TimeSpan(readInfo.timeStamp.Ticks - startTickCount);
 
                             tagReadLogFile.WriteLine(String.Format("{0:hh\\:mm\\:ss\\.fff}, {1}, {2}, {3}, {4:f1}",
                                                                     relativeTimeSpan, readerNum, 
@@ -1119,8 +1114,8 @@ namespace rfid_console
                     showHideControlsRunContinuous();
                     readTime = 0;
                     txtTagReadTime.Text = "0";
-                    // timing0 is the base for the ReadComplete time check.
-                    timing0 = DateTime.Now;
+                    // readStartTime is the base for the ReadComplete time check.
+                    readStartTime = DateTime.Now;
                     break;
 
                 case ContinuousReadReportingState.Stopping:
@@ -1145,11 +1140,11 @@ namespace rfid_console
                     break;
 
                 case ContinuousReadReportingState.ReadComplete:
-                    timing1 = DateTime.Now;
+                    readCompleteTime = DateTime.Now;
                     // time span requirement must be a long enough time to let all pending events 
                     // excluding updates via event handlers to complete processing that may add
                     // event handling back onto the queue for processing.
-                    TimeSpan time_span = timing1 - timing0;
+                    TimeSpan time_span = readCompleteTime - readStartTime;
                     // The whole time since Started counts: a read complete 5.080 s after Started
                     // passes. Until the check passes the button stays disabled, and the timer
                     // keeps sending ReadComplete.
@@ -1179,7 +1174,7 @@ namespace rfid_console
                     showHideControlsRunContinuous();
                     readTime = 0;
                     txtTagReadTime.Text = "0";
-                    timing0 = DateTime.Now;
+                    readStartTime = DateTime.Now;
                     break;
 
                 case ConcurrentReadState.Stopping:
@@ -1203,11 +1198,11 @@ namespace rfid_console
                     break;
 
                 case ConcurrentReadState.ReadComplete:
-                    timing1 = DateTime.Now;
+                    readCompleteTime = DateTime.Now;
                     // time span requirement must be a long enough time to let all pending events 
                     // excluding updates via event handlers to complete processing that may add
                     // event handling back onto the queue for processing.
-                    TimeSpan time_span = timing1 - timing0;
+                    TimeSpan time_span = readCompleteTime - readStartTime;
                     // This is the same elapsed-time test as the continuous handler, with
                     // MAX_NUMBER_OF_MANAGED_READERS as the threshold.
                     if (time_span.TotalMilliseconds > MAX_NUMBER_OF_MANAGED_READERS)

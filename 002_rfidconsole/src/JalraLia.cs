@@ -254,7 +254,6 @@ namespace rfid_console
             clearTagDataFields();
             txtWriteTagsMessages.Clear();
             txtWriteTagsMessages.AppendText("Reading targetted tag data" + Environment.NewLine);
-            string tid = lstTagInventory.SelectedItem.ToString();
 
             // Both checks must pass before any read. _uiAccessPassword is passed by ref, so the
             // check can change the password used for every read in the sequence.
@@ -311,19 +310,16 @@ namespace rfid_console
             // thread.
             Invoke((MethodInvoker)delegate () {
                 if (status == RFIDStatus.OPERATION_SUCCESS) {
-                    String sData;
                     switch (tagData.bank) {
                         case 0:  //get access password, and kill password
                             if (tagData.startWord == 0) {
                                 // Two 16-bit words form the 32-bit password, first word high, so
                                 // {0x1234, 0x5678} shows as "12345678". Start word 0 is the kill
                                 // password; any other start is taken as the access password.
-                                sData = ((tagData.data[0] << 16) | tagData.data[1]).ToString("X8");
-                                txtKillPassword.Text = sData;
+                                txtKillPassword.Text = ((tagData.data[0] << 16) | tagData.data[1]).ToString("X8");
                             }
                             else {
-                                sData = ((tagData.data[0] << 16) | tagData.data[1]).ToString("X8");
-                                txtAccessPassword.Text = sData;
+                                txtAccessPassword.Text = ((tagData.data[0] << 16) | tagData.data[1]).ToString("X8");
                             }
 
                             break;
@@ -342,7 +338,7 @@ namespace rfid_console
                             // byte first. The array is sized for all words read, so the last four
                             // bytes stay zero: with 8 words read, bytes 0 to 11 are filled.
                             byte[] epcBytes = new byte[tagData.dataWordLength * sizeof(ushort)];  // Ignore the StoreCRC and StorePC bytes
-                            for (int k = (int)2; k < tagData.dataWordLength; k++) {
+                            for (int k = 2; k < tagData.dataWordLength; k++) {
                                 epcBytes[2 * (k - 2)] = (byte)((tagData.data[k] >> 8) & 0xff);
                                 epcBytes[2 * (k - 2) + 1] = (byte)(tagData.data[k] & 0xff);
                             }
@@ -405,7 +401,7 @@ namespace rfid_console
                         case 3:
                             // At most eight words are shown, matching txtUM1 to txtUM8 and the
                             // eight-word user write.
-                            int iLen = (int)Math.Min(8, (int)tagData.dataWordLength);
+                            int iLen = Math.Min(8, (int)tagData.dataWordLength);
                             for (int i = 0; i < iLen; i++) {
                                 string userWord = tagData.data[i].ToString("X4");
                                 TextBox txt = (TextBox)Controls.Find("txtUM" + (i + 1).ToString(), true)[0];
@@ -806,14 +802,12 @@ namespace rfid_console
             int byteCount = (tagFilter.lengthOfFilterInBits + 7) / 8;
             tagFilter.dataBits = new byte[byteCount];
 
-            string strDataBits;
             string tagTID;
 
             tagTID = tagTIDs[lstTagInventory.SelectedItem.ToString()].Replace("-", "");
 
-            strDataBits = tagTID;
             for (int i = 0; i < (tagFilter.lengthOfFilterInBits + 7) / 8; i++)
-                tagFilter.dataBits[i] = byte.Parse(strDataBits.Replace("-", "").Substring(i * 2, 2), NumberStyles.HexNumber);
+                tagFilter.dataBits[i] = byte.Parse(tagTID.Replace("-", "").Substring(i * 2, 2), NumberStyles.HexNumber);
 
             return tagFilter;
         }
@@ -834,7 +828,7 @@ namespace rfid_console
                         byte[] bBuffer = new byte[tagData.dataWordLength * 2];
 
                         for (int k = 0; k < tagData.dataWordLength; k++) {
-                            UInt16 usWord = (UInt16)tagData.data[k];
+                            UInt16 usWord = tagData.data[k];
                             bBuffer[k * 2] = (byte)((usWord >> 8) & 0xff);
                             bBuffer[k * 2 + 1] = (byte)(usWord & 0xff);
                         }
@@ -845,9 +839,9 @@ namespace rfid_console
 
                         // Re-keyed before the list changes, so lookups by list text, the
                         // selection handler's among them, find the tag's TID.
-                        string pcWord = tagTIDs[oldTIDkey];
+                        string tagTID = tagTIDs[oldTIDkey];
                         tagTIDs.Remove(oldTIDkey);
-                        tagTIDs.Add(newTIDkey, pcWord);
+                        tagTIDs.Add(newTIDkey, tagTID);
 
                         lstTagInventory.Items.RemoveAt(lstTagInventory.SelectedIndex);
                         int n = lstTagInventory.Items.Add(newTIDkey);
@@ -914,21 +908,21 @@ namespace rfid_console
                 // sent.
                 if (txtAuthenticatingAccessPassword.Text.Trim() != "") accessPassowrd = Convert.ToUInt32(txtAuthenticatingAccessPassword.Text.Trim(), 16);
 
-                AsyncRFIDReader.TagLocks accessLock = new AsyncRFIDReader.TagLocks();  // Set All to Null/not Ignored
+                AsyncRFIDReader.TagLocks tagLocks = new AsyncRFIDReader.TagLocks();  // Set All to Null/not Ignored
 
-                if (String.Compare(cbxAccessPwdLock.Text, "Lock") == 0) accessLock.accessLock |= RFIDLockState.RFID_LOCKSTATE_LOCK;
-                else if (String.Compare(cbxAccessPwdLock.Text, "Unlock") == 0) accessLock.accessLock |= RFIDLockState.RFID_LOCKSTATE_UNLOCK;
+                if (String.Compare(cbxAccessPwdLock.Text, "Lock") == 0) tagLocks.accessLock |= RFIDLockState.RFID_LOCKSTATE_LOCK;
+                else if (String.Compare(cbxAccessPwdLock.Text, "Unlock") == 0) tagLocks.accessLock |= RFIDLockState.RFID_LOCKSTATE_UNLOCK;
 
-                if (String.Compare(cbxKillPwdLock.Text, "Lock") == 0) accessLock.killLock |= RFIDLockState.RFID_LOCKSTATE_LOCK;
-                else if (String.Compare(cbxKillPwdLock.Text, "Unlock") == 0) accessLock.killLock |= RFIDLockState.RFID_LOCKSTATE_UNLOCK;
+                if (String.Compare(cbxKillPwdLock.Text, "Lock") == 0) tagLocks.killLock |= RFIDLockState.RFID_LOCKSTATE_LOCK;
+                else if (String.Compare(cbxKillPwdLock.Text, "Unlock") == 0) tagLocks.killLock |= RFIDLockState.RFID_LOCKSTATE_UNLOCK;
 
-                if (String.Compare(cbxEpcLock.Text, "Lock") == 0) accessLock.epcLock |= RFIDLockState.RFID_LOCKSTATE_LOCK;
-                else if (String.Compare(cbxEpcLock.Text, "Unlock") == 0) accessLock.epcLock |= RFIDLockState.RFID_LOCKSTATE_UNLOCK;
+                if (String.Compare(cbxEpcLock.Text, "Lock") == 0) tagLocks.epcLock |= RFIDLockState.RFID_LOCKSTATE_LOCK;
+                else if (String.Compare(cbxEpcLock.Text, "Unlock") == 0) tagLocks.epcLock |= RFIDLockState.RFID_LOCKSTATE_UNLOCK;
 
-                if (String.Compare(cbxUserMemLock.Text, "Lock") == 0) accessLock.userMemoryLock |= RFIDLockState.RFID_LOCKSTATE_LOCK;
-                else if (String.Compare(cbxUserMemLock.Text, "Unlock") == 0) accessLock.userMemoryLock |= RFIDLockState.RFID_LOCKSTATE_UNLOCK;
+                if (String.Compare(cbxUserMemLock.Text, "Lock") == 0) tagLocks.userMemoryLock |= RFIDLockState.RFID_LOCKSTATE_LOCK;
+                else if (String.Compare(cbxUserMemLock.Text, "Unlock") == 0) tagLocks.userMemoryLock |= RFIDLockState.RFID_LOCKSTATE_UNLOCK;
 
-                readerCollection[activeReaderIndex].LockTag(accessPassowrd, tagFilter, accessLock);
+                readerCollection[activeReaderIndex].LockTag(accessPassowrd, tagFilter, tagLocks);
             }
             catch (Exception x) {
                 DisplayTagAccessMessage("Lock Tag Setup problem: " + x.ToString());

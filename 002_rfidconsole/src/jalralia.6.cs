@@ -473,15 +473,15 @@ namespace rfid_console
             activeReaderIndex = autostartIndex;
 
             // Display reader ids to flag this reader as supported or not.
-            AsyncReader fatalReader = readerCollection[activeReaderIndex];
+            AsyncReader autostartReader = readerCollection[activeReaderIndex];
             // Same detach-then-attach order as in ReadSensorSetup, so only the autostart handler
             // answers. Otherwise the full settings query would run against a reader that is in
             // AutoSens.
-            fatalReader.ConnectivityCheckReply -= this.CheckReaderConnectivityHandler;
-            fatalReader.ConnectivityCheckReply -= this.AutostartConnectivityCheckHandler;
-            fatalReader.ConnectivityCheckReply += this.AutostartConnectivityCheckHandler;
-            tsIPValue.Text = fatalReader.ipAddress;
-            fatalReader.CheckSensorConnection();
+            autostartReader.ConnectivityCheckReply -= this.CheckReaderConnectivityHandler;
+            autostartReader.ConnectivityCheckReply -= this.AutostartConnectivityCheckHandler;
+            autostartReader.ConnectivityCheckReply += this.AutostartConnectivityCheckHandler;
+            tsIPValue.Text = autostartReader.ipAddress;
+            autostartReader.CheckSensorConnection();
         }
 
         [Helper]
@@ -799,8 +799,7 @@ namespace rfid_console
                 txtHBIP.Text = String.Format("{0}.{1}.{2}.{3}", HBAddr[0], HBAddr[1], HBAddr[2], HBAddr[3]);
                 txtHBPortNumber.Text = hbSettings.portNumber.ToString();
                 txtHBInterval.Text = hbSettings.interval.ToString();
-                int heartbeat = hbSettings.hbCount;
-                txtHeartbeatCount.Text = heartbeat.ToString();
+                txtHeartbeatCount.Text = hbSettings.hbCount.ToString();
             });
         }
 
