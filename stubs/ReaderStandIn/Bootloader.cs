@@ -1,4 +1,4 @@
-// Stands in for a reader's bootloader, the counterpart of CodeUpdater (001_AsyncRFIDReader/src/CodeUpdater.cs) on
+// Stands in for a reader's bootloader, the counterpart of CodeUpdater (AsyncRFIDReader/CodeUpdater.cs) on
 // UDP port 3986 of the reader's address. It answers only while the reader is in UPD (application update, after
 // EnterBootloaderMode) or BLU (bootloader/bootstrap update, after EnterBootloaderProgrammingMode or
 // EnterBootstrapProgrammingMode). Packets: SOH, the DLE-stuffed body [command][payload][XModem CRC-16, low byte first],
