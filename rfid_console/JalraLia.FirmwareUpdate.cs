@@ -503,8 +503,8 @@ namespace rfid_console
             try
             {
                 blUpdater.sIPAddress = gIPAddress;
-                // A blank port box falls back to DEFAULT_FIRMWARE_UPDATER_PORT. That value is written back into the box, so
-                // later updates use it too.
+                // A blank port box falls back to DEFAULT_FIRMWARE_UPDATER_PORT. That value is
+                // written back into the box, so later updates use it too.
                 if (txtBLPortNumber.Text == "")
                     txtBLPortNumber.Text = DEFAULT_FIRMWARE_UPDATER_PORT.ToString();
                 blUpdater.port = Convert.ToUInt16(txtBLPortNumber.Text);

@@ -251,7 +251,8 @@ namespace rfid_console
             TagReadInfo tagInfo = new TagReadInfo();
             tagInfo.status = RFIDStatus.SENSOR_TIMEOUT;
             sensorInfoQueue.Enqueue(tagInfo);   // This is done to signal tag info to outapps that inventory is done
-            // A due time of Timeout.Infinite disables the timer; the period argument has no effect then.
+            // A due time of Timeout.Infinite disables the timer; the period argument has no
+            // effect then.
             this.readTimeTimer.Change(Timeout.Infinite, 1000);     // Stop inventory time count
             this.readerDwellTimer.Change(Timeout.Infinite, 5000);  // Stop inventory dwell timer
             OnContinuousReadStateChanged(ContinuousReadReportingState.Stopped);
@@ -512,8 +513,8 @@ namespace rfid_console
                         }));
                             readerCollection[currentReader].StartContinuousRead(this.chkFastTidActive.Checked, this.chkIncludeReaderTimestamp.Checked);
                             this.continuousReadState = ContinuousReadState.RUNNING;
-                            // The dwell timer is one-shot (period Timeout.Infinite), so it must be rearmed for
-                            // each reader.
+                            // The dwell timer is one-shot (period Timeout.Infinite), so it must be
+                            // rearmed for each reader.
                             this.readerDwellTimer.Change(readerDwellTime, Timeout.Infinite);        // ... Restart Reader Dwell Timer
                             break;  
                         case ContinuousReadState.USER_ISSUED_STOP:
